@@ -1,0 +1,102 @@
+using System;
+using Gemstone;
+using Gemstone.ArrayExtensions;
+
+namespace GSFProxyTypes;
+
+/// <summary>
+/// Represents an array of <see cref="short"/> values that can be serialized.
+/// </summary>
+public class Int16ArrayDataType : ISerializableDataType
+{
+    /// <summary>
+    /// Gets the length of this type in bytes when serialized.
+    /// </summary>
+    public const int FixedLength = sizeof(int);
+
+    /// <summary>
+    /// Gets or sets the encoded <see cref="short"/> value.
+    /// </summary>
+    public short[] Value = [];
+
+
+    /// <summary>
+    /// Gets the data type of the value.
+    /// </summary>
+    public DataType DataType => DataType.Int16Array;
+
+    /// <summary>
+    /// The setter casts directly, so a value of another array type throws an invalid cast
+    /// exception.
+    /// </summary>
+    object ISerializableDataType.DataValue
+    {
+        get => Value;
+        set => Value = (short[])value;
+    }
+
+    /// <summary>
+    /// Gets the number of bytes used when serializing the current data.
+    /// </summary>
+    public int BinaryLength => 4 + (Value.Length * 2);
+
+    /// <summary>
+    /// Generates the binary representation of the short array in the specified buffer.
+    /// </summary>
+    /// <param name="buffer">The buffer to write bytes into.</param>
+    /// <param name="startIndex">The index in the buffer to begin writing bytes.</param>
+    /// <returns>The length of data written into the buffer.</returns>
+    public int GenerateBinaryImage(byte[] buffer, int startIndex)
+    {
+        int length = BinaryLength;
+        buffer.ValidateParameters(startIndex, length);
+
+        // The prefix holds the element count, not the byte count; the reader doubles it.
+        buffer.WriteCount(startIndex, Value.Length);
+
+        int offset = startIndex + 4;
+        foreach (short c in Value)
+        {
+            // Each value takes 2 little-endian bytes, e.g. 3 values take 4 + 6 = 10 bytes.
+            LittleEndian.GetBytes(c).CopyTo(buffer, offset);
+            offset += 2;
+        }
+
+        return length;
+    }
+
+    /// <summary>
+    /// Parses a short array from the specified buffer.
+    /// </summary>
+    /// <param name="buffer">The buffer containing the serialized data.</param>
+    /// <param name="startIndex">The index in the buffer to begin parsing.</param>
+    /// <param name="length">The length of the available data in the buffer.</param>
+    /// <returns>The number of bytes parsed from the buffer.</returns>
+    public int ParseBinaryImage(byte[] buffer, int startIndex, int length)
+    {
+        buffer.ValidateParameters(startIndex, length);
+
+        // Without four bytes the count prefix itself cannot be read.
+        if (length < 4)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
+        int count = buffer.ReadCount(startIndex);
+        // Two bytes per element, e.g. a count of 5 covers 14 bytes including the prefix.
+        int totalLength = 4 + (count * 2);
+
+        // The size implied by the count is checked against the buffer before allocating, so a
+        // large count fails here instead of reading past the end.
+        buffer.ValidateParameters(startIndex, totalLength);
+
+        short[] result = new short[count];
+        int offset = startIndex + 4;
+        for (int i = 0; i < count; i++)
+        {
+            result[i] = LittleEndian.ToInt16(buffer, offset);
+            offset += 2;
+        }
+
+        Value = result;
+        return totalLength;
+    }
+}
