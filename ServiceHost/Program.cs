@@ -1,0 +1,47 @@
+// The start of the service: settings, configuration database, web server.
+
+using Gemstone.Configuration;
+using Microsoft.Data.Sqlite;
+
+namespace ServiceHost;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        Settings.Initialize(args);
+        dynamic system = Settings.Default["System"];
+        string connectionString = system.ConnectionString;
+        string url = system.WebHostURL;
+
+        OpenDatabase(connectionString);
+
+        WebApplicationBuilder builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls(url);
+        builder.Services.AddControllers();
+
+        WebApplication app = builder.Build();
+        app.MapControllers();
+        app.MapGet("/", () => "Service is running.");
+
+        app.Run();
+    }
+
+    /// <summary>
+    /// Creates the configuration database from the shipped schema when its file does not exist yet.
+    /// </summary>
+    public static void OpenDatabase(string connectionString)
+    {
+        string path = new SqliteConnectionStringBuilder(connectionString).DataSource;
+
+        if (File.Exists(path))
+            return;
+
+        using SqliteConnection connection = new(connectionString);
+        connection.Open();
+
+        using SqliteCommand command = connection.CreateCommand();
+        command.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "schema.sql"));
+        command.ExecuteNonQuery();
+    }
+}
