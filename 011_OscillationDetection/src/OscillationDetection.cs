@@ -368,6 +368,7 @@ namespace OscillationDetection
                 // is 450 frames.
                 m_subBandDetectors.Add(new OscillationSubBandDetector(this, BandLow, BandHigh, MagnitudeThresholdP, MagnitudeThresholdQ, DurationThreshold, FramesPerSecond, (int)Math.Ceiling(FramesPerSecond * MissingDataThreshold))
                 {
+                    SubBandIndex = m_subBandDetectors.Count,
                     MaxPSDRatioThreshold = MaxPSDRatioThreshold,
                     MaxMagDevRatioThreshold = MaxMagDevRatioThreshold,
                     OsciStopThresholdRatio = OsciStopThresholdRatio,
@@ -783,6 +784,7 @@ namespace OscillationDetection
 
                 // Load details into alarm measurement
                 alarmMeasurement.SetAlarmDetails(oscillationAlarm);
+                m_lastDetails = oscillationAlarm;
 
                 // Value 1.0 marks the start. The end alarm reuses the same AlarmID with Value 0.0,
                 // so the two pair up.

@@ -10,7 +10,7 @@ namespace OscillationDetection.ComLib
         /// data is null or has fewer than 10 samples. Unless isDetrended is set, the moving average
         /// is subtracted first.
         /// </summary>
-        public static List<(double, Complex)>? FFTAnalyzeComplex(List<double> data, double valuePerSecond, int avgWindowLength, double cutOffFreq = 0.0,
+        public static List<(double Freq, Complex Value)>? FFTAnalyzeComplex(List<double> data, double valuePerSecond, int avgWindowLength, double cutOffFreq = 0.0,
             bool isDetrended = false)
         {
             if (data == null || data.Count < 10)

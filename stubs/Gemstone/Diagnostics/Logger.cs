@@ -17,7 +17,7 @@ public enum MessageLevel
 /// <summary>
 /// Logs messages of the program.
 /// </summary>
-public static class Logger
+public static partial class Logger
 {
     /// <summary>Raised for every message logged, after it is written to the console.</summary>
     public static event Action<MessageLevel, string>? MessageLogged;
