@@ -15,6 +15,7 @@ using Gemstone.Timeseries.Model.DataAnnotations;
 using Gemstone.Timeseries.Model;
 using PhasorProtocolAdapters;
 using Gemstone;
+using SignalType = Gemstone.Numeric.EE.SignalType;
 
 #pragma warning disable CS8618 // Adapters are configured via Reflection
 
@@ -76,12 +77,12 @@ public class IslandingDetection : CalculatedMeasurementBase
     /// Gets the frequency threshold that a pair of PMUs can differ by before islanding is identified.
     /// </summary>
     /// <remarks>
-    /// The units are mHz
+    /// The units are Hz
     /// </remarks>
     [ConnectionStringParameter]
-    [Description("The frequency difference threshold (in mHz).")]
+    [Description("The frequency difference threshold (in Hz).")]
     [DefaultValue(DefaultDeltaFrequencyThreshold)]
-    [Label("Delta Frequency Threshold (mHz)")]
+    [Label("Delta Frequency Threshold (Hz)")]
     [Display(Order=2)]
     public double DeltaFrequencyThreshold { get; set; }
 
@@ -241,7 +242,7 @@ public class IslandingDetection : CalculatedMeasurementBase
 
                 for (int i = 0; i < itemsToShow; i++)
                 {
-                    builder.Append(DisplaySet(m_islandingChecks[i].Measurements));
+                    builder.Append(DisplaySet(m_islandingChecks[i].Measurements, m_islandingChecks[i].Island));
                 }
 
             if (m_islandingChecks.Count > 10)
@@ -360,8 +361,8 @@ public class IslandingDetection : CalculatedMeasurementBase
                 VoltageAngle = g.SelectMany(v => v.VoltageAngle).ToArray(),
                 VoltageMagnitude = g.SelectMany(v => v.VoltageMagnitude).ToArray(),
                 Frequencies = g.SelectMany(v => v.Frequencies).ToArray(),
-                Latitude = g.Select(v => v.Latitude).FirstOrDefault(v => !double.IsNaN(v)),
-                Longitude = g.Select(v => v.Longitude).FirstOrDefault(v => !double.IsNaN(v))
+                Latitude = g.Select(v => v.Latitude).FirstOrDefault(v => !double.IsNaN(v), double.NaN),
+                Longitude = g.Select(v => v.Longitude).FirstOrDefault(v => !double.IsNaN(v), double.NaN)
             }).ToArray();
         }
 
@@ -478,7 +479,7 @@ public class IslandingDetection : CalculatedMeasurementBase
             return set;
         }).ToArray();
 
-        InputMeasurementKeys = sets.SelectMany(s => s.VoltageMagnitude.Concat(s.VoltageAngle).Concat(s.Frequencies).Concat(s.Frequencies)).ToArray();
+        InputMeasurementKeys = sets.SelectMany(s => s.VoltageMagnitude.Concat(s.VoltageAngle).Concat(s.Frequencies)).ToArray();
         return sets;
     }
     #endregion
@@ -693,7 +694,7 @@ public class IslandingDetection : CalculatedMeasurementBase
         }
     }
 
-    private String DisplaySet(VFSet set)
+    private String DisplaySet(VFSet set, int island)
     {
         StringBuilder builder = new StringBuilder();
 
@@ -703,7 +704,7 @@ public class IslandingDetection : CalculatedMeasurementBase
         builder.AppendLine($"   Frequencies: {string.Join(", ", set.Frequencies.Select(key => key.SignalID))}");
 
 
-        builder.AppendLine($"   Current Island: {0}");
+        builder.AppendLine($"   Current Island: {island}");
         builder.AppendLine();
 
         return builder.ToString();
