@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Gemstone.Diagnostics;
+using Gemstone.StringExtensions;
 using SignalType = Gemstone.Numeric.EE.SignalType;
 
 namespace Gemstone.Timeseries.Adapters;
@@ -59,7 +60,7 @@ public abstract partial class AdapterBase : IAdapter
         set
         {
             m_connectionString = value ?? "";
-            Settings = ParseKeyValuePairs(m_connectionString);
+            Settings = m_connectionString.ParseKeyValuePairs();
         }
     }
 
@@ -332,40 +333,5 @@ public abstract partial class AdapterBase : IAdapter
     {
         Type target = Nullable.GetUnderlyingType(type) ?? type;
         return value is null || target.IsInstanceOfType(value) ? value : target.IsEnum ? Enum.ToObject(target, value) : Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
-    }
-
-    // Splits "key=value; key={value; with; braces}" into pairs; the outer braces of a value are removed.
-    private static Dictionary<string, string> ParseKeyValuePairs(string connectionString)
-    {
-        Dictionary<string, string> settings = new(StringComparer.OrdinalIgnoreCase);
-        StringBuilder pair = new();
-        int depth = 0;
-
-        foreach (char c in connectionString + ";")
-        {
-            if (c == ';' && depth == 0)
-            {
-                string text = pair.ToString();
-                int equals = text.IndexOf('=');
-
-                if (equals > 0)
-                {
-                    string value = text[(equals + 1)..].Trim();
-
-                    if (value.Length > 1 && value[0] == '{' && value[^1] == '}')
-                        value = value[1..^1];
-
-                    settings[text[..equals].Trim()] = value;
-                }
-
-                pair.Clear();
-                continue;
-            }
-
-            depth += c == '{' ? 1 : c == '}' && depth > 0 ? -1 : 0;
-            pair.Append(c);
-        }
-
-        return settings;
     }
 }
