@@ -1,6 +1,7 @@
-// The start of the service: settings, configuration database, web server.
+// The start of the service: settings, configuration database, adapter session, web server.
 
 using Gemstone.Configuration;
+using Gemstone.Timeseries;
 using Microsoft.Data.Sqlite;
 
 namespace ServiceHost;
@@ -15,6 +16,9 @@ public static class Program
         string url = system.WebHostURL;
 
         OpenDatabase(connectionString);
+
+        using AdapterSession session = new(connectionString);
+        session.Start();
 
         WebApplicationBuilder builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls(url);

@@ -1,0 +1,241 @@
+// Stand-in for the outside library's time-series host (its adapter session): loads the enabled adapters of
+// the configuration database, gives each its name, connection string and DataSource, initializes and
+// starts it, routes published measurements to the adapters whose inputs name them, and writes the event
+// of each alarm measurement into EventDetails before routing it on. Messages go to the console log.
+
+using System.Data;
+using System.Globalization;
+using System.Reflection;
+using Gemstone.Data;
+using Gemstone.Data.Model;
+using Gemstone.Diagnostics;
+using Gemstone.Timeseries.Adapters;
+using Gemstone.Timeseries.Model;
+using Microsoft.Data.Sqlite;
+
+namespace Gemstone.Timeseries;
+
+/// <summary>
+/// Runs the adapters configured in the database.
+/// </summary>
+public sealed class AdapterSession : IDisposable
+{
+    // Tables of adapter rows, in the order their adapters are created; the inputs start last, once
+    // the adapters that take their measurements run.
+    private static readonly string[] s_adapterTables = ["CustomActionAdapter", "CustomInputAdapter"];
+
+    // Tables and views of the configuration that each adapter gets in its DataSource.
+    private static readonly string[] s_dataSourceTables = ["ActiveMeasurements", "PhasorValues", "Device"];
+
+    private readonly AdoDataConnection m_connection;
+    private readonly object m_databaseLock = new();
+    private readonly List<AdapterBase> m_adapters = [];
+
+    /// <summary>Opens the configuration database of the SQLite <paramref name="connectionString"/>.</summary>
+    public AdapterSession(string connectionString) => m_connection = new AdoDataConnection(connectionString);
+
+    /// <summary>Gets the adapters that initialized.</summary>
+    public IReadOnlyList<AdapterBase> Adapters => m_adapters;
+
+    /// <summary>Gets the configuration tables handed to the adapters.</summary>
+    public DataSet DataSource { get; private set; } = new();
+
+    /// <summary>
+    /// Loads the DataSource and the enabled adapters, initializes each (an adapter that fails is reported
+    /// and left out) and starts them.
+    /// </summary>
+    public void Start()
+    {
+        lock (m_databaseLock)
+            DataSource = LoadDataSource();
+
+        foreach (string table in s_adapterTables)
+        {
+            DataTable rows;
+
+            lock (m_databaseLock)
+                rows = m_connection.RetrieveData($"SELECT AdapterName, TypeName, ConnectionString FROM {table} WHERE Enabled <> 0 ORDER BY LoadOrder");
+
+            foreach (DataRow row in rows.Rows)
+            {
+                if (Create(row["AdapterName"].ToString()!, row["TypeName"].ToString()!, row["ConnectionString"].ToString()!) is { } adapter)
+                    m_adapters.Add(adapter);
+            }
+        }
+
+        foreach (AdapterBase adapter in m_adapters.OrderBy(adapter => adapter is InputAdapterBase))
+        {
+            try
+            {
+                adapter.Start();
+                Logger.Log(MessageLevel.Info, $"[{adapter.Name}] Started.");
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(MessageLevel.Error, $"[{adapter.Name}] Start failed: {ex.Message}");
+            }
+        }
+    }
+
+    /// <summary>Stops the adapters, inputs first, and logs the status of each.</summary>
+    public void Stop()
+    {
+        foreach (AdapterBase adapter in m_adapters.Where(adapter => adapter.Enabled).OrderBy(adapter => adapter is not InputAdapterBase))
+        {
+            try
+            {
+                adapter.Stop();
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(MessageLevel.Error, $"[{adapter.Name}] Stop failed: {ex.Message}");
+            }
+        }
+
+        foreach (AdapterBase adapter in m_adapters)
+            Logger.Log(MessageLevel.Info, $"[{adapter.Name}] Status:{Environment.NewLine}{adapter.Status}");
+    }
+
+    public void Dispose()
+    {
+        Stop();
+
+        foreach (AdapterBase adapter in m_adapters)
+            adapter.Dispose();
+
+        m_adapters.Clear();
+        m_connection.Dispose();
+    }
+
+    private AdapterBase? Create(string name, string typeName, string connectionString)
+    {
+        AdapterBase? adapter = null;
+
+        try
+        {
+            Type type = FindType(typeName) ?? throw new TypeLoadException($"Type \"{typeName}\" is not in the program's assemblies.");
+            adapter = (AdapterBase)Activator.CreateInstance(type)!;
+            adapter.Name = name;
+            adapter.StatusMessage += (source, level, message) => Logger.Log(level, $"[{source.Name}] {message}");
+            adapter.ProcessException += (source, level, exception) => Logger.Log(level, $"[{source.Name}] {exception.Message}");
+            adapter.NewMeasurements += Route;
+            adapter.ConnectionString = connectionString;
+            adapter.DataSource = DataSource;
+            adapter.Initialize();
+            adapter.Initialized = true;
+            Logger.Log(MessageLevel.Info, $"[{name}] Initialized ({typeName}).");
+            return adapter;
+        }
+        catch (Exception ex)
+        {
+            Logger.Log(MessageLevel.Error, $"[{name}] Initialization failed: {(ex as TargetInvocationException)?.InnerException?.Message ?? ex.Message}");
+            adapter?.Dispose();
+            return null;
+        }
+    }
+
+    // Writes the events of the alarms, then hands each measurement to the started adapters whose inputs name it.
+    private void Route(AdapterBase source, ICollection<IMeasurement> measurements)
+    {
+        foreach (AlarmMeasurement alarm in measurements.OfType<AlarmMeasurement>())
+            WriteEvent(source, alarm);
+
+        foreach (AdapterBase adapter in m_adapters)
+        {
+            if (!adapter.Enabled)
+                continue;
+
+            List<IMeasurement> inputs = measurements.Where(measurement => adapter.IsInputMeasurement(measurement.Key)).ToList();
+
+            if (inputs.Count == 0)
+                continue;
+
+            try
+            {
+                adapter.QueueMeasurementsForProcessing(inputs);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(MessageLevel.Warning, $"[{adapter.Name}] {ex.Message}");
+            }
+        }
+    }
+
+    // Value 1 opens the event AlarmID (a new EventDetails row), Value 0 closes it (its EndTime).
+    private void WriteEvent(AdapterBase source, AlarmMeasurement alarm)
+    {
+        DateTime time = alarm.AlarmTimestamp != default ? alarm.AlarmTimestamp : alarm.Timestamp;
+
+        try
+        {
+            lock (m_databaseLock)
+            {
+                if (alarm.Value == 1.0D)
+                    new TableOperations<EventDetails>(m_connection).AddNewRecord(new EventDetails { EventGuid = alarm.AlarmID, Type = alarm.AlarmType ?? "", Details = alarm.AlarmDetails ?? "", StartTime = time });
+                else if (alarm.Value == 0.0D)
+                    m_connection.ExecuteNonQuery("UPDATE EventDetails SET EndTime = {0} WHERE EventGuid = {1}", time, alarm.AlarmID);
+                else
+                    return;
+            }
+
+            Logger.Log(MessageLevel.Info, $"[{source.Name}] Event {alarm.AlarmID} ({alarm.AlarmType}) {(alarm.Value == 1.0D ? "started" : "ended")} at {time:yyyy-MM-dd HH:mm:ss.fff}.");
+        }
+        catch (Exception ex)
+        {
+            Logger.Log(MessageLevel.Error, $"[{source.Name}] Event {alarm.AlarmID} was not written: {ex.Message}");
+        }
+    }
+
+    private DataSet LoadDataSource()
+    {
+        DataSet dataSource = new();
+
+        foreach (string name in s_dataSourceTables)
+        {
+            using SqliteCommand command = m_connection.Connection.CreateCommand();
+            command.CommandText = $"SELECT * FROM {name}";
+            using SqliteDataReader reader = command.ExecuteReader();
+            DataTable table = dataSource.Tables.Add(name);
+
+            // Columns take the type their SQL declares, so that DataTable filters and Field<T> see numbers as numbers.
+            for (int i = 0; i < reader.FieldCount; i++)
+                table.Columns.Add(reader.GetName(i), reader.GetDataTypeName(i).ToUpperInvariant() switch { "INTEGER" => typeof(long), "REAL" => typeof(double), _ => typeof(string) });
+
+            while (reader.Read())
+            {
+                DataRow row = table.NewRow();
+
+                for (int i = 0; i < reader.FieldCount; i++)
+                    row[i] = reader.IsDBNull(i) ? DBNull.Value : Convert.ChangeType(reader.GetValue(i), table.Columns[i].DataType, CultureInfo.InvariantCulture);
+
+                table.Rows.Add(row);
+            }
+        }
+
+        return dataSource;
+    }
+
+    // Looks the type up in the loaded assemblies, then in those beside the program.
+    private static Type? FindType(string typeName)
+    {
+        Type? type = LoadedType(typeName);
+
+        if (type is not null)
+            return type;
+
+        foreach (string path in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+        {
+            try
+            {
+                Assembly.Load(AssemblyName.GetAssemblyName(path));
+            }
+            catch (Exception ex) when (ex is BadImageFormatException or FileLoadException or FileNotFoundException)
+            {
+            }
+        }
+
+        return LoadedType(typeName);
+
+        static Type? LoadedType(string name) => AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(name)).FirstOrDefault(type => type is not null);
+    }
+}
