@@ -8,7 +8,13 @@ namespace ServiceHost;
 
 public static class Program
 {
-    public static void Main(string[] args)
+    public static void Main(string[] args) => BuildApp(args).Run();
+
+    /// <summary>
+    /// Builds the program from its settings (<paramref name="args"/> overriding the file): the database and the web
+    /// application with all its parts.
+    /// </summary>
+    public static WebApplication BuildApp(string[] args)
     {
         Settings.Initialize(args);
         dynamic system = Settings.Default["System"];
@@ -22,13 +28,15 @@ public static class Program
 
         WebApplicationBuilder builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls(url);
-        builder.Services.AddControllers();
+        ServiceCommands serviceCommands = new();
+        WebParts.AddServices(builder.Services, serviceCommands);
 
         WebApplication app = builder.Build();
         app.MapControllers();
         app.MapGet("/", () => "Service is running.");
+        WebParts.Map(app, serviceCommands);
 
-        app.Run();
+        return app;
     }
 
     /// <summary>

@@ -91,6 +91,24 @@ public class TableOperations<T> where T : class, new()
     /// <summary>Returns the first record that matches <paramref name="filterExpression"/>, or null.</summary>
     public T? QueryRecordWhere(string filterExpression, params object?[] parameters) => QueryRecord(new RecordRestriction(filterExpression, parameters));
 
+    /// <summary>Returns the records that match the restriction (all records for null).</summary>
+    public Task<IEnumerable<T>> QueryRecordsAsync(RecordRestriction? restriction, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(QueryRecords(restriction));
+    }
+
+    /// <summary>Returns the first record that matches the restriction, or null.</summary>
+    public Task<T?> QueryRecordAsync(RecordRestriction? restriction, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(QueryRecord(restriction));
+    }
+
+    /// <summary>Returns the first record that matches <paramref name="filterExpression"/>, or null.</summary>
+    public Task<T?> QueryRecordWhereAsync(string filterExpression, CancellationToken cancellationToken, params object?[] parameters) =>
+        QueryRecordAsync(new RecordRestriction(filterExpression, parameters), cancellationToken);
+
     /// <summary>Returns a new record with the <see cref="DefaultValueAttribute"/> values applied.</summary>
     public T NewRecord()
     {
@@ -122,5 +140,26 @@ public class TableOperations<T> where T : class, new()
         string keys = string.Join(" AND ", PrimaryKeyProperties.Select((property, index) => $"{property.Name} = {{{fields.Length + index}}}"));
         object?[] parameters = fields.Concat(PrimaryKeyProperties).Select(property => property.GetValue(record)).ToArray();
         return m_connection.ExecuteNonQuery($"UPDATE {TableName} SET {assignments} WHERE {keys}", parameters);
+    }
+
+    /// <summary>Deletes the row of the record's primary key. Returns the rows deleted.</summary>
+    public int DeleteRecord(T record)
+    {
+        string keys = string.Join(" AND ", PrimaryKeyProperties.Select((property, index) => $"{property.Name} = {{{index}}}"));
+        return m_connection.ExecuteNonQuery($"DELETE FROM {TableName} WHERE {keys}", PrimaryKeyProperties.Select(property => property.GetValue(record)).ToArray());
+    }
+
+    /// <summary>
+    /// Gets the restriction that finds a record just added by <see cref="AddNewRecord"/>: by the identity the database
+    /// gave it (SQLite's last inserted row ID on this connection), else by its key values.
+    /// </summary>
+    public RecordRestriction GetAddedRecordRestriction(T record)
+    {
+        PropertyInfo[] keys = PrimaryKeyProperties;
+
+        if (keys.FirstOrDefault(property => property.GetCustomAttribute<PrimaryKeyAttribute>()!.IsIdentity) is { } identity)
+            return new RecordRestriction($"{identity.Name} = {{0}}", m_connection.ExecuteScalar("SELECT last_insert_rowid()"));
+
+        return new RecordRestriction(string.Join(" AND ", keys.Select((property, index) => $"{property.Name} = {{{index}}}")), keys.Select(property => property.GetValue(record)).ToArray());
     }
 }

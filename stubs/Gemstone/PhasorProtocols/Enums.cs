@@ -1,0 +1,32 @@
+// Stand-in for the outside library's phasor protocol enumerations (Gemstone.PhasorProtocols).
+
+namespace Gemstone.PhasorProtocols;
+
+/// <summary>How values are encoded in a frame.</summary>
+public enum DataFormat
+{
+    FixedInteger,
+    FloatingPoint
+}
+
+/// <summary>How phasors are encoded in a frame.</summary>
+public enum CoordinateFormat
+{
+    Rectangular,
+    Polar
+}
+
+/// <summary>Phasor data protocols.</summary>
+public enum PhasorProtocol
+{
+    IEEEC37_118V2,
+    IEEEC37_118V1,
+    IEEEC37_118D6,
+    IEEE1344,
+    BPAPDCstream,
+    FNET,
+    SelFastMessage,
+    Macrodyne,
+    IEC61850_90_5,
+    SelCWS
+}
