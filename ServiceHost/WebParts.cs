@@ -45,9 +45,15 @@ public static class WebParts
     public static void AddServices(IServiceCollection services, ServiceCommands serviceCommands)
     {
         services.AddSingleton<IServiceCommands>(serviceCommands);
-        services.AddControllers()
+        // A record's members left out of a request body keep their defaults instead of failing validation.
+        services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
             .AddApplicationPart(typeof(SystemLogCache).Assembly)
-            .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));
+            .AddJsonOptions(options =>
+            {
+                // Members keep the names of the models (and of the columns they map).
+                options.JsonSerializerOptions.PropertyNamingPolicy = null;
+                options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter());
+            });
     }
 
     /// <summary>

@@ -1,0 +1,83 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using Gemstone.Diagnostics;
+using openHistorian.WebUI.Controllers;
+
+namespace Tests.WebUI;
+
+[Collection("WebHost")]
+public class WebPartsTests(WebHostFixture host)
+{
+    [Fact]
+    public async Task LogStreamSendsMessagesAtOrAboveTheLevel()
+    {
+        using ClientWebSocket socket = new();
+        Uri url = new(host.Client.BaseAddress!, "api/SystemLog/Stream?level=Warning");
+        await socket.ConnectAsync(new UriBuilder(url) { Scheme = "ws" }.Uri, CancellationToken.None);
+
+        Logger.Log(MessageLevel.Info, "quiet info message");
+        Logger.Log(MessageLevel.Error, "loud error message");
+
+        using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(10));
+        List<string> received = [];
+
+        while (!received.Any(message => message.Contains("loud error message")))
+        {
+            byte[] buffer = new byte[8192];
+            WebSocketReceiveResult result = await socket.ReceiveAsync(buffer, timeout.Token);
+            received.Add(Encoding.UTF8.GetString(buffer, 0, result.Count));
+        }
+
+        Assert.DoesNotContain(received, message => message.Contains("quiet info message"));
+        Assert.Equal((int)MessageLevel.Error, JsonDocument.Parse(received[^1]).RootElement.GetProperty("Level").GetInt32());
+        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task ExportProfilesAreSavedListedAndDeleted()
+    {
+        JsonElement saved = await host.Json(await host.Send(HttpMethod.Post, "api/ExportProfile", new { Name = "Daily", PointTags = new[] { "A:FQ" } }));
+        string id = saved.GetProperty("ID").GetString()!;
+        await host.Json(await host.Send(HttpMethod.Post, "api/ExportProfile", new { ID = id, Name = "Weekly" }));
+
+        JsonElement profiles = await host.Json(await host.Client.GetAsync("api/ExportProfile"));
+        Assert.Equal("Weekly", Assert.Single(profiles.EnumerateArray()).GetProperty("Name").GetString());
+
+        Assert.Equal(HttpStatusCode.OK, (await host.Client.DeleteAsync($"api/ExportProfile/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.DeleteAsync($"api/ExportProfile/{id}")).StatusCode);
+        Assert.Empty((await host.Json(await host.Client.GetAsync("api/ExportProfile"))).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task ProfileStoreRenamesAndDeletesFiles()
+    {
+        string folder = Path.Combine(host.Folder, "store");
+        await ExportProfileFileStore.MutateAsync<ExportProfile, bool>(folder, CancellationToken.None, profiles =>
+        {
+            profiles.Add(new ExportProfile { ID = "1", Name = "First" });
+            profiles.Add(new ExportProfile { ID = "2", Name = "Second/Copy" });
+            return true;
+        });
+        Assert.Equal(["First.json", "Second_Copy.json"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+
+        await ExportProfileFileStore.MutateAsync<ExportProfile, bool>(folder, CancellationToken.None, profiles =>
+        {
+            profiles.Single(profile => profile.ID == "1").Name = "Renamed";
+            return profiles.RemoveAll(profile => profile.ID == "2") == 1;
+        });
+        Assert.Equal(["Renamed.json"], Directory.GetFiles(folder).Select(Path.GetFileName));
+        Assert.Equal("1", Assert.Single(await ExportProfileFileStore.ReadProfilesAsync(folder, CancellationToken.None)).ID);
+    }
+
+    [Fact]
+    public async Task HomeIndexServesTheResourcesThatAttributesName()
+    {
+        HttpResponseMessage response = await host.Client.GetAsync("Home/Index/AdaptersUI/EventDetails/IslandEvent.main.js");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("text/javascript", response.Content.Headers.ContentType?.MediaType);
+
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync("Home/Index/AdaptersUI/EventDetails/Unknown.js")).StatusCode);
+    }
+}
