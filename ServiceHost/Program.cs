@@ -23,7 +23,7 @@ public static class Program
 
         OpenDatabase(connectionString);
 
-        using AdapterSession session = new(connectionString);
+        AdapterSession session = new(connectionString);
         session.Start();
 
         WebApplicationBuilder builder = WebApplication.CreateBuilder();
@@ -35,6 +35,7 @@ public static class Program
         app.MapControllers();
         app.MapGet("/", () => "Service is running.");
         WebParts.Map(app, serviceCommands);
+        app.Lifetime.ApplicationStopped.Register(session.Dispose);
 
         return app;
     }
