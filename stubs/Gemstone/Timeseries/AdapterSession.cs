@@ -49,6 +49,8 @@ public sealed class AdapterSession : IDisposable
         lock (m_databaseLock)
             DataSource = LoadDataSource();
 
+        MeasurementKey.EstablishCache(DataSource.Tables["ActiveMeasurements"]!);
+
         foreach (string table in s_adapterTables)
         {
             DataTable rows;

@@ -73,18 +73,20 @@ public sealed partial class MeasurementKey : IEquatable<MeasurementKey>
     /// </summary>
     public static void EstablishCache(DataTable activeMeasurements)
     {
-        DataColumnCollection columns = activeMeasurements.Columns;
-
         foreach (DataRow row in activeMeasurements.Rows)
-        {
-            if (!Guid.TryParse(row["SignalID"].ToString(), out Guid signalID))
-                continue;
+            CreateOrUpdate(row);
+    }
 
-            CreateOrUpdate(signalID, row["ID"].ToString() ?? "",
-                columns.Contains("PointTag") ? row["PointTag"].ToString() : null,
-                columns.Contains("Adder") && row["Adder"] is not DBNull ? Convert.ToDouble(row["Adder"], CultureInfo.InvariantCulture) : 0.0D,
-                columns.Contains("Multiplier") && row["Multiplier"] is not DBNull ? Convert.ToDouble(row["Multiplier"], CultureInfo.InvariantCulture) : 1.0D);
-        }
+    /// <summary>Caches the key of a row of an ActiveMeasurements table; <see cref="Undefined"/> for a row without a signal ID.</summary>
+    public static MeasurementKey CreateOrUpdate(DataRow activeMeasurement)
+    {
+        DataColumnCollection columns = activeMeasurement.Table.Columns;
+        object Column(string name) => columns.Contains(name) ? activeMeasurement[name] : DBNull.Value;
+
+        return !Guid.TryParse(Column("SignalID").ToString(), out Guid signalID) ? Undefined : CreateOrUpdate(signalID, Column("ID").ToString() ?? "",
+            Column("PointTag") as string,
+            Column("Adder") is DBNull ? 0.0D : Convert.ToDouble(Column("Adder"), CultureInfo.InvariantCulture),
+            Column("Multiplier") is DBNull ? 1.0D : Convert.ToDouble(Column("Multiplier"), CultureInfo.InvariantCulture));
     }
 
     public bool Equals(MeasurementKey? other) => other is not null && SignalID == other.SignalID;

@@ -284,9 +284,8 @@ public abstract partial class AdapterBase : IAdapter
 
     private static MeasurementKey KeyFromRow(DataRow row)
     {
-        Guid signalID = Guid.Parse(row["SignalID"].ToString()!);
-        MeasurementKey key = MeasurementKey.LookUpBySignalID(signalID);
-        return key != MeasurementKey.Undefined ? key : MeasurementKey.CreateOrUpdate(signalID, row["ID"].ToString() ?? "");
+        MeasurementKey key = MeasurementKey.LookUpBySignalID(Guid.TryParse(row["SignalID"].ToString(), out Guid signalID) ? signalID : Guid.Empty);
+        return key != MeasurementKey.Undefined ? key : MeasurementKey.CreateOrUpdate(row);
     }
 
     private SignalType LookUpSignalType(MeasurementKey key) =>
