@@ -23,18 +23,18 @@ public static class Program
 
         OpenDatabase(connectionString);
 
+        ServiceCommands serviceCommands = new();
         AdapterSession session = new(connectionString);
         session.Start();
 
         WebApplicationBuilder builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls(url);
-        ServiceCommands serviceCommands = new();
         WebParts.AddServices(builder.Services, serviceCommands);
 
         WebApplication app = builder.Build();
         app.MapControllers();
         app.MapGet("/", () => "Service is running.");
-        WebParts.Map(app, serviceCommands);
+        WebParts.Map(app);
         app.Lifetime.ApplicationStopped.Register(session.Dispose);
 
         return app;

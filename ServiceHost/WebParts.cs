@@ -17,12 +17,18 @@ using ServiceInterface;
 namespace ServiceHost;
 
 /// <summary>
-/// The commands of the running service: raises its log messages and takes reload requests.
+/// The commands of the running service: raises its log messages (cached from its creation on for the log stream) and
+/// takes reload requests.
 /// </summary>
 public sealed class ServiceCommands : IServiceCommands
 {
-    public ServiceCommands() => Logger.MessageLogged += (level, message) =>
-        StatusMessage?.Invoke(this, new EventArgs<UILogMessage>(new UILogMessage { Source = "ServiceHost", Message = message, TimeStamp = DateTime.UtcNow, Level = level }));
+    public ServiceCommands()
+    {
+        Logger.MessageLogged += (level, message) =>
+            StatusMessage?.Invoke(this, new EventArgs<UILogMessage>(new UILogMessage { Source = "ServiceHost", Message = message, TimeStamp = DateTime.UtcNow, Level = level }));
+
+        SystemLogCache.Initialize(this);
+    }
 
     public event EventHandler<EventArgs<UILogMessage>>? StatusMessage;
 
@@ -60,9 +66,8 @@ public static class WebParts
     /// Maps the log stream (<c>/api/SystemLog/Stream</c>, a WebSocket) and the UI resources (<c>/Home/Index/{path}</c>),
     /// and starts the failover node once the web server listens.
     /// </summary>
-    public static void Map(WebApplication app, ServiceCommands serviceCommands)
+    public static void Map(WebApplication app)
     {
-        SystemLogCache.Initialize(serviceCommands);
         app.UseWebSockets();
         app.Map("/api/SystemLog/Stream", StreamLogs);
 
