@@ -5,6 +5,7 @@ using Gemstone.Data;
 using Gemstone.Data.Model;
 using Gemstone.Expressions.Evaluator;
 using Gemstone.Timeseries.Model;
+using Historian = openHistorian.Model.Historian;
 
 
 namespace Evaluator3BE2527E0CDA1636BFA2CC4E89AEFD3CD5A54A5683636D33EFD4D5D68D291506
