@@ -24,6 +24,7 @@ CREATE TABLE Device(
     ID INTEGER PRIMARY KEY AUTOINCREMENT,
     Acronym TEXT NOT NULL UNIQUE,
     Name TEXT NULL,
+    AlternateAcronym TEXT NULL,
     Longitude REAL NULL,
     Latitude REAL NULL,
     Enabled INTEGER NOT NULL DEFAULT 1
@@ -60,19 +61,24 @@ CREATE TABLE Phasor(
     ID INTEGER PRIMARY KEY AUTOINCREMENT,
     DeviceID INTEGER NOT NULL REFERENCES Device(ID),
     Label TEXT NOT NULL,
-    SourceIndex INTEGER NOT NULL
+    AlternateLabel TEXT NULL,
+    SourceIndex INTEGER NOT NULL,
+    BaseKV INTEGER NOT NULL DEFAULT 0,
+    Phase TEXT NOT NULL DEFAULT '+'
 );
 
 CREATE VIEW ActiveMeasurements AS
 SELECT 'PPA:' || Measurement.PointID AS ID, Measurement.SignalID, Measurement.PointTag, Device.Acronym AS Device,
-    SignalType.Acronym AS SignalType, Measurement.Adder, Measurement.Multiplier, Device.Longitude, Device.Latitude
+    SignalType.Acronym AS SignalType, Measurement.Adder, Measurement.Multiplier, Device.Longitude, Device.Latitude,
+    Phasor.BaseKV, Phasor.Phase
 FROM Measurement
     JOIN SignalType ON SignalType.ID = Measurement.SignalTypeID
     LEFT JOIN Device ON Device.ID = Measurement.DeviceID
+    LEFT JOIN Phasor ON Phasor.DeviceID = Measurement.DeviceID AND Phasor.SourceIndex = Measurement.PhasorSourceIndex
 WHERE Measurement.Enabled <> 0 AND COALESCE(Device.Enabled, 1) <> 0;
 
 CREATE VIEW PhasorValues AS
-SELECT Phasor.ID, Magnitude.SignalID AS SignalID, Device.Acronym AS Device, Phasor.Label,
+SELECT Phasor.ID, Magnitude.SignalID AS SignalID, Device.Acronym AS Device, Phasor.Label, Phasor.AlternateLabel,
     Magnitude.SignalID AS MagnitudeSignalID, Angle.SignalID AS AngleSignalID, Device.Longitude, Device.Latitude
 FROM Phasor
     JOIN Device ON Device.ID = Phasor.DeviceID

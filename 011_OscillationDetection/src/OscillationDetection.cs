@@ -758,7 +758,7 @@ namespace OscillationDetection
                     SignalTag = votedDetectors.First().MeasurementMetadata.CurrentMagnitude.SignalID,
                     AlarmTime = oscillationStartTime,
                     Name = $"Oscillation {m_oscillationAlarmKey}",
-                    VoltageSignalID = votedPhasorSignalIDs.Count > 0 ? votedPhasorSignalIDs[0] : Guid.Empty,
+                    VoltageSignalID = votedDetectors.First().MeasurementMetadata.VoltageMagnitude.FirstOrDefault()?.SignalID ?? Guid.Empty,
                     Frequency = oscillationFrequency,
                     Magnitude = oscillationMagnitude,
                     Tags = votedDetectors.Select(item => item.MeasurementMetadata.CurrentLabel).ToArray(),
