@@ -63,8 +63,7 @@ CREATE TABLE Phasor(
     Label TEXT NOT NULL,
     AlternateLabel TEXT NULL,
     SourceIndex INTEGER NOT NULL,
-    BaseKV INTEGER NOT NULL DEFAULT 0,
-    Phase TEXT NOT NULL DEFAULT '+'
+    BaseKV INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE VIEW ActiveMeasurements AS
