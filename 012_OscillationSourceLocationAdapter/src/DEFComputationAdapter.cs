@@ -221,7 +221,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
     ///</summary>
     [ConnectionStringParameter]
     [Description("Specifies the Folder where the Report files are being saved.")]
-    [DefaultValue("Logs\\defComputation\\")]
+    [DefaultValue("Logs/defComputation/")]
     public string ReportFolder { get; set; }
 
     ///<summary>
@@ -267,7 +267,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
     {
         base.Initialize();
 
-        this.InitializeParameters();
+        this.InitializeParameters<VIFCalculatedMeasurementBase>();
 
         // Validate InputMeasurements
         Dictionary<string, string> settings = Settings;
@@ -529,7 +529,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
                 // NaN samples are left unchanged and do not become the previous angle, so the next
                 // valid sample is compared across the gap.
                 if (!double.IsNaN(angleMeasurements[i][angleTimestampIndex]))
-                    previousAngle = currentAngle;
+                    previousAngle = Angle.FromDegrees(angleMeasurements[i][angleTimestampIndex]);
             }
         }
 
@@ -884,7 +884,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         Ts1 = Talarm;
         Te1 = Talarm;
 
-        if (pmuCond != DataStatus.Success)
+        if (pmuCond == DataStatus.BadData)
             return;
 
         // Assign variables used in nested functions here
@@ -1462,7 +1462,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
 
         double[] sumRatio = descSortedPPSD.Zip(descSortedQPSD, (p, q) => p / q).ToArray();
 
-        double cumalativePQRatio = sumRatio[Math.Min(NumberOfElementsForSourceIdentification, sumRatio.Length - 1)];
+        double cumalativePQRatio = sumRatio[Math.Min(NumberOfElementsForSourceIdentification - 1, sumRatio.Length - 1)];
 
         return (cumalativePQRatio, frequencyToReport);
     }

@@ -61,7 +61,7 @@ public static class AdapterBaseExtensions
                 DefaultValueAttribute? defaultValue = property.GetCustomAttribute<DefaultValueAttribute>();
                 // Without a DefaultValue, the original missing-setting exception is rethrown.
                 if (defaultValue == null ) throw;
-                property.SetValue(source, defaultValue.Value);
+                property.SetValue(source, Convert.ChangeType(defaultValue.Value, property.PropertyType));
             }
         }
     }
