@@ -1,7 +1,8 @@
-// The start of the service: settings, configuration database, adapter session, web server.
+// The start of the service: settings, configuration database, remote proxy host, adapter session, web server.
 
 using Gemstone.Configuration;
 using Gemstone.Timeseries;
+using GemstoneProxyAdapters;
 using Microsoft.Data.Sqlite;
 
 namespace ServiceHost;
@@ -24,6 +25,14 @@ public static class Program
         OpenDatabase(connectionString);
 
         ServiceCommands serviceCommands = new();
+
+        // The remote proxy host of the proxy adapters gets the same settings; it ends after the adapter session.
+        dynamic proxyHostSettings = Settings.Default["GSFProxyHost"];
+        bool proxyHostEnabled = proxyHostSettings.Enabled;
+        string proxyHostPath = proxyHostSettings.HostPath, proxyHostServer = proxyHostSettings.Server;
+        GSFProxyHost? proxyHost = proxyHostEnabled ? new GSFProxyHost(proxyHostPath, proxyHostServer, [.. args, $"GSFProxyHost:ParentProcessID={Environment.ProcessId}"]) : null;
+        proxyHost?.Start();
+
         AdapterSession session = new(connectionString);
         session.Start();
 
@@ -32,6 +41,7 @@ public static class Program
         WebParts.AddServices(builder.Services, serviceCommands);
 
         WebApplication app = builder.Build();
+        app.Lifetime.ApplicationStopped.Register(() => proxyHost?.Dispose());
         app.MapControllers();
         app.MapGet("/", () => "Service is running.");
         WebParts.Map(app);

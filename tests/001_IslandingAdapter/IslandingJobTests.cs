@@ -111,6 +111,6 @@ public class IslandingJobTests(IslandingRun run) : IClassFixture<IslandingRun>
     {
         Assert.Contains("[ISL_NOKEYS] Initialization failed: No input measurements were specified.", run.Log);
         Assert.Contains("[ISL_TWOOUT] Initialization failed: Exaclty one Output Measurement must be specified.", run.Log);
-        Assert.Equal(["ISL", "ISL_AGG", "ISL_PMUS"], run.Adapters);
+        Assert.Equal(["ISL_PMUS", "ISL", "ISL_AGG"], run.Adapters);
     }
 }

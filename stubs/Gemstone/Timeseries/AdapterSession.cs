@@ -20,9 +20,10 @@ namespace Gemstone.Timeseries;
 /// </summary>
 public sealed class AdapterSession : IDisposable
 {
-    // Tables of adapter rows, in the order their adapters are created; the inputs start last, once
-    // the adapters that take their measurements run.
-    private static readonly string[] s_adapterTables = ["CustomActionAdapter", "CustomInputAdapter"];
+    // Tables of adapter rows, in the order their adapters are created (inputs first: a proxy action adapter
+    // initializes through the STTPSubscriberProxy input); the inputs start last, once the adapters that take
+    // their measurements run.
+    private static readonly string[] s_adapterTables = ["CustomInputAdapter", "CustomActionAdapter"];
 
     // Tables and views of the configuration that each adapter gets in its DataSource.
     private static readonly string[] s_dataSourceTables = ["ActiveMeasurements", "PhasorValues", "Device"];
@@ -188,7 +189,8 @@ public sealed class AdapterSession : IDisposable
         }
     }
 
-    private DataSet LoadDataSource()
+    /// <summary>Reads the configuration tables handed to the adapters from the database.</summary>
+    public DataSet LoadDataSource()
     {
         DataSet dataSource = new();
 
