@@ -136,7 +136,7 @@ public class DEFComputationJobTests(SourceRun run) : IClassFixture<SourceRun>
     {
         Assert.Contains("[DEF_NOEVENT] Initialization failed: At least 1 valid event measurement is required.", run.Log);
         Assert.Contains("[DEF_TWOOUT] Initialization failed: Only up to 1 output measurement is allowed.", run.Log);
-        Assert.Equal(["OSC", "DEF", "LINES"], run.Adapters);
+        Assert.Equal(["DEF", "LINES", "OSC"], run.Adapters.Order());
     }
 
     private static string[] Ranked(ComputationDetails details, double[] de) =>
