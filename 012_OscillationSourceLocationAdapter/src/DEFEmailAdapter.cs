@@ -34,6 +34,7 @@ using static OscillationSourceLocationAdapters.Model.IdentificationDetailsExtens
 using static OscillationSourceLocationAdapters.Model.SCADAIdentificationDetailsExtensions;
 using ScottPlot.Plottables;
 using MessageLevel = Gemstone.Diagnostics.MessageLevel;
+using SignalType = Gemstone.Numeric.EE.SignalType;
 
 namespace OscillationSourceLocationAdapters;
 /// <summary>
@@ -631,7 +632,7 @@ public class DEFEmailAdapter : FacileActionAdapterBase
         StringBuilder content = new StringBuilder();
         
         content.Append(oscillation.WriteToFile(ConvertToReportTime));
-        if (identification is not null)
+        if (identification?.Rank_CDEF is not null)
         {
             if (identification.Rank_CDEF.NumberOfSubstations > 0)
             {
@@ -695,7 +696,8 @@ public class DEFEmailAdapter : FacileActionAdapterBase
             if (MaxCDEFSCADAResults > 0 && SCADASignalSelection != SCADASignalSelector.SCADA)
             {
 
-                scadaMaxRows = Math.Min(MaxCDEFSCADAResults, scadaMaxRows);
+                // A MaxRows of 0 sets no cap, so the top-N limit alone applies.
+                scadaMaxRows = scadaMaxRows > 0 ? Math.Min(MaxCDEFSCADAResults, scadaMaxRows) : MaxCDEFSCADAResults;
                 var valuesByStation = GetSCADASortOrderByStation(events.Computation);
                 events.ScadaAnalysis.Rank = events.ScadaAnalysis.Rank
                     .OrderByDescending(s => Math.Abs(valuesByStation.TryGetValue(s.Substation, out var v) ? v : 0.0)).ToArray();

@@ -213,7 +213,7 @@ namespace OscillationSourceLocationAdapters
 
             // Identification information
             string sourceInfo = "No source identified";
-            if (identification.Rank_CDEF.NumberOfSubstations > 0)
+            if (identification.Rank_CDEF?.NumberOfSubstations > 0)
             {
                 sourceInfo = "Source:" + identification.Rank_CDEF.Area;
                 if (!string.IsNullOrWhiteSpace(identification.Rank_CDEF.Station))
@@ -252,7 +252,7 @@ namespace OscillationSourceLocationAdapters
                     IdentificationDetails? identification = alarm.GetAlarmDetails<IdentificationDetails>();
                     if (identification is null)
                     {
-                        OnStatusMessage(MessageLevel.Error, "Could not deserialize DEF computation details");
+                        OnStatusMessage(MessageLevel.Error, "Could not deserialize DEF identification details");
                         continue;
                     }
 

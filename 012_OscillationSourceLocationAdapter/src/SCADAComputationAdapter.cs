@@ -12,7 +12,6 @@ using Gemstone.Expressions.Model;
 using Gemstone.IO;
 using Gemstone.Numeric.Analysis;
 using Gemstone.StringExtensions;
-using Gemstone.Text;
 using Gemstone.Threading.SynchronizedOperations;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
@@ -328,8 +327,8 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
         //get the mileage.
         double[] MWMileage = GetMileage(mW);
         double[] MVARMileage = GetMileage(mVAR);
-        double MWMaxMileage = MWMileage.Max();
-        double MVARMaxMileage = MVARMileage.Max();
+        double MWMaxMileage = MWMileage.DefaultIfEmpty().Max();
+        double MVARMaxMileage = MVARMileage.DefaultIfEmpty().Max();
         // Both lists are scaled by the larger of the two maxima, so the top entry across MW and
         // MVAR becomes 1. For example, an MW max of 40 and an MVAR max of 10 give 1 and 0.25.
         double m_max = Math.Max(MWMaxMileage, MVARMaxMileage);
@@ -363,9 +362,10 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
             foreach (var index in mvars)
             {
                 // result was built from mwa in the same order, so a position found in mwa is also
-                // the position of that entry in result. Entries with no match are appended after
+                // the position of that entry in result. The columns of the two filtered matrices are
+                // matched by the mapping row they come from. Entries with no match are appended after
                 // the leading list.
-                int i = mwa.FindIndex(item => item.index == index.index);
+                int i = mwa.FindIndex(item => idMW[idLeftMW[item.index]] == idMVAR[idLeftMVAR[index.index]]);
                 if (i >= 0)
                 {
                     result[i].MVARIndex = index.mileage;
@@ -377,8 +377,8 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
                     {
                         Lattitude = 0,
                         Longitude = 0,
-                        Line = m_scadaTags[idMW[idLeftMW[index.index]]].GeneratorID,
-                        Substation = m_scadaTags[idMW[idLeftMW[index.index]]].Station,
+                        Line = m_scadaTags[idMVAR[idLeftMVAR[index.index]]].GeneratorID,
+                        Substation = m_scadaTags[idMVAR[idLeftMVAR[index.index]]].Station,
                         MVARIndex = index.mileage,
                         MWIndex = 0,
                         MWValues = [],
@@ -406,7 +406,7 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
             {
                 // result follows the order of mvars here, so a position found in mvars indexes the
                 // matching entry in result.
-                int i = mvars.FindIndex(item => item.index == index.index);
+                int i = mvars.FindIndex(item => idMVAR[idLeftMVAR[item.index]] == idMW[idLeftMW[index.index]]);
                 if (i >= 0)
                 {
                     result[i].MWIndex = index.mileage;
@@ -418,8 +418,8 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
                     {
                         Lattitude = 0,
                         Longitude = 0,
-                        Line = m_scadaTags[idMVAR[idLeftMVAR[index.index]]].GeneratorID,
-                        Substation = m_scadaTags[idMVAR[idLeftMVAR[index.index]]].Station,
+                        Line = m_scadaTags[idMW[idLeftMW[index.index]]].GeneratorID,
+                        Substation = m_scadaTags[idMW[idLeftMW[index.index]]].Station,
                         MWIndex = index.mileage,
                         MWValues = mW.GetColumnEnumerable(index.index).ToArray(),
                         MVARIndex = 0,

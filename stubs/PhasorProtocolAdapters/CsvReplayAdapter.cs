@@ -2,7 +2,8 @@
 // adapter that replays measurements from a CSV file named in its connection string (FileName=...), as
 // fast as the host takes them. The first line names the signals: "Timestamp" and then one column per
 // signal (point tag, signal ID or SOURCE:ID key); every other line holds a UTC timestamp (ISO 8601) and
-// the values, an empty cell being no measurement.
+// the values, an empty cell being no measurement; a cell holding a GUID raises an alarm (Value 1) of the
+// event of that ID, whose details are those of its EventDetails row.
 
 using System.ComponentModel;
 using System.Globalization;
@@ -84,7 +85,9 @@ public class CsvReplayAdapter : InputAdapterBase
 
                 for (int i = 1; i < fields.Length && i <= keys.Length; i++)
                 {
-                    if (fields[i].Trim().Length > 0)
+                    if (Guid.TryParse(fields[i], out Guid alarmID))
+                        measurements.Add(new AlarmMeasurement { Metadata = keys[i - 1].Metadata, AlarmID = alarmID, Value = 1.0D, Timestamp = timestamp });
+                    else if (fields[i].Trim().Length > 0)
                         measurements.Add(new Measurement { Metadata = keys[i - 1].Metadata, Value = double.Parse(fields[i], CultureInfo.InvariantCulture), Timestamp = timestamp });
                 }
 

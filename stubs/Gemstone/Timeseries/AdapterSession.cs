@@ -174,7 +174,13 @@ public sealed class AdapterSession : IDisposable
             lock (m_databaseLock)
             {
                 if (alarm.Value == 1.0D)
+                {
+                    // An alarm of an event that is already written (raised again, or replayed) leaves its row as it is.
+                    if (m_connection.ExecuteScalar("SELECT COUNT(*) FROM EventDetails WHERE EventGuid = {0}", alarm.AlarmID) is not 0L)
+                        return;
+
                     new TableOperations<EventDetails>(m_connection).AddNewRecord(new EventDetails { EventGuid = alarm.AlarmID, Type = alarm.AlarmType ?? "", Details = alarm.AlarmDetails ?? "", StartTime = time });
+                }
                 else if (alarm.Value == 0.0D)
                     m_connection.ExecuteNonQuery("UPDATE EventDetails SET EndTime = {0} WHERE EventGuid = {1}", time, alarm.AlarmID);
                 else

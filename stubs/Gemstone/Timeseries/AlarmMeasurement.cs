@@ -1,11 +1,16 @@
 // Stand-in for the outside library's alarm measurement (Gemstone.Timeseries.AlarmMeasurement): a
 // measurement that opens (Value 1) or closes (Value 0) the event AlarmID; its details travel as JSON with
-// the [EventType] name of their type, which the host writes into EventDetails.
+// the [EventType] name of their type, which the host writes into EventDetails (and from which an alarm
+// raised without details reads them).
 
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Gemstone.Configuration;
+using Gemstone.Data;
 using Gemstone.Data.Model;
+using Gemstone.Timeseries.Model;
+using Microsoft.Data.Sqlite;
 
 namespace Gemstone.Timeseries;
 
@@ -35,6 +40,22 @@ public class AlarmMeasurement : Measurement
         AlarmDetails = details is null ? null : JsonSerializer.Serialize(details, s_options);
     }
 
-    /// <summary>Gets the event's details; default when none were set.</summary>
-    public T? GetAlarmDetails<T>() => AlarmDetails is null ? default : JsonSerializer.Deserialize<T>(AlarmDetails, s_options);
+    /// <summary>
+    /// Gets the event's details; when none were set, those of its row in the EventDetails table of the configured
+    /// database; default when there are none.
+    /// </summary>
+    public T? GetAlarmDetails<T>() => (AlarmDetails ?? StoredDetails()) is { Length: > 0 } details ? JsonSerializer.Deserialize<T>(details, s_options) : default;
+
+    private string? StoredDetails()
+    {
+        try
+        {
+            using AdoDataConnection connection = new(Settings.Instance);
+            return new TableOperations<EventDetails>(connection).QueryRecordWhere("EventGuid = {0}", AlarmID)?.Details;
+        }
+        catch (SqliteException)
+        {
+            return null;
+        }
+    }
 }

@@ -145,7 +145,7 @@ public abstract partial class AdapterBase : IAdapter
     /// <summary>
     /// Initializes the adapter from <see cref="Settings"/>: <c>inputMeasurementKeys</c> and
     /// <c>outputMeasurements</c> when given, then every [ConnectionStringParameter] property not marked
-    /// IgnoreWhenParsing from the key of its name, else from its [DefaultValue].
+    /// IgnoreWhenParsing from the key of its name, else from its [DefaultValue] or [DefaultValueExpression].
     /// </summary>
     public virtual void Initialize()
     {
@@ -166,6 +166,8 @@ public abstract partial class AdapterBase : IAdapter
                 property.SetValue(this, ConvertSetting(property, setting));
             else if (Attribute.GetCustomAttribute(property, typeof(DefaultValueAttribute)) is DefaultValueAttribute defaultValue)
                 property.SetValue(this, defaultValue.Value is string text ? ConvertSetting(property, text) : ConvertDefault(defaultValue.Value, property.PropertyType));
+            else if (Attribute.GetCustomAttribute(property, typeof(Gemstone.Expressions.Model.DefaultValueExpressionAttribute)) is Gemstone.Expressions.Model.DefaultValueExpressionAttribute defaultExpression)
+                property.SetValue(this, EvaluateDefault(property, defaultExpression.Expression));
         }
     }
 
