@@ -26,6 +26,13 @@ public class LongSynchronizedOperation(Action action, Action<Exception>? excepti
             Interlocked.CompareExchange(ref m_state, Pending, Running);
     }
 
+    /// <summary>Starts a run on a new thread only when none is in progress.</summary>
+    public void TryRunAsync()
+    {
+        if (Interlocked.CompareExchange(ref m_state, Running, Idle) == Idle)
+            new Thread(Run) { IsBackground = true, Name = nameof(LongSynchronizedOperation) }.Start();
+    }
+
     private void Run()
     {
         do
