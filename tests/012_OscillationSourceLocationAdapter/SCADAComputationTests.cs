@@ -141,6 +141,3 @@ public class SCADAComputationTests(ScadaRun run) : IClassFixture<ScadaRun>
         Assert.DoesNotContain(data.Events, details => details.Type == "DEFSCADAIdentification");
     }
 }
-
-[CollectionDefinition("Settings", DisableParallelization = true)]
-public class ReportSettingsCollection;
