@@ -74,7 +74,7 @@ public sealed class ReportData : IDisposable
 
     /// <summary>
     /// Runs the session with the adapter rows and a replay of the alarms (one row each) until
-    /// <paramref name="done"/> holds for the log or <paramref name="seconds"/> have passed.
+    /// <paramref name="done"/> holds for the log (or the files written) or <paramref name="seconds"/> have passed.
     /// </summary>
     public void Run(Func<IReadOnlyCollection<string>, bool> done, int seconds = 60)
     {
@@ -86,23 +86,14 @@ public sealed class ReportData : IDisposable
 
         AddAdapter("REPLAY", "PhasorProtocolAdapters.CsvReplayAdapter", $"FileName={WriteFile("alarms.csv", csv.ToString())}", "CustomInputAdapter");
         Settings.Initialize([$"System:ConnectionString={ConnectionString}", "System:DefaultFrameRate=30"]);
-        using AdapterSession session = new(ConnectionString);
-        ManualResetEventSlim finished = new();
-
-        void OnLog(MessageLevel level, string message)
-        {
-            Log.Add(message);
-
-            if (done(Log))
-                finished.Set();
-        }
-
         Logger.MessageLogged += OnLog;
 
         try
         {
+            using AdapterSession session = new(ConnectionString);
             session.Start();
-            finished.Wait(TimeSpan.FromSeconds(seconds));
+            for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); !done(Log) && DateTime.UtcNow < end;)
+                Thread.Sleep(50);
         }
         finally
         {
@@ -113,15 +104,17 @@ public sealed class ReportData : IDisposable
         Events = new TableOperations<EventDetails>(reader).QueryRecords().ToArray();
     }
 
+    private void OnLog(MessageLevel level, string message) => Log.Add(message);
+
     public void Dispose()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Directory.Delete(Folder, true);
     }
 
-    public static OscillationAlarm Oscillation() => new()
+    public static OscillationAlarm Oscillation(double frequency = 0.8) => new()
     {
-        Name = "OSC", Frequency = 0.8, Magnitude = 30.0, AlarmTime = AlarmTime, DeviceLabel = "SUB1", PhasorLabel = "LINE1",
+        Name = "OSC", Frequency = frequency, Magnitude = 30.0, AlarmTime = AlarmTime, DeviceLabel = "SUB1", PhasorLabel = "LINE1",
         CurrentTag = "SUB1:I1", Tags = ["SUB1:I1"], LatLong = [[30.0, -80.0]], Data = []
     };
 

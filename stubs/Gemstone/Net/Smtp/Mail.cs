@@ -53,7 +53,11 @@ public class Mail
         AddAddresses(message.Bcc, BccRecipients);
 
         foreach (string path in Split(Attachments, ';'))
-            message.Attachments.Add(new Attachment(path));
+        {
+            Attachment attachment = new(path);
+            attachment.ContentDisposition!.FileName = Path.GetFileName(path);
+            message.Attachments.Add(attachment);
+        }
 
         string[] server = SmtpServer.Trim().Split(':');
         using SmtpClient client = new(server[0], server.Length > 1 ? int.Parse(server[1]) : 25) { EnableSsl = EnableSSL };
