@@ -8,12 +8,10 @@ namespace Tests.Islanding;
 /// A configuration database made from the program's schema, with PMUs (a voltage phasor and a frequency each),
 /// and a CSV of their measurements in which some PMUs drift off 60 Hz for a while.
 /// </summary>
-public sealed class PmuData : IDisposable
+public sealed class PmuData : ConfigDatabase
 {
-    public PmuData(int devices)
+    public PmuData(int devices) : base("islanding")
     {
-        Directory.CreateDirectory(Folder);
-        ServiceHost.Program.OpenDatabase(ConnectionString);
         using AdoDataConnection connection = new(ConnectionString);
 
         for (int i = 1; i <= devices; i++)
@@ -28,16 +26,6 @@ public sealed class PmuData : IDisposable
 
         AddMeasurement(connection, null, "ISLAND!ALARM", "ALRM", null);
         AddMeasurement(connection, null, "ISLAND!ALARM2", "ALRM", null);
-    }
-
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "islanding-" + Guid.NewGuid().ToString("N"));
-
-    public string ConnectionString => $"Data Source={Path.Combine(Folder, "config.db")}";
-
-    public void AddAdapter(string table, string name, string typeName, string connectionString)
-    {
-        using AdoDataConnection connection = new(ConnectionString);
-        connection.ExecuteNonQuery($"INSERT INTO {table}(AdapterName, TypeName, ConnectionString, Enabled) VALUES({{0}}, {{1}}, {{2}}, 1)", name, typeName, connectionString);
     }
 
     /// <summary>
@@ -74,14 +62,4 @@ public sealed class PmuData : IDisposable
         File.WriteAllText(path, csv.ToString());
         return path;
     }
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(Folder, true);
-    }
-
-    private static void AddMeasurement(AdoDataConnection connection, object? deviceID, string pointTag, string signalType, int? phasorIndex) =>
-        connection.ExecuteNonQuery("INSERT INTO Measurement(SignalID, DeviceID, PointTag, SignalTypeID, PhasorSourceIndex) VALUES({0}, {1}, {2}, (SELECT ID FROM SignalType WHERE Acronym = {3}), {4})",
-            Guid.NewGuid(), deviceID, pointTag, signalType, phasorIndex);
 }

@@ -19,18 +19,16 @@ public class OscillationCollection;
 /// frequency each) and two alarm measurements, and the measurements of those PMUs: 230 kV, the current
 /// 10° behind the voltage (≈196 MW, 35 MVAr at 500 A), P oscillating as each test asks.
 /// </summary>
-public sealed class OscillationData : IDisposable
+public sealed class OscillationData : ConfigDatabase
 {
     public const int Fps = 30;
     public static readonly DateTime Start = new(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private const double Voltage = 230000.0 / 1.7320508075688772, VoltageAngle = 20.0, CurrentAngle = 10.0, Current = 500.0;
     private readonly Random m_noise = new(7);
 
-    public OscillationData(int devices)
+    public OscillationData(int devices) : base("oscillation")
     {
         Devices = devices;
-        Directory.CreateDirectory(Folder);
-        ServiceHost.Program.OpenDatabase(ConnectionString);
         using AdoDataConnection connection = new(ConnectionString);
 
         for (int i = 1; i <= devices; i++)
@@ -49,18 +47,8 @@ public sealed class OscillationData : IDisposable
 
     public int Devices { get; }
 
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "oscillation-" + Guid.NewGuid().ToString("N"));
-
-    public string ConnectionString => $"Data Source={Path.Combine(Folder, "config.db")}";
-
     /// <summary>The signal types the detector takes.</summary>
     public const string Inputs = "inputMeasurementKeys={FILTER ActiveMeasurements WHERE SignalType IN ('IPHM', 'IPHA', 'VPHM', 'VPHA', 'FREQ')}; framesPerSecond=30; ";
-
-    public void AddAdapter(string table, string name, string typeName, string connectionString)
-    {
-        using AdoDataConnection connection = new(ConnectionString);
-        connection.ExecuteNonQuery($"INSERT INTO {table}(AdapterName, TypeName, ConnectionString, Enabled) VALUES({{0}}, {{1}}, {{2}}, 1)", name, typeName, connectionString);
-    }
 
     /// <summary>The configuration tables as the session hands them to adapters.</summary>
     public DataSet LoadDataSource()
@@ -132,14 +120,4 @@ public sealed class OscillationData : IDisposable
     /// <summary>A sinusoid of <paramref name="amplitude"/> MW at <paramref name="frequency"/> Hz from <paramref name="from"/> to <paramref name="to"/> seconds.</summary>
     public static double Sine(double time, double amplitude, double frequency, double from, double to) =>
         time >= from && time < to ? amplitude * Math.Sin(2.0 * Math.PI * frequency * (time - from)) : 0.0;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(Folder, true);
-    }
-
-    private static void AddMeasurement(AdoDataConnection connection, object? deviceID, string pointTag, string signalType, int? phasorIndex) =>
-        connection.ExecuteNonQuery("INSERT INTO Measurement(SignalID, DeviceID, PointTag, SignalTypeID, PhasorSourceIndex) VALUES({0}, {1}, {2}, (SELECT ID FROM SignalType WHERE Acronym = {3}), {4})",
-            Guid.NewGuid(), deviceID, pointTag, signalType, phasorIndex);
 }

@@ -49,11 +49,11 @@ public sealed class MailRun : IDisposable
                 Data.RaiseAlarm($"{name}-VIS", Data.AddEvent(new VisualInformation { CDEFFileName = image, CPSDFileName = "", ComputationID = computation }));
         }
 
-        Data.AddAdapter("MAIL", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("MAIL", "MAIL-DEF;MAIL-SCADA", m_server.Configuration.Port));
-        Data.AddAdapter("FULL", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("FULL", "FULL-DEF;FULL-SCADA;FULL-ID;FULL-VIS", m_server.Configuration.Port) + "MaximumWaitTime=60");
-        Data.AddAdapter("CPSD", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("CPSD", "CPSD-DEF;CPSD-SCADA;CPSD-ID", m_server.Configuration.Port) + "MaxRows=0; SCADASignalSelection=CDEF");
-        Data.AddAdapter("ORPHAN", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("ORPHAN", "ORPHAN-SCADA", m_server.Configuration.Port));
-        Data.AddAdapter("DOWN", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("DOWN", "DOWN-DEF;DOWN-SCADA", closedPort) + "Retries=3");
+        Data.AddAdapter("CustomActionAdapter", "MAIL", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("MAIL", "MAIL-DEF;MAIL-SCADA", m_server.Configuration.Port));
+        Data.AddAdapter("CustomActionAdapter", "FULL", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("FULL", "FULL-DEF;FULL-SCADA;FULL-ID;FULL-VIS", m_server.Configuration.Port) + "MaximumWaitTime=60");
+        Data.AddAdapter("CustomActionAdapter", "CPSD", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("CPSD", "CPSD-DEF;CPSD-SCADA;CPSD-ID", m_server.Configuration.Port) + "MaxRows=0; SCADASignalSelection=CDEF");
+        Data.AddAdapter("CustomActionAdapter", "ORPHAN", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("ORPHAN", "ORPHAN-SCADA", m_server.Configuration.Port));
+        Data.AddAdapter("CustomActionAdapter", "DOWN", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("DOWN", "DOWN-DEF;DOWN-SCADA", closedPort) + "Retries=3");
 
         Data.Run(log => log.Count(message => message.EndsWith("Email was sent successfully.")) == 3 && log.Contains("[DOWN] Failed to send email after 3 attempts. Giving up.") &&
             log.Any(message => message.StartsWith("[ORPHAN] Could not find computation details")));

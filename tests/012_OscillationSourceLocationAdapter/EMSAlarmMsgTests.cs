@@ -19,7 +19,7 @@ public sealed class EmsRun : IDisposable
         foreach (string name in new[] { "EMS", "EMS_Q", "EMS_NOCOMP" })
         {
             Data.AddMeasurement($"{name}-ID");
-            Data.AddAdapter(name, "OscillationSourceLocationAdapters.EMSAlarmMsgAdapter", $"inputMeasurementKeys={name}-ID; OutputDirectory={Folder(name)}" + (name == "EMS" ? $"; PowershellAction={script}" : ""));
+            Data.AddAdapter("CustomActionAdapter", name, "OscillationSourceLocationAdapters.EMSAlarmMsgAdapter", $"inputMeasurementKeys={name}-ID; OutputDirectory={Folder(name)}" + (name == "EMS" ? $"; PowershellAction={script}" : ""));
         }
 
         RankDetails source = new() { Probability = 0.9, Area = "A1", Station = "ST2", Unit = "G2", Message = "", NumberOfSubstations = 1 };

@@ -10,14 +10,12 @@ namespace Tests.SourceLocation;
 /// one time on every line: the source line's power swings in phase with its bus frequency (energy flows
 /// out of it), the other lines' swings are smaller and lag further, so less energy flows through them.
 /// </summary>
-public sealed class LineData : IDisposable
+public sealed class LineData : ConfigDatabase
 {
     public const double VoltagePerPhase = 230000.0 / 1.7320508075688772;
 
-    public LineData(int lines)
+    public LineData(int lines) : base("defcomputation")
     {
-        Directory.CreateDirectory(Folder);
-        ServiceHost.Program.OpenDatabase(ConnectionString);
         using AdoDataConnection connection = new(ConnectionString);
 
         for (int i = 1; i <= lines; i++)
@@ -33,16 +31,6 @@ public sealed class LineData : IDisposable
 
         AddMeasurement(connection, null, "OSC-ALARM", "ALRM", null);
         AddMeasurement(connection, null, "DEF-ALARM", "ALRM", null);
-    }
-
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "defcomputation-" + Guid.NewGuid().ToString("N"));
-
-    public string ConnectionString => $"Data Source={Path.Combine(Folder, "config.db")}";
-
-    public void AddAdapter(string table, string name, string typeName, string connectionString)
-    {
-        using AdoDataConnection connection = new(ConnectionString);
-        connection.ExecuteNonQuery($"INSERT INTO {table}(AdapterName, TypeName, ConnectionString, Enabled) VALUES({{0}}, {{1}}, {{2}}, 1)", name, typeName, connectionString);
     }
 
     /// <summary>
@@ -96,17 +84,7 @@ public sealed class LineData : IDisposable
         return path;
     }
 
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(Folder, true);
-    }
-
     private static double Noise(Random random) => random.NextDouble() + random.NextDouble() + random.NextDouble() - 1.5;
 
     private static double Wrap(double degrees) => degrees - 360.0 * Math.Ceiling((degrees - 180.0) / 360.0);
-
-    private static void AddMeasurement(AdoDataConnection connection, object? deviceID, string pointTag, string signalType, int? phasorIndex) =>
-        connection.ExecuteNonQuery("INSERT INTO Measurement(SignalID, DeviceID, PointTag, SignalTypeID, PhasorSourceIndex) VALUES({0}, {1}, {2}, (SELECT ID FROM SignalType WHERE Acronym = {3}), {4})",
-            Guid.NewGuid(), deviceID, pointTag, signalType, phasorIndex);
 }

@@ -20,22 +20,14 @@ namespace Tests.SourceLocationReports;
 /// EventDetails, and a run of the program's session in which a CSV replay raises the alarms of given events. The
 /// adapters read the events through the program's settings, which point at this database.
 /// </summary>
-public sealed class ReportData : IDisposable
+public sealed class ReportData : ConfigDatabase
 {
     public static readonly DateTime AlarmTime = new(2024, 1, 1, 0, 3, 0, DateTimeKind.Utc);
 
     private static readonly JsonSerializerOptions s_json = new() { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
     private readonly List<(string tag, Guid id)> m_alarms = [];
 
-    public ReportData()
-    {
-        Directory.CreateDirectory(Folder);
-        ServiceHost.Program.OpenDatabase(ConnectionString);
-    }
-
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "osl-" + Guid.NewGuid().ToString("N"));
-
-    public string ConnectionString => $"Data Source={Path.Combine(Folder, "config.db")}";
+    public ReportData() : base("osl") { }
 
     public ConcurrentBag<string> Log { get; } = [];
 
@@ -52,12 +44,6 @@ public sealed class ReportData : IDisposable
     {
         using AdoDataConnection connection = new(ConnectionString);
         connection.ExecuteNonQuery("INSERT INTO Measurement(SignalID, PointTag, SignalTypeID) VALUES({0}, {1}, (SELECT ID FROM SignalType WHERE Acronym = 'ALRM'))", Guid.NewGuid(), pointTag);
-    }
-
-    public void AddAdapter(string name, string typeName, string connectionString, string table = "CustomActionAdapter")
-    {
-        using AdoDataConnection connection = new(ConnectionString);
-        connection.ExecuteNonQuery($"INSERT INTO {table}(AdapterName, TypeName, ConnectionString, Enabled) VALUES({{0}}, {{1}}, {{2}}, 1)", name, typeName, connectionString);
     }
 
     /// <summary>Writes an event into EventDetails, as the session writes the events of alarms.</summary>
@@ -84,7 +70,7 @@ public sealed class ReportData : IDisposable
         for (int i = 0; i < m_alarms.Count; i++)
             csv.AppendLine(AlarmTime.AddSeconds(i).ToString("O", CultureInfo.InvariantCulture) + "," + string.Join(",", tags.Select(tag => tag == m_alarms[i].tag ? m_alarms[i].id.ToString() : "")));
 
-        AddAdapter("REPLAY", "PhasorProtocolAdapters.CsvReplayAdapter", $"FileName={WriteFile("alarms.csv", csv.ToString())}", "CustomInputAdapter");
+        AddAdapter("CustomInputAdapter", "REPLAY", "PhasorProtocolAdapters.CsvReplayAdapter", $"FileName={WriteFile("alarms.csv", csv.ToString())}");
         Settings.Initialize([$"System:ConnectionString={ConnectionString}", "System:DefaultFrameRate=30"]);
         Logger.MessageLogged += OnLog;
 
@@ -105,12 +91,6 @@ public sealed class ReportData : IDisposable
     }
 
     private void OnLog(MessageLevel level, string message) => Log.Add(message);
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(Folder, true);
-    }
 
     public static OscillationAlarm Oscillation(double frequency = 0.8) => new()
     {

@@ -36,10 +36,10 @@ public sealed class ScadaRun : IDisposable
         foreach (string tag in new[] { "DEF-ALARM", "DEF-ALARM2", "SCADA-ALARM", "SCADA-ALARM2" })
             Data.AddMeasurement(tag);
 
-        Data.AddAdapter("PI", "PIAdapters.PIBufferAdapter", $"FileName={Data.WriteFile("pi.csv", archive.ToString())}");
-        Data.AddAdapter("SCADA", "OscillationSourceLocationAdapters.SCADAComputationAdapter", common + $"inputMeasurementKeys=DEF-ALARM; outputMeasurements=SCADA-ALARM; SCADAMappingFile={mapping}; ReportFolder={ReportFolder}");
-        Data.AddAdapter("SCADA_LOWQ", "OscillationSourceLocationAdapters.SCADAComputationAdapter", common + $"inputMeasurementKeys=DEF-ALARM2; outputMeasurements=SCADA-ALARM2; SCADAMappingFile={lowQMapping}; ReportFolder={ReportFolder}-lowq");
-        Data.AddAdapter("SCADA_NOMAP", "OscillationSourceLocationAdapters.SCADAComputationAdapter", common + $"inputMeasurementKeys=DEF-ALARM; outputMeasurements=SCADA-ALARM; SCADAMappingFile={Path.Combine(Data.Folder, "none.csv")}");
+        Data.AddAdapter("CustomActionAdapter", "PI", "PIAdapters.PIBufferAdapter", $"FileName={Data.WriteFile("pi.csv", archive.ToString())}");
+        Data.AddAdapter("CustomActionAdapter", "SCADA", "OscillationSourceLocationAdapters.SCADAComputationAdapter", common + $"inputMeasurementKeys=DEF-ALARM; outputMeasurements=SCADA-ALARM; SCADAMappingFile={mapping}; ReportFolder={ReportFolder}");
+        Data.AddAdapter("CustomActionAdapter", "SCADA_LOWQ", "OscillationSourceLocationAdapters.SCADAComputationAdapter", common + $"inputMeasurementKeys=DEF-ALARM2; outputMeasurements=SCADA-ALARM2; SCADAMappingFile={lowQMapping}; ReportFolder={ReportFolder}-lowq");
+        Data.AddAdapter("CustomActionAdapter", "SCADA_NOMAP", "OscillationSourceLocationAdapters.SCADAComputationAdapter", common + $"inputMeasurementKeys=DEF-ALARM; outputMeasurements=SCADA-ALARM; SCADAMappingFile={Path.Combine(Data.Folder, "none.csv")}");
 
         Guid oscillation = Data.AddEvent(ReportData.Oscillation());
         Computation = Data.AddEvent(ReportData.Computation(oscillation));
@@ -133,7 +133,7 @@ public class SCADAComputationTests(ScadaRun run) : IClassFixture<ScadaRun>
         data.AddMeasurement("SCADA-ALARM");
         string mapping = data.WriteFile("mapping.csv", "Station,Generator,MW,MVAR\nST1,G1,G1_MW,G1_MVAR\n");
         string classification = data.WriteFile("classification.csv", "ID,Enabled,Area,Station,Generator,L1,D1\n1,1,A1,ST1,G1,SUB1__LINE1,1.0\n");
-        data.AddAdapter("SCADA", "OscillationSourceLocationAdapters.SCADAComputationAdapter", $"inputMeasurementKeys=DEF-ALARM; outputMeasurements=SCADA-ALARM; SCADAMappingFile={mapping}; ClassificationFile={classification}; framesPerSecond=30");
+        data.AddAdapter("CustomActionAdapter", "SCADA", "OscillationSourceLocationAdapters.SCADAComputationAdapter", $"inputMeasurementKeys=DEF-ALARM; outputMeasurements=SCADA-ALARM; SCADAMappingFile={mapping}; ClassificationFile={classification}; framesPerSecond=30");
         data.RaiseAlarm("DEF-ALARM", data.AddEvent(ReportData.Computation(data.AddEvent(ReportData.Oscillation()))));
         data.Run(log => log.Contains("[SCADA] PI Buffer Adapter is not available."), 20);
 
