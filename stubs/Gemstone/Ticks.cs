@@ -16,9 +16,6 @@ public readonly partial struct Ticks(long value) : IComparable<Ticks>, IEquatabl
     /// <summary>The smallest value.</summary>
     public static readonly Ticks MinValue = new(0L);
 
-    /// <summary>The largest value.</summary>
-    public static readonly Ticks MaxValue = new(DateTime.MaxValue.Ticks);
-
     /// <summary>Gets the number of ticks.</summary>
     public long Value { get; } = value;
 

@@ -6,8 +6,6 @@ namespace Gemstone.Diagnostics;
 /// <summary>Class of the code that publishes a message.</summary>
 public enum MessageClass
 {
-    Component,
-    Framework,
     Application
 }
 
@@ -16,26 +14,21 @@ public enum MessageClass
 public enum MessageFlags
 {
     None = 0,
-    PerformanceIssue = 1,
-    SecurityMessage = 2,
-    UsageIssue = 4,
-    SystemHealth = 8
+    PerformanceIssue = 1
 }
 
 public static partial class Logger
 {
     /// <summary>Creates a publisher of messages from <paramref name="type"/>.</summary>
-    public static LogPublisher CreatePublisher(Type type, MessageClass classification) => new(type, classification);
+    public static LogPublisher CreatePublisher(Type type, MessageClass classification) => new(type);
 }
 
 /// <summary>
 /// Publishes the messages of one type to the program's log.
 /// </summary>
-public class LogPublisher(Type type, MessageClass classification)
+public class LogPublisher(Type type)
 {
     public Type Type { get; } = type;
-
-    public MessageClass Classification { get; } = classification;
 
     /// <summary>Logs <paramref name="message"/> under <paramref name="eventName"/>, with the exception if there is one.</summary>
     public void Publish(MessageLevel level, MessageFlags flags, string eventName, string message, string? details = null, Exception? exception = null)

@@ -35,8 +35,9 @@ public static class BinaryImageExtensions
 /// Marks the type that a class serializes to; informational only.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class)]
-public sealed class SerializationTargetAttribute(object target) : Attribute
+public sealed class SerializationTargetAttribute : Attribute
 {
-    /// <summary>Gets the serialization target.</summary>
-    public object Target { get; } = target;
+    public SerializationTargetAttribute(object target)
+    {
+    }
 }

@@ -34,10 +34,6 @@ public readonly struct ComplexNumber
     /// <summary>Gets the complex conjugate.</summary>
     public ComplexNumber Conjugate => new(Complex.Conjugate(m_value));
 
-    public static ComplexNumber operator +(ComplexNumber left, ComplexNumber right) => new(left.m_value + right.m_value);
-
-    public static ComplexNumber operator -(ComplexNumber left, ComplexNumber right) => new(left.m_value - right.m_value);
-
     public static ComplexNumber operator -(ComplexNumber value) => new(-value.m_value);
 
     public static ComplexNumber operator *(ComplexNumber left, ComplexNumber right) => new(left.m_value * right.m_value);
@@ -45,8 +41,6 @@ public readonly struct ComplexNumber
     public static ComplexNumber operator *(double left, ComplexNumber right) => new(left * right.m_value);
 
     public static ComplexNumber operator *(ComplexNumber left, double right) => new(left.m_value * right);
-
-    public static ComplexNumber operator /(ComplexNumber left, ComplexNumber right) => new(left.m_value / right.m_value);
 
     public static ComplexNumber operator /(ComplexNumber left, double right) => new(left.m_value / right);
 

@@ -20,13 +20,5 @@ public enum CoordinateFormat
 public enum PhasorProtocol
 {
     IEEEC37_118V2,
-    IEEEC37_118V1,
-    IEEEC37_118D6,
-    IEEE1344,
-    BPAPDCstream,
-    FNET,
-    SelFastMessage,
-    Macrodyne,
-    IEC61850_90_5,
-    SelCWS
+    IEEEC37_118V1
 }

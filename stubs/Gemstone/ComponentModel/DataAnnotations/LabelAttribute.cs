@@ -6,7 +6,9 @@ namespace Gemstone.ComponentModel.DataAnnotations;
 /// Gives a member the label the user interface shows.
 /// </summary>
 [AttributeUsage(AttributeTargets.All)]
-public sealed class LabelAttribute(string label) : Attribute
+public sealed class LabelAttribute : Attribute
 {
-    public string Label { get; } = label;
+    public LabelAttribute(string label)
+    {
+    }
 }

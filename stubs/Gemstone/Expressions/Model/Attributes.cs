@@ -14,7 +14,9 @@ public sealed class DefaultValueExpressionAttribute(string expression) : Attribu
 
 /// <summary>An expression giving a property's value when its record is updated.</summary>
 [AttributeUsage(AttributeTargets.Property)]
-public sealed class UpdateValueExpressionAttribute(string expression) : Attribute
+public sealed class UpdateValueExpressionAttribute : Attribute
 {
-    public string Expression { get; } = expression;
+    public UpdateValueExpressionAttribute(string expression)
+    {
+    }
 }

@@ -12,9 +12,6 @@ public class RollingWindow<T>(int capacity) : IEnumerable<T>
 {
     private readonly Queue<T> m_values = new(capacity);
 
-    /// <summary>Gets the number of values held.</summary>
-    public int Count => m_values.Count;
-
     /// <summary>Gets the most values held.</summary>
     public int Capacity { get; } = capacity;
 

@@ -12,9 +12,6 @@ public class LongSynchronizedOperation(Action action, Action<Exception>? excepti
     private const int Idle = 0, Running = 1, Pending = 2;
     private int m_state;
 
-    /// <summary>Gets whether a run is in progress.</summary>
-    public bool IsRunning => Volatile.Read(ref m_state) != Idle;
-
     /// <summary>
     /// Starts a run on a new thread when none is in progress, else asks for one more run after it.
     /// </summary>

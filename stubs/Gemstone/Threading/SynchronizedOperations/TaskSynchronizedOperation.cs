@@ -12,9 +12,6 @@ public class TaskSynchronizedOperation(Func<Task> action, Action<Exception>? exc
     private const int Idle = 0, Running = 1, Pending = 2;
     private int m_state;
 
-    /// <summary>Gets whether a run is in progress.</summary>
-    public bool IsRunning => Volatile.Read(ref m_state) != Idle;
-
     /// <summary>
     /// Starts a run when none is in progress, else asks for one more run after it.
     /// </summary>
@@ -24,13 +21,6 @@ public class TaskSynchronizedOperation(Func<Task> action, Action<Exception>? exc
             _ = Task.Run(Run);
         else
             Interlocked.CompareExchange(ref m_state, Pending, Running);
-    }
-
-    /// <summary>Starts a run only when none is in progress.</summary>
-    public void TryRunAsync()
-    {
-        if (Interlocked.CompareExchange(ref m_state, Running, Idle) == Idle)
-            _ = Task.Run(Run);
     }
 
     private async Task Run()

@@ -19,42 +19,42 @@ public sealed class ConnectionStringParameterAttribute : Attribute
 /// Names a web resource (script) that renders a type in the user interface.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class UIResourceAttribute(string resourceRoot, string resourceSuffix) : Attribute
+public sealed class UIResourceAttribute : Attribute
 {
-    public string ResourceRoot { get; } = resourceRoot;
-
-    public string ResourceSuffix { get; } = resourceSuffix;
+    public UIResourceAttribute(string resourceRoot, string resourceSuffix)
+    {
+    }
 }
 
 /// <summary>
 /// Marks an adapter method that a user may invoke as a command.
 /// </summary>
 [AttributeUsage(AttributeTargets.Method)]
-public sealed class AdapterCommandAttribute(string description) : Attribute
+public sealed class AdapterCommandAttribute : Attribute
 {
-    public string Description { get; } = description;
+    public AdapterCommandAttribute(string description)
+    {
+    }
 }
 
 /// <summary>
 /// Names the protocol an adapter implements.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class)]
-public sealed class AdapterProtocolAttribute(string name, string description) : Attribute
+public sealed class AdapterProtocolAttribute : Attribute
 {
-    public string Name { get; } = name;
-
-    public string Description { get; } = description;
+    public AdapterProtocolAttribute(string name, string description)
+    {
+    }
 }
 
 /// <summary>
 /// Names a web resource that configures an adapter's protocol in the user interface.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class UIAdapterProtocolAttribute(string name, string assemblyName, string resourceName) : Attribute
+public sealed class UIAdapterProtocolAttribute : Attribute
 {
-    public string Name { get; } = name;
-
-    public string AssemblyName { get; } = assemblyName;
-
-    public string ResourceName { get; } = resourceName;
+    public UIAdapterProtocolAttribute(string name, string assemblyName, string resourceName)
+    {
+    }
 }

@@ -7,7 +7,9 @@ namespace Gemstone.Timeseries.Model.DataAnnotations;
 /// Limits the measurements that the user interface offers for a setting to the given signal types.
 /// </summary>
 [AttributeUsage(AttributeTargets.Property)]
-public sealed class FilterMeasurementsAttribute(params Gemstone.Numeric.EE.SignalType[] signalTypes) : Attribute
+public sealed class FilterMeasurementsAttribute : Attribute
 {
-    public Gemstone.Numeric.EE.SignalType[] SignalTypes { get; } = signalTypes;
+    public FilterMeasurementsAttribute(params Gemstone.Numeric.EE.SignalType[] signalTypes)
+    {
+    }
 }
