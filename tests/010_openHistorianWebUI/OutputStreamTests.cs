@@ -12,7 +12,7 @@ public class OutputStreamTests(WebHostFixture host)
         return Convert.ToInt32(host.Sql("SELECT ID FROM OutputStream WHERE Acronym = {0}", acronym));
     }
 
-    // A device with a voltage phasor (A phase) and a current phasor, a digital and an analog.
+    // A device with a voltage phasor (A phase) and a current phasor, a digital, an analog, status flags and a statistic.
     private (int DeviceID, Guid Digital) AddSourceDevice(string acronym, string digitalLabel, int accessID = 0, int? parentID = null)
     {
         int deviceID = host.AddDevice(acronym, accessID: accessID, parentID: parentID);
@@ -23,6 +23,8 @@ public class OutputStreamTests(WebHostFixture host)
         host.AddMeasurement(deviceID, "IPHA", $"{acronym}:PA2", $"{acronym}-PA2", 2);
         Guid digital = host.AddMeasurement(deviceID, "DIGI", $"{acronym}:DV", $"{acronym}-DV", alternateTag: digitalLabel);
         host.AddMeasurement(deviceID, "ALOG", $"{acronym}:AV2", $"{acronym}-AV2");
+        host.AddMeasurement(deviceID, "FLAG", $"{acronym}:FLAG", $"{acronym}-SF");
+        host.AddMeasurement(deviceID, "STAT", $"{acronym}:STAT", $"{acronym}-ST1");
         return (deviceID, digital);
     }
 
@@ -46,11 +48,12 @@ public class OutputStreamTests(WebHostFixture host)
         Assert.Equal(2, host.Count("OutputStreamDevice WHERE AdapterID = {0}", streamID));
         Assert.Equal(7L, host.Sql("SELECT IDCode FROM OutputStreamDevice WHERE Acronym = 'SRC2'"));
 
-        // Per device: the voltage phasor only, one digital, one analog; 2 + 1 + 1 output measurements.
+        // Per device: the voltage phasor only, one digital, one analog (not the status flags nor the statistic); 2 + 1 + 1 output measurements.
         string ofStream = "OutputStreamDeviceID IN (SELECT ID FROM OutputStreamDevice WHERE AdapterID = {0})";
         Assert.Equal(2, host.Count($"OutputStreamDevicePhasor WHERE Type = 'V' AND {ofStream}", streamID));
         Assert.Equal(0, host.Count($"OutputStreamDevicePhasor WHERE Type = 'I' AND {ofStream}", streamID));
         Assert.Equal(2, host.Count($"OutputStreamDeviceAnalog WHERE Label LIKE 'SRC%:AV2' AND {ofStream}", streamID));
+        Assert.Equal(2, host.Count($"OutputStreamDeviceAnalog WHERE {ofStream}", streamID));
         Assert.Equal("A|B" + new string('|', 14), host.Sql($"SELECT Label FROM OutputStreamDeviceDigital WHERE {ofStream} ORDER BY ID", streamID));
         Assert.Equal(8, host.Count("OutputStreamMeasurement WHERE AdapterID = {0}", streamID));
 
