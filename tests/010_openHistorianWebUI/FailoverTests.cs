@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using openHistorian.Utility;
 using static openHistorian.Utility.FailoverModule;
@@ -48,5 +49,39 @@ public class FailoverTests(WebHostFixture host)
 
         PeerTable.Clear();
         Decide(now);
+    }
+
+    [Fact]
+    public async Task APeerThatStopsAnsweringStaysLiveUntilItsCheckInTimesOut()
+    {
+        TcpListener closed = new(IPAddress.Loopback, 0);
+        closed.Start();
+        string url = $"http://127.0.0.1:{((IPEndPoint)closed.LocalEndpoint).Port}";
+        closed.Stop();
+
+        using CancellationTokenSource checks = new();
+        Task checking = Start("Alpha", 1, "s3cret", [url], TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(2), checks.Token);
+        PeerTable["Beta"] = new PeerEntry { Name = "Beta", Priority = 2, URL = url, LastCheckIn = DateTime.UtcNow, State = NodeState.Active };
+
+        try
+        {
+            // Its calls fail, but it checked in within the timeout: it stays active and this node stands by.
+            await Task.Delay(1000);
+            Assert.Equal(NodeState.Active, PeerTable["Beta"].State);
+            Assert.Equal(NodeState.Standby, CurrentState);
+
+            // Silent longer than the timeout: offline, and this node takes over.
+            await Task.Delay(2000);
+            Assert.Equal(NodeState.Offline, PeerTable["Beta"].State);
+            Assert.Equal(NodeState.Active, CurrentState);
+        }
+        finally
+        {
+            // The fixture's node again, without peers (a cancelled token: no second loop).
+            checks.Cancel();
+            await checking.ContinueWith(_ => { });
+            Start("Alpha", 1, "s3cret", [], TimeSpan.FromSeconds(600), TimeSpan.FromSeconds(10), checks.Token);
+            Decide(DateTime.UtcNow);
+        }
     }
 }

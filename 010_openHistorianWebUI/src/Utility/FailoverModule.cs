@@ -191,10 +191,7 @@ public static class FailoverModule
         }
         catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
-            // A peer that does not answer is offline until it checks in again.
-            foreach (PeerEntry peer in PeerTable.Values.Where(peer => peer.URL == url))
-                peer.State = NodeState.Offline;
-
+            // A peer that does not answer goes offline once it has been silent for CheckInTimeout (see Decide).
             Logger.SwallowException(ex);
         }
     }
