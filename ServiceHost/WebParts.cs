@@ -17,15 +17,15 @@ using ServiceInterface;
 namespace ServiceHost;
 
 /// <summary>
-/// The commands of the running service: raises its log messages (cached from its creation on for the log stream) and
-/// takes reload requests.
+/// The commands of the running service: raises its log messages (cached from its creation on for the log stream), each
+/// with the name of the adapter that logged it as its source (else <c>ServiceHost</c>), and takes reload requests.
 /// </summary>
 public sealed class ServiceCommands : IServiceCommands
 {
     public ServiceCommands()
     {
-        Logger.MessageLogged += (level, message) =>
-            StatusMessage?.Invoke(this, new EventArgs<UILogMessage>(new UILogMessage { Source = "ServiceHost", Message = message, TimeStamp = DateTime.UtcNow, Level = level }));
+        Logger.SourceMessageLogged += (level, message, source) =>
+            StatusMessage?.Invoke(this, new EventArgs<UILogMessage>(new UILogMessage { Source = source ?? "ServiceHost", Message = message, TimeStamp = DateTime.UtcNow, Level = level }));
 
         SystemLogCache.Initialize(this);
     }

@@ -11,14 +11,15 @@ namespace Tests.WebUI;
 public class WebPartsTests(WebHostFixture host)
 {
     [Fact]
-    public async Task LogStreamSendsMessagesAtOrAboveTheLevel()
+    public async Task LogStreamSendsTheMessagesOfTheFilteredSourcesAtOrAboveTheLevel()
     {
         using ClientWebSocket socket = new();
-        Uri url = new(host.Client.BaseAddress!, "api/SystemLog/Stream?level=Warning");
+        Uri url = new(host.Client.BaseAddress!, "api/SystemLog/Stream?level=Warning&filter=*PUMP*&prefixSource=true");
         await socket.ConnectAsync(new UriBuilder(url) { Scheme = "ws" }.Uri, CancellationToken.None);
 
-        Logger.Log(MessageLevel.Info, "quiet info message");
-        Logger.Log(MessageLevel.Error, "loud error message");
+        Logger.Log(MessageLevel.Info, "quiet info message", "PUMP1");
+        Logger.Log(MessageLevel.Error, "other error message");
+        Logger.Log(MessageLevel.Error, "loud error message", "PUMP1");
 
         using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(10));
         List<string> received = [];
@@ -30,8 +31,10 @@ public class WebPartsTests(WebHostFixture host)
             received.Add(Encoding.UTF8.GetString(buffer, 0, result.Count));
         }
 
-        Assert.DoesNotContain(received, message => message.Contains("quiet info message"));
-        Assert.Equal((int)MessageLevel.Error, JsonDocument.Parse(received[^1]).RootElement.GetProperty("Level").GetInt32());
+        Assert.DoesNotContain(received, message => message.Contains("quiet info message") || message.Contains("other error message"));
+        JsonElement last = JsonDocument.Parse(received[^1]).RootElement;
+        Assert.Equal((int)MessageLevel.Error, last.GetProperty("Level").GetInt32());
+        Assert.Equal("PUMP1 loud error message", last.GetProperty("Message").GetString());
         await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
     }
 

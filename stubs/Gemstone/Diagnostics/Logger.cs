@@ -19,14 +19,22 @@ public enum MessageLevel
 /// </summary>
 public static partial class Logger
 {
-    /// <summary>Raised for every message logged, after it is written to the console.</summary>
+    /// <summary>Raised for every message logged, after it is written to the console, with the line as written.</summary>
     public static event Action<MessageLevel, string>? MessageLogged;
 
-    /// <summary>Writes a message to the console and raises <see cref="MessageLogged"/>.</summary>
-    public static void Log(MessageLevel level, string message)
+    /// <summary>Raised with <see cref="MessageLogged"/>: the message apart from its source (an adapter's name; null: the program).</summary>
+    public static event Action<MessageLevel, string, string?>? SourceMessageLogged;
+
+    /// <summary>
+    /// Writes a message of <paramref name="source"/> (an adapter's name; null: the program) to the console, as
+    /// <c>[source] message</c>, and raises the events.
+    /// </summary>
+    public static void Log(MessageLevel level, string message, string? source = null)
     {
-        Console.WriteLine($"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}");
-        MessageLogged?.Invoke(level, message);
+        string line = source is null ? message : $"[{source}] {message}";
+        Console.WriteLine($"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss.fff} [{level}] {line}");
+        MessageLogged?.Invoke(level, line);
+        SourceMessageLogged?.Invoke(level, message, source);
     }
 
     /// <summary>Logs an exception that is otherwise ignored.</summary>

@@ -31,6 +31,7 @@ public sealed class AdapterSession : IDisposable
     private readonly AdoDataConnection m_connection;
     private readonly object m_databaseLock = new();
     private readonly List<AdapterBase> m_adapters = [];
+    private readonly List<AdapterBase> m_started = [];
 
     /// <summary>Opens the configuration database of the SQLite <paramref name="connectionString"/>.</summary>
     public AdapterSession(string connectionString) => m_connection = new AdoDataConnection(connectionString);
@@ -71,19 +72,20 @@ public sealed class AdapterSession : IDisposable
             try
             {
                 adapter.Start();
-                Logger.Log(MessageLevel.Info, $"[{adapter.Name}] Started.");
+                m_started.Add(adapter);
+                Logger.Log(MessageLevel.Info, "Started.", adapter.Name);
             }
             catch (Exception ex)
             {
-                Logger.Log(MessageLevel.Error, $"[{adapter.Name}] Start failed: {ex.Message}");
+                Logger.Log(MessageLevel.Error, $"Start failed: {ex.Message}", adapter.Name);
             }
         }
     }
 
-    /// <summary>Stops the adapters, inputs first, and logs the status of each.</summary>
+    /// <summary>Stops the adapters it started (a proxy adapter's start is its remote call alone), inputs first, and logs the status of each.</summary>
     public void Stop()
     {
-        foreach (AdapterBase adapter in m_adapters.Where(adapter => adapter.Enabled).OrderBy(adapter => adapter is not InputAdapterBase))
+        foreach (AdapterBase adapter in m_started.OrderBy(adapter => adapter is not InputAdapterBase))
         {
             try
             {
@@ -91,12 +93,14 @@ public sealed class AdapterSession : IDisposable
             }
             catch (Exception ex)
             {
-                Logger.Log(MessageLevel.Error, $"[{adapter.Name}] Stop failed: {ex.Message}");
+                Logger.Log(MessageLevel.Error, $"Stop failed: {ex.Message}", adapter.Name);
             }
         }
 
+        m_started.Clear();
+
         foreach (AdapterBase adapter in m_adapters)
-            Logger.Log(MessageLevel.Info, $"[{adapter.Name}] Status:{Environment.NewLine}{adapter.Status}");
+            Logger.Log(MessageLevel.Info, $"Status:{Environment.NewLine}{adapter.Status}", adapter.Name);
     }
 
     public void Dispose()
@@ -119,19 +123,19 @@ public sealed class AdapterSession : IDisposable
             Type type = FindType(typeName) ?? throw new TypeLoadException($"Type \"{typeName}\" is not in the program's assemblies.");
             adapter = (AdapterBase)Activator.CreateInstance(type)!;
             adapter.Name = name;
-            adapter.StatusMessage += (source, level, message) => Logger.Log(level, $"[{source.Name}] {message}");
-            adapter.ProcessException += (source, level, exception) => Logger.Log(level, $"[{source.Name}] {exception.Message}");
+            adapter.StatusMessage += (source, level, message) => Logger.Log(level, message, source.Name);
+            adapter.ProcessException += (source, level, exception) => Logger.Log(level, exception.Message, source.Name);
             adapter.NewMeasurements += Route;
             adapter.ConnectionString = connectionString;
             adapter.DataSource = DataSource;
             adapter.Initialize();
             adapter.Initialized = true;
-            Logger.Log(MessageLevel.Info, $"[{name}] Initialized ({typeName}).");
+            Logger.Log(MessageLevel.Info, $"Initialized ({typeName}).", name);
             return adapter;
         }
         catch (Exception ex)
         {
-            Logger.Log(MessageLevel.Error, $"[{name}] Initialization failed: {(ex as TargetInvocationException)?.InnerException?.Message ?? ex.Message}");
+            Logger.Log(MessageLevel.Error, $"Initialization failed: {(ex as TargetInvocationException)?.InnerException?.Message ?? ex.Message}", name);
             adapter?.Dispose();
             return null;
         }
@@ -159,7 +163,7 @@ public sealed class AdapterSession : IDisposable
             }
             catch (Exception ex)
             {
-                Logger.Log(MessageLevel.Warning, $"[{adapter.Name}] {ex.Message}");
+                Logger.Log(MessageLevel.Warning, ex.Message, adapter.Name);
             }
         }
     }
@@ -187,11 +191,11 @@ public sealed class AdapterSession : IDisposable
                     return;
             }
 
-            Logger.Log(MessageLevel.Info, $"[{source.Name}] Event {alarm.AlarmID} ({alarm.AlarmType}) {(alarm.Value == 1.0D ? "started" : "ended")} at {time:yyyy-MM-dd HH:mm:ss.fff}.");
+            Logger.Log(MessageLevel.Info, $"Event {alarm.AlarmID} ({alarm.AlarmType}) {(alarm.Value == 1.0D ? "started" : "ended")} at {time:yyyy-MM-dd HH:mm:ss.fff}.", source.Name);
         }
         catch (Exception ex)
         {
-            Logger.Log(MessageLevel.Error, $"[{source.Name}] Event {alarm.AlarmID} was not written: {ex.Message}");
+            Logger.Log(MessageLevel.Error, $"Event {alarm.AlarmID} was not written: {ex.Message}", source.Name);
         }
     }
 
