@@ -157,6 +157,23 @@ public class ProxyTests(ProxyFixture fixture) : IClassFixture<ProxyFixture>
     }
 
     [Fact]
+    public void TheSessionsStopReachesTheRemoteAdapterOfAProxy()
+    {
+        using SessionDatabase database = new();
+        database.AddAdapter("CustomActionAdapter", "session", typeof(DoublingProxy).FullName!, $"inputMeasurementKeys={fixture.Input}; outputMeasurements={fixture.Output}; lagTime=0");
+
+        using (AdapterSession session = new(database.ConnectionString))
+        {
+            session.Start();
+            Assert.True(fixture.HostPublisher.RegisteredAdapters["session"].Enabled);
+        }
+
+        Assert.False(fixture.HostPublisher.RegisteredAdapters["session"].Enabled);
+    }
+
+    private sealed class SessionDatabase() : ConfigDatabase("proxysession");
+
+    [Fact]
     public void TheProxyHidesItsSelectionSettingsFromItsBaseAndSendsThemToTheRemoteAdapter()
     {
         DoublingProxy proxy = Register("selection");
