@@ -280,6 +280,7 @@ public class IslandingDetection : CalculatedMeasurementBase
         finally
         {
             m_disposed = true;
+            base.Dispose(disposing);
         }
     }
 

@@ -318,14 +318,15 @@ public class IslandingPMU
 
     /// <summary>
     /// Each difference is wrapped into the range from -180 up to 180. For example, 170 minus -170
-    /// gives 340, which wraps to -20.
+    /// gives 340, which wraps to -20. The windows are paired from their newest readings, so a
+    /// shorter window lines up with the same frames of the longer one; the result is oldest first.
     /// </summary>
     public IEnumerable<IMeasurement> AngleDifference(IEnumerable<IMeasurement> angle) =>
-        m_phases.Zip(angle, (a, b) => new Measurement
+        Enumerable.Reverse(m_phases).Zip(angle.Reverse(), (a, b) => new Measurement
         {
             Value = Euclidean.Wrap(a.AdjustedValue - b.AdjustedValue, -180, 360),
             Timestamp = a.Timestamp
-        });
+        }).Reverse();
 
     /// <summary>
     /// Unwrap angle measurements

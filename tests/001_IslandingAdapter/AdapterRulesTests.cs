@@ -81,6 +81,20 @@ public class AdapterRulesTests
     }
 
     [Fact]
+    public void AngleDifferencePairsTheSameFramesOfWindowsOfUnequalLength()
+    {
+        MeasurementKey magnitude = MeasurementKey.CreateOrUpdate(Guid.NewGuid(), "TST:VM"), angle = MeasurementKey.CreateOrUpdate(Guid.NewGuid(), "TST:VA");
+        IslandingPMU device = new(10, 0.5, 3, 3) { Measurements = new IslandingDetection.VFSet { DeviceLabel = "PMU2", VoltageMagnitude = [magnitude], VoltageAngle = [angle] } };
+
+        // This device's window holds only the last 5 of the 10 frames, each 10 degrees ahead of the other device's.
+        for (int frame = 5; frame < 10; frame++)
+            device.AddMeasurements(new MeasurementDictionary { [magnitude] = Value(magnitude, frame / 10.0, 230000), [angle] = Value(angle, frame / 10.0, 10 + frame) }, Ticks.FromSeconds(frame / 10.0));
+
+        IMeasurement[] other = Enumerable.Range(0, 10).Select(frame => Value(angle, frame / 10.0, frame)).ToArray();
+        Assert.Equal(Enumerable.Repeat(10.0, 5), device.AngleDifference(other).Select(difference => difference.Value));
+    }
+
+    [Fact]
     public void InputKeysParseFromFilterGuidKeyAndPointTag()
     {
         using PmuData data = new(2);
