@@ -23,6 +23,10 @@ public class FailoverTests(WebHostFixture host)
         Assert.Equal(["Alpha", "Beta"], nodes.EnumerateArray().Select(node => node.GetProperty("Name").GetString()).Order());
         Assert.Equal("Beta", Assert.Single(nodes.EnumerateArray(), node => node.GetProperty("State").GetString() == "Active").GetProperty("Name").GetString());
 
+        // A re-check too takes the cluster's secret.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Send(HttpMethod.Post, "api/Failover/ReCheck", new { ClusterSecret = "wrong" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await host.Send(HttpMethod.Post, "api/Failover/ReCheck", new { ClusterSecret = "s3cret" })).StatusCode);
+
         PeerTable.Clear();
         Decide(DateTime.UtcNow);
     }

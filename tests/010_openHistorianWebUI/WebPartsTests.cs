@@ -61,17 +61,20 @@ public class WebPartsTests(WebHostFixture host)
         {
             profiles.Add(new ExportProfile { ID = "1", Name = "First" });
             profiles.Add(new ExportProfile { ID = "2", Name = "Second/Copy" });
+            profiles.Add(new ExportProfile { ID = "3", Name = "Third" });
             return true;
         });
-        Assert.Equal(["First.json", "Second_Copy.json"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+        Assert.Equal(["First.json", "Second_Copy.json", "Third.json"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
 
+        // The deleted profile's file name goes to the profile renamed after it.
         await ExportProfileFileStore.MutateAsync<ExportProfile, bool>(folder, CancellationToken.None, profiles =>
         {
             profiles.Single(profile => profile.ID == "1").Name = "Renamed";
+            profiles.Single(profile => profile.ID == "3").Name = "Second/Copy";
             return profiles.RemoveAll(profile => profile.ID == "2") == 1;
         });
-        Assert.Equal(["Renamed.json"], Directory.GetFiles(folder).Select(Path.GetFileName));
-        Assert.Equal("1", Assert.Single(await ExportProfileFileStore.ReadProfilesAsync(folder, CancellationToken.None)).ID);
+        Assert.Equal(["Renamed.json", "Second_Copy.json"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+        Assert.Equal(["1", "3"], (await ExportProfileFileStore.ReadProfilesAsync(folder, CancellationToken.None)).Select(profile => profile.ID).Order());
     }
 
     [Fact]

@@ -69,7 +69,7 @@ internal static class ExportProfileFileStore
                             profiles.Add(deserializedProfile);
                         }
                     }
-                    catch
+                    catch (Exception ex) when (ex is not OperationCanceledException)
                     {
                         // Skip corrupted or unreadable files
                         continue;
@@ -78,7 +78,7 @@ internal static class ExportProfileFileStore
 
                 return profiles;
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 return new List<ExportProfile>();
             }
@@ -151,8 +151,8 @@ internal static class ExportProfileFileStore
 
                     if (!idStillExists)
                     {
-                        // Profile was deleted — remove the file
-                        if (File.Exists(oldPath))
+                        // Profile was deleted — remove the file, unless a renamed profile now has it
+                        if (File.Exists(oldPath) && !filesToKeep.Contains(oldPath))
                             File.Delete(oldPath);
 
                         continue;

@@ -76,8 +76,15 @@ public class FailoverController : ControllerBase
 
     // POST /api/Failover/ReCheck
     [HttpPost("ReCheck")]
-    public IActionResult ReCheck()
+    public IActionResult ReCheck(
+        [FromBody] FailoverModule.CheckRequest request)
     {
+        if (string.IsNullOrEmpty(request.ClusterSecret))
+            return BadRequest("Cluster secret is required.");
+
+        if (!SecretMatches(request.ClusterSecret))
+            return Unauthorized("Invalid cluster secret.");
+
         FailoverModule.TriggerReCheck();
         return Ok();
     }
