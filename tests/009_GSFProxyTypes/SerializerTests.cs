@@ -37,6 +37,23 @@ public class SerializerTests
         Assert.IsType<VoidDataType>(RoundTrip(new VoidDataType()));
     }
 
+    // Every type whose image starts with a count: the fixed-size arrays and the strings.
+    public static IEnumerable<object[]> CountPrefixedTypes() => typeof(RPCPackage).Assembly.GetTypes()
+        .Where(type => type.Name.EndsWith("ArrayDataType") && !type.Name.Contains("String"))
+        .Append(typeof(StringDataType)).Append(typeof(NullableStringDataType))
+        .Select(type => new object[] { type });
+
+    [Theory]
+    [MemberData(nameof(CountPrefixedTypes))]
+    public void ACountBeyondTheGivenLengthIsRefused(Type type)
+    {
+        // The buffer holds the whole image of two elements, but the given length ends a byte short.
+        ISerializableDataType value = (ISerializableDataType)Activator.CreateInstance(type)!;
+        value.DataValue = value.DataValue is null or string ? "ab" : Array.CreateInstance(value.DataValue.GetType().GetElementType()!, 2);
+        byte[] image = value.BinaryImage();
+        Assert.Throws<ArgumentOutOfRangeException>(() => value.ParseBinaryImage(image, 0, image.Length - 1));
+    }
+
     [Fact]
     public void AnExceptionPackageRethrowsAsItsTypeOrAsException()
     {

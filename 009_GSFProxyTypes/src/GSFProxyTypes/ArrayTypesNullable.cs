@@ -88,7 +88,7 @@ public class NullableUInt64ArrayDataType : ISerializableDataType, ISupportBinary
         // Dividing the remaining bytes by the element size, instead of multiplying count, keeps
         // the product below within int range. A negative count read from the prefix is rejected
         // here.
-        if (count < 0 || count > (buffer.Length - startIndex - FixedLength) / NullableUInt64DataType.FixedLength)
+        if (count < 0 || count > (length - FixedLength) / NullableUInt64DataType.FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length), "Insufficient bytes for NullableUInt64ArrayDataType element count.");
 
         int totalRequired = FixedLength + count * NullableUInt64DataType.FixedLength;
@@ -188,7 +188,7 @@ public class NullableSingleArrayDataType : ISerializableDataType, ISupportBinary
 
         // The division bound keeps count * element size from overflowing int. A negative count is
         // also rejected.
-        if (count < 0 || count > (buffer.Length - startIndex - FixedLength) / NullableSingleDataType.FixedLength)
+        if (count < 0 || count > (length - FixedLength) / NullableSingleDataType.FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length), "Insufficient bytes for NullableSingleArrayDataType element count.");
 
         // For example, three elements at 5 bytes each need 4 + 15 = 19 bytes.
@@ -281,7 +281,7 @@ public class NullableDoubleArrayDataType : ISerializableDataType, ISupportBinary
 
         // The division bound keeps count * element size from overflowing int. A negative count is
         // also rejected.
-        if (count < 0 || count > (buffer.Length - startIndex - FixedLength) / NullableDoubleDataType.FixedLength)
+        if (count < 0 || count > (length - FixedLength) / NullableDoubleDataType.FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length), "Insufficient bytes for NullableDoubleArrayDataType element count.");
 
         // For example, two elements at 9 bytes each need 4 + 18 = 22 bytes.
@@ -374,7 +374,7 @@ public class NullableDecimalArrayDataType : ISerializableDataType, ISupportBinar
 
         // The division bound keeps count * element size from overflowing int. A negative count is
         // also rejected.
-        if (count < 0 || count > (buffer.Length - startIndex - FixedLength) / NullableDecimalDataType.FixedLength)
+        if (count < 0 || count > (length - FixedLength) / NullableDecimalDataType.FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length), "Insufficient bytes for NullableDecimalArrayDataType element count.");
 
         // For example, two elements at 17 bytes each need 4 + 34 = 38 bytes.
@@ -467,7 +467,7 @@ public class NullableDateTimeArrayDataType : ISerializableDataType, ISupportBina
 
         // The division bound keeps count * element size from overflowing int. A negative count is
         // also rejected.
-        if (count < 0 || count > (buffer.Length - startIndex - FixedLength) / NullableDateTimeDataType.FixedLength)
+        if (count < 0 || count > (length - FixedLength) / NullableDateTimeDataType.FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length), "Insufficient bytes for NullableDateTimeArrayDataType element count.");
 
         // For example, four elements at 9 bytes each need 4 + 36 = 40 bytes.

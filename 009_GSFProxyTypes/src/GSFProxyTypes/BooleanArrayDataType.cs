@@ -80,8 +80,11 @@ public class BooleanArrayDataType : ISerializableDataType
         // Nonzero bytes read back as true, so only 0 and 1 are written but any value is tolerated.
         int totalLength = sizeof(int) + count;
 
-        // The size implied by the count is checked against the buffer before allocating, so a
-        // large count fails here instead of reading past the end.
+        // The count is bounded by the given length before allocating, so a count too large for it
+        // fails here even where the size above wrapped around.
+        if (count < 0 || count > length - sizeof(int))
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         bool[] result = new bool[count];

@@ -77,8 +77,11 @@ public class ByteArrayDataType : ISerializableDataType
         int count = buffer.ReadCount(startIndex);
         int totalLength = 4 + count;
 
-        // The size implied by the count is checked against the buffer before allocating or
-        // copying, so a large count fails here.
+        // The count is checked against the given length before allocating or copying, so a large
+        // count fails here.
+        if (count < 0 || count > length - 4)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         byte[] result = new byte[count];

@@ -84,8 +84,11 @@ public class CharArrayDataType : ISerializableDataType
         // Two bytes per char, e.g. a count of 5 covers 14 bytes including the prefix.
         int totalLength = 4 + (count * 2);
 
-        // The size implied by the count is checked against the buffer before allocating, so a
-        // large count fails here instead of reading past the end.
+        // The count is bounded by the given length before allocating, so a count too large for it
+        // fails here even where the size above wrapped around.
+        if (count < 0 || count > (length - 4) / 2)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         char[] result = new char[count];

@@ -78,8 +78,8 @@ public class DateTimeArrayDataType : ISerializableDataType, ISupportBinaryImage
 
         int itemCount = buffer.ReadCount(startIndex);
 
-        // Bounds the count by buffer bytes before allocating.
-        if (itemCount < 0 || itemCount > (buffer.Length - startIndex - FixedLength) / sizeof(long))
+        // Bounds the count by the given length before allocating.
+        if (itemCount < 0 || itemCount > (length - FixedLength) / sizeof(long))
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Example: a count of 5 needs 4 + 40 = 44 bytes.

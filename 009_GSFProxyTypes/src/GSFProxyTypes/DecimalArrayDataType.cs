@@ -85,9 +85,9 @@ public class DecimalArrayDataType : ISerializableDataType, ISupportBinaryImage
 
         int itemCount = buffer.ReadCount(startIndex);
 
-        // Bounds the count by buffer bytes before allocating, so a bad count throws instead of
+        // Bounds the count by the given length before allocating, so a bad count throws instead of
         // allocating.
-        if (itemCount < 0 || itemCount > (buffer.Length - startIndex - FixedLength) / sizeof(decimal))
+        if (itemCount < 0 || itemCount > (length - FixedLength) / sizeof(decimal))
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Example: a count of 3 needs 4 + 48 = 52 bytes.

@@ -78,9 +78,9 @@ public class DoubleArrayDataType : ISerializableDataType, ISupportBinaryImage
 
         int itemCount = buffer.ReadCount(startIndex);
 
-        // Bounds the count by the bytes left in the buffer, which guards both the allocation and
+        // Bounds the count by the given length, which guards both the allocation and
         // readLength against overflow.
-        if (itemCount < 0 || itemCount > (buffer.Length - startIndex - FixedLength) / sizeof(double))
+        if (itemCount < 0 || itemCount > (length - FixedLength) / sizeof(double))
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Example: a count of 4 needs 4 + 32 = 36 bytes.

@@ -84,8 +84,8 @@ public class NullableBooleanArrayDataType : ISerializableDataType, ISupportBinar
 
         int itemCount = buffer.ReadCount(startIndex);
 
-        // Bounds the count by buffer bytes at two per item before allocating.
-        if (itemCount < 0 || itemCount > (buffer.Length - startIndex - FixedLength) / 2)
+        // Bounds the count by the given length at two per item before allocating.
+        if (itemCount < 0 || itemCount > (length - FixedLength) / 2)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Example: a count of 3 needs 4 + 6 = 10 bytes.

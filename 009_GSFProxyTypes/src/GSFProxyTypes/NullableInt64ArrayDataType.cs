@@ -82,8 +82,8 @@ public class NullableInt64ArrayDataType : ISerializableDataType, ISupportBinaryI
 
         int itemCount = buffer.ReadCount(startIndex);
 
-        // Bounds the count by buffer bytes at nine per item before allocating.
-        if (itemCount < 0 || itemCount > (buffer.Length - startIndex - FixedLength) / 9)
+        // Bounds the count by the given length at nine per item before allocating.
+        if (itemCount < 0 || itemCount > (length - FixedLength) / 9)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Example: a count of 3 needs 4 + 27 = 31 bytes.

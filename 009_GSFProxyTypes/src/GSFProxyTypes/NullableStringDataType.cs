@@ -140,6 +140,9 @@ public class NullableStringDataType : ISerializableDataType
         // This is the same layout the writer uses: flag plus 4 plus the byte count. For example, a
         // prefix of 2 gives 7 bytes.
         int totalLength = FixedLength + 4 + stringLength;
+        if (stringLength > length - (FixedLength + 4))
+            throw new ArgumentOutOfRangeException(nameof(length), "Insufficient length for NullableStringDataType payload.");
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         // The decoder replaces invalid UTF-8 sequences with U+FFFD instead of throwing an

@@ -82,8 +82,8 @@ public class NullableUInt16ArrayDataType : ISerializableDataType, ISupportBinary
 
         int itemCount = buffer.ReadCount(startIndex);
 
-        // Bounds the count by buffer bytes at three per item before allocating.
-        if (itemCount < 0 || itemCount > (buffer.Length - startIndex - FixedLength) / 3)
+        // Bounds the count by the given length at three per item before allocating.
+        if (itemCount < 0 || itemCount > (length - FixedLength) / 3)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Example: a count of 5 needs 4 + 15 = 19 bytes.

@@ -82,8 +82,8 @@ public class NullableUInt32ArrayDataType : ISerializableDataType, ISupportBinary
 
         int itemCount = buffer.ReadCount(startIndex);
 
-        // Bounds the count by buffer bytes at five per item before allocating.
-        if (itemCount < 0 || itemCount > (buffer.Length - startIndex - FixedLength) / 5)
+        // Bounds the count by the given length at five per item before allocating.
+        if (itemCount < 0 || itemCount > (length - FixedLength) / 5)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Example: a count of 3 needs 4 + 15 = 19 bytes.

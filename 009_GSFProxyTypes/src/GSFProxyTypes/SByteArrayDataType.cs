@@ -82,8 +82,11 @@ public class SByteArrayDataType : ISerializableDataType
         // One byte per element, e.g. a count of 10 covers 14 bytes.
         int totalLength = 4 + count;
 
-        // The size implied by the count is checked against the buffer before allocating, so a
-        // large count fails here instead of reading past the end.
+        // The count is bounded by the given length before allocating, so a count too large for it
+        // fails here even where the size above wrapped around.
+        if (count < 0 || count > length - 4)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         sbyte[] result = new sbyte[count];

@@ -802,7 +802,10 @@ public class StringDataType : ISerializableDataType, ISupportBinaryImage
         }
 
         int totalLength = FixedLength + byteLength;
-        // The prefix-declared size is checked against the buffer before decoding.
+        // The prefix-declared size is checked against the given length before decoding.
+        if (byteLength > length - FixedLength)
+            throw new ArgumentOutOfRangeException(nameof(length), "Insufficient length for StringDataType payload.");
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         // Decode string from subsequent UTF-8 bytes

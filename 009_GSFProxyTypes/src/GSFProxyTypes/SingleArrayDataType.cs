@@ -78,9 +78,9 @@ public class SingleArrayDataType : ISerializableDataType, ISupportBinaryImage
 
         int itemCount = buffer.ReadCount(startIndex);
 
-        // The count is checked against bytes left in the buffer before any allocation, so a
+        // The count is checked against the given length before any allocation, so a
         // negative or oversized count throws instead of allocating.
-        if (itemCount < 0 || itemCount > (buffer.Length - startIndex - FixedLength) / sizeof(float))
+        if (itemCount < 0 || itemCount > (length - FixedLength) / sizeof(float))
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Example: a count of 3 needs 4 + 12 = 16 bytes.

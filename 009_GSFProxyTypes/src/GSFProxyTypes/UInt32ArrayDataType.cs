@@ -85,8 +85,11 @@ public class UInt32ArrayDataType : ISerializableDataType
         // Four bytes per element, e.g. a count of 5 covers 24 bytes including the prefix.
         int totalLength = 4 + (count * 4);
 
-        // The size implied by the count is checked against the buffer before allocating, so a
-        // large count fails here instead of reading past the end.
+        // The count is bounded by the given length before allocating, so a count too large for it
+        // fails here even where the size above wrapped around.
+        if (count < 0 || count > (length - 4) / 4)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         uint[] result = new uint[count];

@@ -82,9 +82,9 @@ public class UInt64ArrayDataType : ISerializableDataType, ISupportBinaryImage
 
         int itemCount = buffer.ReadCount(startIndex);
 
-        // Caps the count by bytes left in the whole buffer, not by length, so a negative or huge
+        // Caps the count by the given length, so a negative or huge
         // count cannot force a large allocation or an overflow in readLength.
-        if (itemCount < 0 || itemCount > (buffer.Length - startIndex - FixedLength) / sizeof(ulong))
+        if (itemCount < 0 || itemCount > (length - FixedLength) / sizeof(ulong))
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Example: a count of 2 needs 4 + 16 = 20 bytes.
