@@ -177,7 +177,12 @@ public abstract class STTPSubscriberProxyBase : sttp.DataSubscriber
         Task<RPCPackage> signalTask = m_signaler.WaitAsync(callID, tokenSource.Token);
 
         if (!SendRPCRequest(request))
+        {
+            // Cancelling removes the waiter; the source that the throw disposes would never time
+            // it out.
+            tokenSource.Cancel();
             throw new IOException("Failed to send RPC request to remote STTP subscriber.");
+        }
 
         // The token cancels this await when the timeout ends, so a reply that never comes ends the
         // call instead of hanging it.
