@@ -701,12 +701,12 @@ public class DEFEmailAdapter : FacileActionAdapterBase
                 var valuesByStation = GetSCADASortOrderByStation(events.Computation);
                 events.ScadaAnalysis.Rank = events.ScadaAnalysis.Rank
                     .OrderByDescending(s => Math.Abs(valuesByStation.TryGetValue(s.Substation, out var v) ? v : 0.0)).ToArray();
-                // Max throws if Rank is empty. A zero max would make div infinite.
-                double max = events.ScadaAnalysis.Rank.Take(scadaMaxRows).Select(r => Math.Max(r.MVARIndex, r.MWIndex)).Max();
+                double max = events.ScadaAnalysis.Rank.Take(scadaMaxRows).Select(r => Math.Max(r.MVARIndex, r.MWIndex)).DefaultIfEmpty().Max();
                 // The indexes are rescaled so that the largest index among the shown rows becomes
                 // 1. NormBase is scaled the other way to keep the absolute values. For example, if
-                // max is 0.5, div is 2, the indexes double and NormBase halves.
-                double div = 1 / max;
+                // max is 0.5, div is 2, the indexes double and NormBase halves. With no row or no
+                // index above 0 they stay as they are.
+                double div = max > 0 ? 1 / max : 1;
                 foreach (var r in events.ScadaAnalysis.Rank)
                 {
                     r.MWIndex *= div;

@@ -13,7 +13,8 @@ namespace Tests.SourceLocationReports;
 /// sending to an SMTP sink on loopback: MAIL gets a computation and a SCADA identification (the job); FULL also
 /// gets an identification and a visualization, so its oscillation is complete; CPSD gets an identification by
 /// CPSD alone, with MaxRows=0 and the SCADA table limited by CDEF; ORPHAN gets a SCADA identification of a
-/// computation that is not in EventDetails; DOWN sends to a port where no server listens.
+/// computation that is not in EventDetails; DOWN sends to a port where no server listens; EMPTY and ZERO get a SCADA
+/// identification with no ranked generator and with generators of no swing, their SCADA tables limited by CDEF.
 /// </summary>
 public sealed class MailRun : IDisposable
 {
@@ -30,7 +31,7 @@ public sealed class MailRun : IDisposable
         string Settings(string name, string alarms, int port) =>
             $"AlarmMeasurements={{{alarms}}}; From=osl@localhost; ToRecipients=ops@localhost; Subject={name}; SmtpServer=127.0.0.1:{port}; MaximumWaitTime=1; OutputDirectory={Path.Combine(Data.Folder, name)}; ";
 
-        foreach (string name in new[] { "MAIL", "FULL", "CPSD", "ORPHAN", "DOWN" })
+        foreach (string name in new[] { "MAIL", "FULL", "CPSD", "ORPHAN", "DOWN", "EMPTY", "ZERO" })
         {
             foreach (string alarm in new[] { "DEF", "SCADA", "ID", "VIS" })
                 Data.AddMeasurement($"{name}-{alarm}");
@@ -40,7 +41,12 @@ public sealed class MailRun : IDisposable
             if (name != "ORPHAN")
                 Data.RaiseAlarm($"{name}-DEF", computation);
 
-            Data.RaiseAlarm($"{name}-SCADA", Data.AddEvent(ScadaIdentification(computation)));
+            SCADAIdentificationDetails scada = ScadaIdentification(computation);
+            if (name == "EMPTY")
+                scada.Rank = [];
+            if (name == "ZERO")
+                Array.ForEach(scada.Rank!, rank => rank.MWIndex = rank.MVARIndex = 0.0);
+            Data.RaiseAlarm($"{name}-SCADA", Data.AddEvent(scada));
 
             if (name is "FULL" or "CPSD")
                 Data.RaiseAlarm($"{name}-ID", Data.AddEvent(Identification(computation, name == "FULL")));
@@ -54,8 +60,10 @@ public sealed class MailRun : IDisposable
         Data.AddAdapter("CustomActionAdapter", "CPSD", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("CPSD", "CPSD-DEF;CPSD-SCADA;CPSD-ID", m_server.Configuration.Port) + "MaxRows=0; SCADASignalSelection=CDEF");
         Data.AddAdapter("CustomActionAdapter", "ORPHAN", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("ORPHAN", "ORPHAN-SCADA", m_server.Configuration.Port));
         Data.AddAdapter("CustomActionAdapter", "DOWN", "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings("DOWN", "DOWN-DEF;DOWN-SCADA", closedPort) + "Retries=3");
+        foreach (string name in new[] { "EMPTY", "ZERO" })
+            Data.AddAdapter("CustomActionAdapter", name, "OscillationSourceLocationAdapters.DEFEmailAdapter", Settings(name, $"{name}-DEF;{name}-SCADA", m_server.Configuration.Port) + "SCADASignalSelection=CDEF");
 
-        Data.Run(log => log.Count(message => message.EndsWith("Email was sent successfully.")) == 3 && log.Contains("[DOWN] Failed to send email after 3 attempts. Giving up.") &&
+        Data.Run(log => log.Count(message => message.EndsWith("Email was sent successfully.")) == 5 && log.Contains("[DOWN] Failed to send email after 3 attempts. Giving up.") &&
             log.Any(message => message.StartsWith("[ORPHAN] Could not find computation details")));
 
         Mails = m_server.ReceivedEmail.Select(mail => MimeMessage.Load(new MemoryStream(Encoding.Latin1.GetBytes(mail.Data)))).ToArray();
@@ -150,6 +158,17 @@ public class DEFEmailTests(MailRun run) : IClassFixture<MailRun>
         Assert.Contains("CPSD method: Source: Area=A1", report);
         // Ordered by the CDEF value of the generators' stations: SUB1 (0.9) before SUB2 (-0.1).
         Assert.Contains("1,SUB1,G1,0.200,0.000" + Environment.NewLine + "2,SUB2,G2,1.000,0.500", report);
+    }
+
+    [Theory]
+    [InlineData("EMPTY", "No,Station,Unit,MW_index,MVAR_index")]
+    [InlineData("ZERO", "1,SUB1,G1,0.000,0.000")]
+    public void ASCADARankingWithoutSwingsIsReportedWhenLimitedByCDEF(string name, string row)
+    {
+        string report = MailRun.Text(run.Mail(name).Attachments.Single(attachment => ((MimePart)attachment).FileName.StartsWith("Report")));
+
+        Assert.Contains(row, report);
+        Assert.DoesNotContain("NaN", report);
     }
 
     [Fact]

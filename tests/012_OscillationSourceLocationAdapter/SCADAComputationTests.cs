@@ -120,6 +120,23 @@ public class SCADAComputationTests(ScadaRun run) : IClassFixture<ScadaRun>
     }
 
     [Fact]
+    public void TheClassificationFileIsReadWithItsDecimalPointInAnyCulture()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+
+        try
+        {
+            (_, Matrix<double> values) = DELabel.LoadFromClassificationFile(Path.Combine(run.Data.Folder, "classification.csv"));
+            Assert.Equal([0.9, -0.1], values[0]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void AMissingMappingFileKeepsTheAdapterOut()
     {
         Assert.Contains(run.Data.Log, message => message.StartsWith("[SCADA_NOMAP] Initialization failed: SCADA mapping file") && message.Contains("none.csv"));

@@ -1,4 +1,5 @@
 using Gemstone.Numeric;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -48,9 +49,10 @@ public class DELabel
                     continue;
 
                 string[] rows = row.Split(",");
-                // Columns 5+numDEs onward are parsed as DE values. A non-numeric cell throws
-                // FormatException, and rows of different length give a ragged matrix input.
-                DEMatrix.Add(rows.Skip(5+numDEs).Select(double.Parse).ToArray());
+                // Columns 5+numDEs onward are parsed as DE values, with a point as decimal
+                // separator. A non-numeric cell throws FormatException, and rows of different
+                // length give a ragged matrix input.
+                DEMatrix.Add(rows.Skip(5+numDEs).Select(value => double.Parse(value, CultureInfo.InvariantCulture)).ToArray());
                 // The leading column is skipped. The next 4+numDEs fields become Enabled, Area,
                 // SourceSubstation, SourceGenerator and the labels.
                 labels.Add(new DELabel(rows.Skip(1).Take(4+numDEs).ToArray()));

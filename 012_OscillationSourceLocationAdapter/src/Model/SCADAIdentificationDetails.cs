@@ -38,8 +38,8 @@ public static class SCADAIdentificationDetailsExtensions
         if (details.Rank != null)
         {
             // The ranking family with the larger top index decides which index is scaled by
-            // NormBase for the cut-off. An empty Rank array makes Max throw.
-            bool byMW = details.Rank.Max(m => m.MWIndex) > details.Rank.Max(m => m.MVARIndex);
+            // NormBase for the cut-off. An empty Rank array prints the header alone.
+            bool byMW = details.Rank.Select(m => m.MWIndex).DefaultIfEmpty().Max() > details.Rank.Select(m => m.MVARIndex).DefaultIfEmpty().Max();
             output.AppendLine("No,Station,Unit,MW_index,MVAR_index");
 
             int line = 0;
