@@ -2202,7 +2202,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
                 double[] temp2 = new double[tempy.Length - 1];
                 double t2 = Math.Pow(4, nn - temp2.Length) - 1;   // 3 for 1st pass, 15 for 2nd, smallest pass is nn=2 so 15 is highest number here
                 for (int i = 0; i < temp2.Length; i++)
-                    temp2[i] = tempy[i] + (tempy[i + 1] - tempy[i]) / t2;    // Eq 6.3.8
+                    temp2[i] = tempy[i] + (tempy[i] - tempy[i + 1]) / t2;    // Eq 6.3.8
                 tempy = temp2;
             }
 

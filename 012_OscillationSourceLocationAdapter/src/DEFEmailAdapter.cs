@@ -483,11 +483,13 @@ public class DEFEmailAdapter : FacileActionAdapterBase
 
             // The lock and the Processed check stop a race with QueueMeasurementsForProcessing.
             // That method may already have marked this item complete and enqueued it, and without
-            // the check the email would be sent twice.
+            // the check the email would be sent twice. Marking it here stops a later row from
+            // completing and enqueuing it again.
             lock (item)
             {
                 if (!item.Processed)
                 {
+                    item.Processed = true;
                     m_processQueue.Enqueue(item);
                     m_createMessage.RunAsync(); // Trigger the email sender
                 }
@@ -733,13 +735,13 @@ public class DEFEmailAdapter : FacileActionAdapterBase
             if (!Directory.Exists(OutputDirectory)) Directory.CreateDirectory(OutputDirectory);
             sw = new StreamWriter(reportPath);
             sw.Write(content.ToString());
-            // The writer is closed here on success only. On an exception it is left to the
-            // finalizer.
+            // The writer is closed here on success and disposed in the catch on an exception.
             sw.Close();
             OnStatusMessage(MessageLevel.Info, "Report content:\r\n" + content.ToString());
             return reportPath;
         }catch (Exception ex)
         {
+            sw?.Dispose();
             OnStatusMessage(MessageLevel.Warning, "Could not write report file " + reportPath + ": " + ex.Message);
             return string.Empty;
         }
@@ -1014,9 +1016,8 @@ public class DEFEmailAdapter : FacileActionAdapterBase
 
         status.AppendFormat("Currently waiting to process: {0} events", m_idleQueue.Count);
         status.AppendFormat("Currently processing: {0} events", m_processQueue.Count);
-        // The latest ProcessBy in the idle queue is printed as raw ticks through a DateTime-style
-        // format string.
-        status.AppendFormat("Next event will be processed at: {0}", m_idleQueue.ToArray()?.MaxBy(item => item.ProcessBy)?.ProcessBy.ToString("HH:mm:ss.ffff") ?? "N/A");
+        // The earliest ProcessBy in the idle queue is the next deadline.
+        status.AppendFormat("Next event will be processed at: {0}", m_idleQueue.ToArray()?.MinBy(item => item.ProcessBy)?.ProcessBy.ToString("HH:mm:ss.ffff") ?? "N/A");
         return status.ToString().TruncateRight(maxLength);
     }
     public override void QueueMeasurementsForProcessing(IEnumerable<IMeasurement> measurements)
@@ -1040,13 +1041,14 @@ public class DEFEmailAdapter : FacileActionAdapterBase
                         {
                             lock (oldItem)
                             {
+                                // A row of an event already processed is dropped, not queued anew.
+                                foundInQueue = true;
+
                                 if (oldItem.Processed)
                                 {
                                     OnStatusMessage(MessageLevel.Warning, $"Event {alarm.AlarmID} has already been processed.");
                                     break;
                                 }
-
-                                foundInQueue = true;
 
                                 // The merge only fills fields that are still null. A field that is
                                 // already set is never overwritten by a later row.

@@ -174,7 +174,7 @@ namespace OscillationSourceLocationAdapters
                     if (!Directory.Exists(OutputDirectory))
                         Directory.CreateDirectory(OutputDirectory);
 
-                    StreamWriter output = new StreamWriter(outputFile);
+                    using StreamWriter output = new StreamWriter(outputFile);
                     output.Write(FormAlarmMessage(oscillation, computation, identification, oscEnd));
                     output.Close();
                 }
@@ -277,7 +277,7 @@ namespace OscillationSourceLocationAdapters
                     return;
                 }
 
-                Process process = Process.Start(PowershellAction)!;
+                using Process process = Process.Start(PowershellAction)!;
                 process.WaitForExit();
             }
             catch (Exception ex)
