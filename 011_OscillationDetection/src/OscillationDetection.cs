@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -390,7 +391,7 @@ namespace OscillationDetection
             // When no sub-band magnitudes are given, a single P,Q pair is built from the default
             // thresholds.
             if(string.IsNullOrWhiteSpace(SubBandOscillationMagnitudeThreshold))
-                SubBandOscillationMagnitudeThreshold = $"{OscillationMagnitudeThresholdP},{OscillationMagnitudeThresholdQ}";
+                SubBandOscillationMagnitudeThreshold = FormattableString.Invariant($"{OscillationMagnitudeThresholdP},{OscillationMagnitudeThresholdQ}");
             // When the whole setting is empty, the literal 120 is used. Bands that are only
             // missing an entry use OscillationDurationThreshold instead.
             if(string.IsNullOrWhiteSpace(SubBandOscillationDurationThreshold))
@@ -423,19 +424,19 @@ namespace OscillationDetection
                 if (i < magnitudes.Length)
                     magnitudeThreshold = magnitudes[i].Split(",");
                 else
-                    magnitudeThreshold = new[] { OscillationMagnitudeThresholdP.ToString(), OscillationMagnitudeThresholdQ.ToString() }; // Use defaults
+                    magnitudeThreshold = new[] { OscillationMagnitudeThresholdP.ToString(CultureInfo.InvariantCulture), OscillationMagnitudeThresholdQ.ToString(CultureInfo.InvariantCulture) }; // Use defaults
 
                 string durationThreshold;
                 if (i < durations.Length)
                     durationThreshold = durations[i];
                 else
-                    durationThreshold = OscillationDurationThreshold.ToString(); // Use default
+                    durationThreshold = OscillationDurationThreshold.ToString(CultureInfo.InvariantCulture); // Use default
 
                 // A malformed pair is replaced in full by the defaults, not just the bad half.
                 if(magnitudeThreshold.Length != 2)
                 {
                     OnStatusMessage(MessageLevel.Error, $"Invalid magnitude threshold format for sub-band {i + 1} magnitude thresholds. Expected format: p,q");
-                    magnitudeThreshold = new[] { OscillationMagnitudeThresholdP.ToString(), OscillationMagnitudeThresholdQ.ToString() };
+                    magnitudeThreshold = new[] { OscillationMagnitudeThresholdP.ToString(CultureInfo.InvariantCulture), OscillationMagnitudeThresholdQ.ToString(CultureInfo.InvariantCulture) };
                 }
 
                 frequency = subBands[i].Split(",");
@@ -448,27 +449,27 @@ namespace OscillationDetection
                 double freqLow, freqHig, magP, magQ, duration;
                 // Each field that fails to parse falls back on its own, so one bad value does not
                 // discard the rest of the band.
-                if (!double.TryParse(frequency[0], out freqLow))
+                if (!double.TryParse(frequency[0], CultureInfo.InvariantCulture, out freqLow))
                 {
                     OnStatusMessage(MessageLevel.Error, $"Invalid sub-band {i + 1} parameter frequency 1 unable to parse \"{frequency[0]}\".");
                     freqLow = 0.2;
                 }
-                if (!double.TryParse(frequency[1], out freqHig))
+                if (!double.TryParse(frequency[1], CultureInfo.InvariantCulture, out freqHig))
                 {
                     OnStatusMessage(MessageLevel.Error, $"Invalid sub-band {i + 1} parameter frequency 2 unable to parse \"{frequency[1]}\".");
                     freqHig = 15.0;
                 }
-                if (!double.TryParse(magnitudeThreshold[0], out magP))
+                if (!double.TryParse(magnitudeThreshold[0], CultureInfo.InvariantCulture, out magP))
                 {
                     OnStatusMessage(MessageLevel.Error, $"Invalid sub-band {i + 1} parameter P magnitude threshold unable to parse \"{magnitudeThreshold[0]}\".");
                     magP = OscillationMagnitudeThresholdP;
                 }
-                if (!double.TryParse(magnitudeThreshold[1], out magQ))
+                if (!double.TryParse(magnitudeThreshold[1], CultureInfo.InvariantCulture, out magQ))
                 {
                     OnStatusMessage(MessageLevel.Error, $"Invalid sub-band {i + 1} parameter Q magnitude threshold unable to parse \"{magnitudeThreshold[1]}\".");
                     magQ = OscillationMagnitudeThresholdQ;
                 }
-                if (!double.TryParse(durationThreshold, out duration))
+                if (!double.TryParse(durationThreshold, CultureInfo.InvariantCulture, out duration))
                 {
                     OnStatusMessage(MessageLevel.Error, $"Invalid sub-band {i + 1} parameter duration threshold unable to parse \"{durationThreshold}\".");
                     duration = OscillationDurationThreshold;
@@ -521,7 +522,7 @@ namespace OscillationDetection
                     {
                         // A ratio that fails to parse becomes 1.0, so the band's positions stay
                         // aligned.
-                        if (double.TryParse(s1[i], out var ret))
+                        if (double.TryParse(s1[i], CultureInfo.InvariantCulture, out var ret))
                             v.Add(ret);
                         else
                             v.Add(1.0);

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using Gemstone.Data;
 using Gemstone.Diagnostics;
 using Gemstone.Timeseries;
@@ -207,5 +208,34 @@ public class OscillationRuleTests
         // Without the reset the oscillation would start at 10 s + 12.5 s; after it, the detectors start over at 27 s.
         AlarmMeasurement start = alarms.First(alarm => alarm.Value == 1.0);
         Assert.True(((DateTime)start.AlarmTimestamp - OscillationData.Start).TotalSeconds >= 27 + 12.5 - 1, $"Start {(DateTime)start.AlarmTimestamp:HH:mm:ss.fff}");
+    }
+
+    [Fact]
+    public void SettingsAndReportKeepTheirDecimalPointUnderACommaCulture()
+    {
+        using OscillationData data = new(1);
+        DataSet source = data.LoadDataSource();
+        string reports = Path.Combine(data.Folder, "reports");
+        List<string> messages = [];
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+
+        try
+        {
+            ProbeDetection detector = data.CreateDetector<ProbeDetection>(source, Band + $"ReportFolder={reports}", messages);
+            foreach (IMeasurement[] frame in data.Frames(source, 50, (_, time) => OscillationData.Sine(time, 5, 0.8, 10, 1000)))
+                detector.QueueMeasurementsForProcessing(frame);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        // The band and duration are read with their decimal point; the charts' script, time series and spectrum, writes its numbers with one.
+        Assert.Contains("Info: Sub-band 1: 0,2Hz to 3Hz with thresholds duration: 12,5,P: 2, Q: 2", messages);
+        string report = File.ReadAllText(Assert.Single(Directory.GetFiles(reports)));
+        Assert.Matches(@"\{x:'2024-01-01 00:00:\d\d\.\d{3}', y:-?\d+\.\d{8} \}", report);
+        Assert.Matches(@"\{x:'\d+\.\d{8}', y:\d+\.\d{8} \}", report);
+        Assert.DoesNotMatch(@"\d,\d{8}", report);
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace OscillationDetection.ComLib
@@ -70,7 +71,7 @@ namespace OscillationDetection.ComLib
                     var v = series.Item2(p);
                     if (t.CompareTo(StartTime) < 0)
                         continue;
-                    dataVariableDeclaration.AppendLine($"{{x:'{t.ToString("yyyy-MM-dd HH:mm:ss.fff")}', y:{v.ToString("F8")} }},");
+                    dataVariableDeclaration.AppendLine($"{{x:'{t.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)}', y:{v.ToString("F8", CultureInfo.InvariantCulture)} }},");
                     if (MaxTime < t) MaxTime = t;
                     if (MinTime > t) MinTime = t;
                 }
@@ -84,7 +85,7 @@ namespace OscillationDetection.ComLib
             var chartObjDeclaration = GetNextVariableName();
             var chartObjScript = $"const {chartObjDeclaration} =" +
                 $"{{type:'scatter',data:{datasetsSetupVariableName}," +
-                $"options:{{scales:{{x:{{type:'time',time:{{displayFormats: {{ second: 'HH:mm:ss',minute:'HH:mm',hour:'YYYY-MM-DD HH:mm',day:'YYYY-MM-DD' }},tooltipFormat:'YYYY-MM-DD HH:mm:ss.sss'}},title: {{display:true,text: 'Time ({MinTime.ToString("yyyy-MM-dd")})'}} }},y: {{title: {{display: true,text: '{yLabelPlace}' }} }} }}  }}  }};";
+                $"options:{{scales:{{x:{{type:'time',time:{{displayFormats: {{ second: 'HH:mm:ss',minute:'HH:mm',hour:'YYYY-MM-DD HH:mm',day:'YYYY-MM-DD' }},tooltipFormat:'YYYY-MM-DD HH:mm:ss.SSS'}},title: {{display:true,text: 'Time ({MinTime.ToString("yyyy-MM-dd")})'}} }},y: {{title: {{display: true,text: '{yLabelPlace}' }} }} }}  }}  }};";
 
 
             var htmlObjDeclaration = GetNextVariableName();
@@ -120,7 +121,7 @@ namespace OscillationDetection.ComLib
                 {
                     var x = p.x;
                     var y = p.y;
-                    dataVariableDeclaration.AppendLine($"{{x:'{x.ToString("F8")}', y:{y.ToString("F8")} }},");
+                    dataVariableDeclaration.AppendLine($"{{x:'{x.ToString("F8", CultureInfo.InvariantCulture)}', y:{y.ToString("F8", CultureInfo.InvariantCulture)} }},");
                 }
                 dataVariableDeclaration.AppendLine("];");
                 datasetsSetup.AppendLine($"{{label:'{DataName}',data:{seriesVariableName},borderColor:'{GetNextColorString()}',pointRadius:0, showLine:true,borderWidth:1}},");
