@@ -362,7 +362,8 @@ namespace OscillationDetection
             // is missing or too short.
             PhasorThresholdRatio = GetPhasorThresholdRatio(SpecificPhasorThresholdRatio);
 
-            // Create a detector for each sub-band
+            // Create a detector for each sub-band, in place of those of an earlier initialization
+            m_subBandDetectors.Clear();
             foreach ((double BandLow, double BandHigh, double MagnitudeThresholdP, double MagnitudeThresholdQ, double DurationThreshold) in parameters)
             {
                 // The missing-data limit is given in frames, rounded up. At 30 fps with 15 s this

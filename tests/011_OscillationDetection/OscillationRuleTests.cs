@@ -238,4 +238,20 @@ public class OscillationRuleTests
         Assert.Matches(@"\{x:'\d+\.\d{8}', y:\d+\.\d{8} \}", report);
         Assert.DoesNotMatch(@"\d,\d{8}", report);
     }
+
+    [Fact]
+    public void ASecondInitializeDetectsEachBandOnce()
+    {
+        using OscillationData data = new(1);
+        DataSet source = data.LoadDataSource();
+        List<AlarmMeasurement> alarms = [];
+        ProbeDetection detector = data.CreateDetector<ProbeDetection>(source, Band, alarms: alarms);
+        // Initialized again, as on a configuration reload.
+        detector.Initialize();
+
+        foreach (IMeasurement[] frame in data.Frames(source, 50, (_, time) => OscillationData.Sine(time, 5, 0.8, 10, 1000)))
+            detector.QueueMeasurementsForProcessing(frame);
+
+        Assert.Single(alarms, alarm => alarm.Value == 1.0);
+    }
 }
