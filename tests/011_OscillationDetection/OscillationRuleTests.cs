@@ -5,6 +5,7 @@ using Gemstone.Diagnostics;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
 using OscillationDetection;
+using OscillationDetection.ComLib;
 using Measurement = Gemstone.Timeseries.Measurement;
 
 namespace Tests.Oscillation;
@@ -253,5 +254,24 @@ public class OscillationRuleTests
             detector.QueueMeasurementsForProcessing(frame);
 
         Assert.Single(alarms, alarm => alarm.Value == 1.0);
+    }
+
+    [Fact]
+    public void BuffersKeepTheirItemsOnLatePushesAndOnPushesFromSeveralThreads()
+    {
+        // A sample older than the newest is rejected without taking the window's entries with it.
+        USlideWindowForMax<TimeStampedValue> window = new(30, 10, (a, b) => a > b, item => item.Value);
+        window.Push(new TimeStampedValue(OscillationData.Start.AddSeconds(1), 5));
+        window.Push(new TimeStampedValue(OscillationData.Start.AddSeconds(2), 3));
+        Assert.False(window.Push(new TimeStampedValue(OscillationData.Start, 9)));
+        Assert.Equal((2, 5.0), (window.Count, window.MaxValue));
+
+        // Pushes of four threads racing across the queue's resizes all land.
+        for (int round = 0; round < 5; round++)
+        {
+            UQueue<int> queue = new();
+            Task.WaitAll(Enumerable.Range(0, 4).Select(t => Task.Factory.StartNew(() => { for (int i = t; i < 400000; i += 4) queue.Push(i); }, TaskCreationOptions.LongRunning)).ToArray());
+            Assert.Equal(Enumerable.Range(0, 400000), queue.Order());
+        }
     }
 }

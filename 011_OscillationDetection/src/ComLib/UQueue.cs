@@ -28,6 +28,11 @@ public class UQueue<T>: IEnumerable<T> {
     private int m_dataCap;
 
     /// <summary>
+    /// Guards Push; it outlives the lists that Resize puts in place of m_data.
+    /// </summary>
+    private readonly Lock m_pushLock = new();
+
+    /// <summary>
     /// Starting position of the logical data in "data".
     /// </summary>
     int m_tailIndex;
@@ -152,9 +157,10 @@ public class UQueue<T>: IEnumerable<T> {
     /// <param name="oneItem">One item to push</param>
     /// <returns>Returns true if successful</returns>
     public virtual bool Push(T oneItem) {
-        lock (m_data) {
+        lock (m_pushLock) {
             // Resize runs first so the slot written below is free. It grows when at most one slot
-            // is free, so after a push at least one slot stays empty.
+            // is free, so after a push at least one slot stays empty (but after the first push
+            // into a queue made with capacity 0).
             Resize();
             // The new item goes just past the head. With capacity 7, tail 5 and count 3, it lands
             // at (5+3)%7 = 1.
@@ -221,15 +227,14 @@ public class UQueue<T>: IEnumerable<T> {
                 var newData = new List<T>(m_dataCap*2+1);
                 newData.AddRange(this);
                 // This pads with defaults. With capacity 7 and count 6, it adds 9 defaults to 6
-                // items, giving 15 elements while m_dataCap becomes 14. Indexing only uses the
-                // first m_dataCap slots.
+                // items, giving 15 elements, and m_dataCap becomes 15 (1 from a capacity of 0).
                 for(int i = m_dataCap*2-newData.Count;i >= 0; i--)
                     newData.Add(default(T));
                 // The copy starts with the tail item, so the tail now sits at index 0.
                 m_tailIndex = 0;
                 m_data.Clear();
                 m_data = newData;
-                m_dataCap *= 2;
+                m_dataCap = m_dataCap * 2 + 1;
             }
     }
 

@@ -20,7 +20,8 @@ public class USlideWindowForMax<T> : UTimeSeriesBuffer<T> where T : TimeStamped
 
     public override bool Push(T item)
     {
-        while (Count > 0 && m_compareHandler(m_getValueHandler(item), m_getValueHandler(Head))) PopHead();
+        // A sample older than Head pops nothing: the base push rejects it.
+        while (Count > 0 && item.TimeStamp.CompareTo(Head.TimeStamp) >= 0 && m_compareHandler(m_getValueHandler(item), m_getValueHandler(Head))) PopHead();
         return base.Push(item);
     }
 
