@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Reflection;
-using openHistorian.Model;
-using Gemstone.Data;
-using Gemstone.Data.Model;
 using Gemstone.Expressions.Evaluator;
 namespace Evaluator21F2F0995843C28273CBFE02B2E15E790A5FC826CFF6EAE1CD2907D7CE6ADA60
 {

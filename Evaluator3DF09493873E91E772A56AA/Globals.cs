@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using GrafanaAdapters.Model.Database;
-using Gemstone.Data.Model;
-using Gemstone.Data;
 
 // ReSharper disable once CheckNamespace
 namespace Evaluator3DF09493873E91E772A56AAA120F4344AEAB239019A2EC882422CBB3697C4506;

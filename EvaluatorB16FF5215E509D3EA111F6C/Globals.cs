@@ -1,17 +1,11 @@
 using Gemstone.Data;
 using Gemstone.Data.Model;
 using Gemstone.Expressions.Evaluator;
-using Gemstone.Timeseries;
 using Gemstone.Timeseries.Model;
-using openHistorian.Adapters;
 using openHistorian.Model;
 using System;
 namespace EvaluatorB16FF5215E509D3EA111F6CBE5696AC857EC84A9924D77BAEB6996D59E936E35
 {
-    using System;
-    using System.Reflection;
-    
-    
     public class Globals
     {
         

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Dynamic;
-using System.Linq.Expressions;
 using System.Reflection;
-using AdoDataConnection = Gemstone.Data.AdoDataConnection;
 
 namespace EvaluatorC1C82695F0286FFEFE775770C27B51C90D97CA35AF458B0658B8AC4E719D6CEB
 {

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Reflection;
 using Gemstone.Data;
 using Gemstone.Data.Model;
 using Gemstone.Expressions.Evaluator;
-using Gemstone.Timeseries;
 using Gemstone.Timeseries.Model;
 
 namespace EvaluatorF01440C62892DD0077F37B97C9031630F36FD1227ADE661A2DBB1D424C8EB9D1
