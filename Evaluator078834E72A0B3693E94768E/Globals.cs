@@ -28,7 +28,7 @@ namespace Evaluator078834E72A0B3693E94768EF8BE85E5123294A582A1F3D0A7A47BEB85FB95
         {
             // The runtime type is used, not Globals itself, so fields declared on a derived type
             // can be found by name and set.
-            System.Type t = base.GetType();
+            System.Type t = GetType();
 
             // Each copied property or field name must match a public field on this type; otherwise
             // GetField returns null and SetValue throws.

@@ -41,7 +41,7 @@ namespace EvaluatorB16FF5215E509D3EA111F6CBE5696AC857EC84A9924D77BAEB6996D59E936
         
         private void UpdateFields(object instance)
         {
-            Type type = this.GetType();
+            Type type = GetType();
             foreach (System.Reflection.PropertyInfo _instanceProperty in _instanceProperties)
             {
                 // Each property is copied into the field of this class with the same name, so
@@ -55,7 +55,7 @@ namespace EvaluatorB16FF5215E509D3EA111F6CBE5696AC857EC84A9924D77BAEB6996D59E936
             }
             // Context variables are copied only when the instance supports them, so otherwise
             // fields named in _instanceVariables keep their previous values.
-            if ((instance is ISupportContextVariables variables))
+            if (instance is ISupportContextVariables variables)
             {
                 System.Collections.Generic.Dictionary<string, object> variableLookup = variables.Variables;
                 foreach (string _instanceVariable in _instanceVariables)
