@@ -28,28 +28,28 @@ namespace Evaluator078834E72A0B3693E94768EF8BE85E5123294A582A1F3D0A7A47BEB85FB95
         {
             // The runtime type is used, not Globals itself, so fields declared on a derived type
             // can be found by name and set.
-            System.Type t = GetType();
+            System.Type type = GetType();
 
             // Each copied property or field name must match a public field on this type; otherwise
             // GetField returns null and SetValue throws.
             foreach (System.Reflection.PropertyInfo property in _instanceProperties)
-                t.GetField(property.Name).SetValue(this, property.GetValue(instance));
+                type.GetField(property.Name).SetValue(this, property.GetValue(instance));
 
             foreach (System.Reflection.FieldInfo field in _instanceFields)
-                t.GetField(field.Name).SetValue(this, field.GetValue(instance));
+                type.GetField(field.Name).SetValue(this, field.GetValue(instance));
 
             // Context variables are copied only when the instance supports them; otherwise only
             // properties and fields are refreshed.
-            if (!(instance is Gemstone.Expressions.Evaluator.ISupportContextVariables supportsVariables))
+            if (!(instance is Gemstone.Expressions.Evaluator.ISupportContextVariables context))
                 return;
 
-            System.Collections.Generic.Dictionary<string, object> variables = supportsVariables.Variables;
+            System.Collections.Generic.Dictionary<string, object> variables = context.Variables;
 
             foreach (string name in _instanceVariables)
             {
                 // Variables absent from the dictionary keep the value from the previous call.
                 if (variables.TryGetValue(name, out object value))
-                    t.GetField(name).SetValue(this, value);
+                    type.GetField(name).SetValue(this, value);
             }
         }
     }

@@ -45,15 +45,15 @@ namespace Evaluator21F2F0995843C28273CBFE02B2E15E790A5FC826CFF6EAE1CD2907D7CE6AD
 
             // Records without context variables get only property and field values. A variable
             // missing from the record's dictionary keeps its value from the previous run.
-            if (instance is not ISupportContextVariables supportContextVariables)
+            if (instance is not ISupportContextVariables context)
                 return;
 
-            Dictionary<string, object?> contextVariables = supportContextVariables.Variables;
+            Dictionary<string, object?> variables = context.Variables;
 
-            foreach (string variable in _instanceVariables)
+            foreach (string name in _instanceVariables)
             {
-                if (contextVariables.TryGetValue(variable, out object? contextValue))
-                    type.GetField(variable).SetValue(this, contextValue);
+                if (variables.TryGetValue(name, out object? value))
+                    type.GetField(name).SetValue(this, value);
             }
         }
     }

@@ -37,15 +37,15 @@ namespace Evaluator3BE2527E0CDA1636BFA2CC4E89AEFD3CD5A54A5683636D33EFD4D5D68D291
 
         private void UpdateFields(object instance)
         {
-            Type instanceType = GetType();
+            Type type = GetType();
 
             // Each property and field name must match a public field on this class, or GetField
             // returns null and SetValue throws; the arrays are read as set and must not be null.
             foreach (PropertyInfo property in _instanceProperties)
-                instanceType.GetField(property.Name).SetValue(this, property.GetValue(instance));
+                type.GetField(property.Name).SetValue(this, property.GetValue(instance));
 
             foreach (FieldInfo field in _instanceFields)
-                instanceType.GetField(field.Name).SetValue(this, field.GetValue(instance));
+                type.GetField(field.Name).SetValue(this, field.GetValue(instance));
 
             // Context variables are copied only when the instance supports them; otherwise the
             // variable fields keep their previous values.
@@ -54,12 +54,12 @@ namespace Evaluator3BE2527E0CDA1636BFA2CC4E89AEFD3CD5A54A5683636D33EFD4D5D68D291
             
             Dictionary<string, object> variables = context.Variables;
             
-            foreach (string variable in _instanceVariables)
+            foreach (string name in _instanceVariables)
             {
                 // A variable missing from the dictionary is skipped, leaving its field unchanged
                 // from the prior call.
-                if (variables.TryGetValue(variable, out object value))
-                    instanceType.GetField(variable).SetValue(this, value);
+                if (variables.TryGetValue(name, out object value))
+                    type.GetField(name).SetValue(this, value);
             }
         }
     }

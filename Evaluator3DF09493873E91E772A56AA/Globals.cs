@@ -29,31 +29,31 @@ public class Globals
 
     private void UpdateFields(object instance)
     {
-        Type globalsType = GetType();
+        Type type = GetType();
 
         // Slots are matched by member name. A name with no public field of that name on this type
         // is skipped through the null check, not reported.
         foreach (PropertyInfo property in _instanceProperties)
-            globalsType.GetField(property.Name)?.SetValue(this, property.GetValue(instance));
+            type.GetField(property.Name)?.SetValue(this, property.GetValue(instance));
 
         // Fields are copied after properties, and variables last, so a later source overwrites an
         // earlier one with the same name.
         foreach (FieldInfo field in _instanceFields)
-            globalsType.GetField(field.Name)?.SetValue(this, field.GetValue(instance));
+            type.GetField(field.Name)?.SetValue(this, field.GetValue(instance));
 
         // Instances without context variables still get their properties and fields copied; only
         // the variable step is skipped.
-        if (instance is not Gemstone.Expressions.Evaluator.ISupportContextVariables contextVariables)
+        if (instance is not Gemstone.Expressions.Evaluator.ISupportContextVariables context)
             return;
 
-        Dictionary<string, object> variables = contextVariables.Variables;
+        Dictionary<string, object> variables = context.Variables;
 
         foreach (string name in _instanceVariables)
         {
             // A name missing from Variables keeps whatever value the previous record left in its
             // slot, so stale values can carry over.
             if (variables.TryGetValue(name, out object value))
-                globalsType.GetField(name)?.SetValue(this, value);
+                type.GetField(name)?.SetValue(this, value);
         }
     }
 }

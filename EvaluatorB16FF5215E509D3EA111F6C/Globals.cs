@@ -42,29 +42,29 @@ namespace EvaluatorB16FF5215E509D3EA111F6CBE5696AC857EC84A9924D77BAEB6996D59E936
         private void UpdateFields(object instance)
         {
             Type type = GetType();
-            foreach (System.Reflection.PropertyInfo _instanceProperty in _instanceProperties)
+            foreach (System.Reflection.PropertyInfo property in _instanceProperties)
             {
                 // Each property is copied into the field of this class with the same name, so
                 // every entry in _instanceProperties needs a matching public field here; if one is
                 // missing, GetField returns null and SetValue throws.
-                type.GetField(_instanceProperty.Name).SetValue(this, _instanceProperty.GetValue(instance));
+                type.GetField(property.Name).SetValue(this, property.GetValue(instance));
             }
-            foreach (System.Reflection.FieldInfo _instanceField in _instanceFields)
+            foreach (System.Reflection.FieldInfo field in _instanceFields)
             {
-                type.GetField(_instanceField.Name).SetValue(this, _instanceField.GetValue(instance));
+                type.GetField(field.Name).SetValue(this, field.GetValue(instance));
             }
             // Context variables are copied only when the instance supports them, so otherwise
             // fields named in _instanceVariables keep their previous values.
-            if (instance is ISupportContextVariables variables)
+            if (instance is ISupportContextVariables context)
             {
-                System.Collections.Generic.Dictionary<string, object> variableLookup = variables.Variables;
-                foreach (string _instanceVariable in _instanceVariables)
+                System.Collections.Generic.Dictionary<string, object> variables = context.Variables;
+                foreach (string name in _instanceVariables)
                 {
                     // Names absent from the lookup are skipped, leaving any earlier value in that
                     // field rather than clearing it.
-                    if (variableLookup.TryGetValue(_instanceVariable, out object value))
+                    if (variables.TryGetValue(name, out object value))
                     {
-                        type.GetField(_instanceVariable).SetValue(this, value);
+                        type.GetField(name).SetValue(this, value);
                     }
                 }
             }

@@ -29,33 +29,33 @@ namespace EvaluatorC1C82695F0286FFEFE775770C27B51C90D97CA35AF458B0658B8AC4E719D6
 
         private void UpdateFields(object instance)
         {
-            Type instanceType = GetType();
+            Type type = GetType();
 
             foreach (PropertyInfo property in _instanceProperties)
             {
                 // Each copied property needs a public field of the same name on this class;
                 // GetField returns null when it is missing, and the SetValue call then throws. A
                 // field of the wrong type makes SetValue throw.
-                instanceType.GetField(property.Name).SetValue(this, property.GetValue(instance));
+                type.GetField(property.Name).SetValue(this, property.GetValue(instance));
             }
 
             foreach (FieldInfo field in _instanceFields)
             {
-                instanceType.GetField(field.Name).SetValue(this, field.GetValue(instance));
+                type.GetField(field.Name).SetValue(this, field.GetValue(instance));
             }
 
             // Instances without context variables get only their properties and fields copied.
-            if (!(instance is Gemstone.Expressions.Evaluator.ISupportContextVariables variablesInstance))
+            if (!(instance is Gemstone.Expressions.Evaluator.ISupportContextVariables context))
                 return;
 
-            Dictionary<string, object> variables = variablesInstance.Variables;
+            Dictionary<string, object> variables = context.Variables;
 
-            foreach (string variableName in _instanceVariables)
+            foreach (string name in _instanceVariables)
             {
                 // Variables missing from the dictionary are skipped, so their fields keep the
                 // value from the previous record.
-                if (variables.TryGetValue(variableName, out object variable))
-                    instanceType.GetField(variableName).SetValue(this, variable);
+                if (variables.TryGetValue(name, out object value))
+                    type.GetField(name).SetValue(this, value);
             }
         }
     }

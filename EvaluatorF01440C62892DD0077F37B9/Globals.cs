@@ -37,22 +37,22 @@ namespace EvaluatorF01440C62892DD0077F37B97C9031630F36FD1227ADE661A2DBB1D424C8EB
             // Fields are looked up by member name on the runtime type, so each name in the three
             // arrays needs a matching public field here; otherwise GetField returns null and
             // SetValue throws.
-            Type me = GetType();
-            foreach (PropertyInfo prop in _instanceProperties)
-                me.GetField(prop.Name).SetValue(this, prop.GetValue(instance));
+            Type type = GetType();
+            foreach (PropertyInfo property in _instanceProperties)
+                type.GetField(property.Name).SetValue(this, property.GetValue(instance));
             foreach (FieldInfo field in _instanceFields)
-                me.GetField(field.Name).SetValue(this, field.GetValue(instance));
+                type.GetField(field.Name).SetValue(this, field.GetValue(instance));
             // Instances without context variables get only property and field copies; no error is
             // raised.
-            if (!(instance is ISupportContextVariables supportsContextVariables))
+            if (!(instance is ISupportContextVariables context))
                 return;
-            Dictionary<string, object> variables = supportsContextVariables.Variables;
-            foreach (string instanceVariable in _instanceVariables)
+            Dictionary<string, object> variables = context.Variables;
+            foreach (string name in _instanceVariables)
             {
                 // Variables missing from the dictionary leave the field holding its value from the
                 // previous call.
-                if (variables.TryGetValue(instanceVariable, out object variable))
-                    me.GetField(instanceVariable).SetValue(this, variable);
+                if (variables.TryGetValue(name, out object value))
+                    type.GetField(name).SetValue(this, value);
             }
         }
     }
