@@ -47,10 +47,10 @@ public class FFTAnalysis
     {
         if (m_forcedOsciDetected)
         {
-            var IsStorpping = pmuDetectorList.Count(x => x.Value.ExceedForcedTh) == 0; ;
+            var isStopping = pmuDetectorList.Count(x => x.Value.ExceedForcedTh) == 0; ;
             // Counts consecutive frames in which no detector exceeds its forced threshold; any
             // exceeding frame restarts the count.
-            m_forcedOsciIsStopping = IsStorpping ? m_forcedOsciIsStopping + 1 : 0;
+            m_forcedOsciIsStopping = isStopping ? m_forcedOsciIsStopping + 1 : 0;
             if (m_forcedOsciIsStopping > m_forcedOsciIsStoppingCntTh)
             {
                 m_forcedOsciIsStopping = 0;
@@ -281,15 +281,15 @@ public class FFTAnalysis
                     maxMag >= detector.OsciMagThreshold * triggerObj.OsciStopThresholdRatio))
                 { 
                     //PMU has a concentrated spectrum
-                    double posStart = DFTGetDuration(dataForCalculation, triggerObj.FramesPerSecond, tmpFreq,
+                    double magDevRatio = DFTGetDuration(dataForCalculation, triggerObj.FramesPerSecond, tmpFreq,
                         m_furtherAnalyzed? detector.OsciMagThreshold * triggerObj.OsciStopThresholdRatio :detector.OsciMagThreshold,
                         fftAvgWindowToRemoveDc, out var remark);
                     // A zero threshold disables the steadiness check. Otherwise the DFT magnitude
                     // must vary less than the threshold relative to its mean.
-                    if (triggerObj.MaxMagDevRatioThreshold == 0 || Math.Abs(posStart) < triggerObj.MaxMagDevRatioThreshold)
+                    if (triggerObj.MaxMagDevRatioThreshold == 0 || Math.Abs(magDevRatio) < triggerObj.MaxMagDevRatioThreshold)
                     {
                         spectrumWorthMark.Add(new SpectrumAndMaxMag((spectrumDesp, plotComment), maxMag, tmpFreq, tmpPhase) { EnergyConcentrateIndex = energyConcentrateRatio, SpectrumKey = spectrumKey });
-                        message.AppendLine($"\t-->\t{plotComment},{posStart:F2}");
+                        message.AppendLine($"\t-->\t{plotComment},{magDevRatio:F2}");
                         if (detector.IsForcedOsciVoted)
                         {
                             counter++;
@@ -299,7 +299,7 @@ public class FFTAnalysis
                         }
                     }
                     else
-                        message.AppendLine($"\tX->\t{plotComment},{posStart:F2}");
+                        message.AppendLine($"\tX->\t{plotComment},{magDevRatio:F2}");
 
                     // Keeps only the last qualifying unit's data as the return value. Zip stops at
                     // the shortest of the three sequences.
@@ -449,16 +449,14 @@ public class FFTAnalysis
         // With fewer samples than one DFT window no magnitude can be formed, so 0 is returned,
         // which the caller's ratio check always accepts.
         if (data == null || data.Count < WindowToDFT) return 0;
-        var SinList = new List<double>();
-        var CosList = new List<double>();
+        var cosList = new List<double>();
+        var sinList = new List<double>();
         var x = 0.0;
         for (var i = 0; i < WindowToDFT; i++)
         {
             x = 2 * Math.PI * WindowOfFO / WindowToDFT * i;
-            // The table names are swapped: SinList holds cosine and CosList holds sine. Only the
-            // magnitude is used, so the swap does not change the result.
-            SinList.Add(Math.Cos(x));
-            CosList.Add(Math.Sin(x));
+            cosList.Add(Math.Cos(x));
+            sinList.Add(Math.Sin(x));
         }
 
         var resValue = new List<double>();
@@ -480,13 +478,13 @@ public class FFTAnalysis
             data[i].FilteredV = valueForCalc[i];
             tmpIndex = i % WindowToDFT;
 
-            tmpReal += valueForCalc[i] * SinList[tmpIndex];
-            tmpImag += valueForCalc[i] * CosList[tmpIndex];
+            tmpReal += valueForCalc[i] * cosList[tmpIndex];
+            tmpImag += valueForCalc[i] * sinList[tmpIndex];
 
             //滑窗
             if (i < WindowToDFT) continue;
-            tmpReal -= valueForCalc[i - WindowToDFT] * SinList[tmpIndex];
-            tmpImag -= valueForCalc[i - WindowToDFT] * CosList[tmpIndex];
+            tmpReal -= valueForCalc[i - WindowToDFT] * cosList[tmpIndex];
+            tmpImag -= valueForCalc[i - WindowToDFT] * sinList[tmpIndex];
             // Scaling by 2/N turns the bin sum into the amplitude of a sinusoid at OsciFreq, so it
             // can be compared with the per-unit magnitude thresholds.
             var tmpMag = 2.0 * Math.Sqrt((tmpReal / WindowToDFT) * (tmpReal / WindowToDFT) + (tmpImag / WindowToDFT) * (tmpImag / WindowToDFT));
@@ -502,13 +500,13 @@ public class FFTAnalysis
         tmpDuration = avgCnt / resValue.Count;
 
         var average = resValue.Average();
-        var tmp2 = 0.0;
+        var sumOfSquares = 0.0;
         foreach (var d in resValue)
         {
-            tmp2 += (d - average) * (d - average);
+            sumOfSquares += (d - average) * (d - average);
         }
 
-        var stdDev = Math.Sqrt(tmp2 / resValue.Count);
+        var stdDev = Math.Sqrt(sumOfSquares / resValue.Count);
         // The returned value is the coefficient of variation (std dev / mean) of the sliding
         // magnitude, not the above-threshold fraction computed just before; a steady oscillation
         // gives a small value. It is divided by the mean, so an all-zero magnitude series gives

@@ -508,27 +508,27 @@ namespace OscillationDetection
                     {
                         continue;
                     }
-                    string[] s1 = s.Split(",");
-                    if (s1.Length < 2)
+                    string[] fields = s.Split(",");
+                    if (fields.Length < 2)
                     {
                         continue;
                     }
                     // On a duplicate label the first entry wins.
-                    if (dict.ContainsKey(s1[0].Trim()))
+                    if (dict.ContainsKey(fields[0].Trim()))
                     {
                         continue;
                     }
-                    List<double> v = new List<double>();
-                    for (int i = 1; i < s1.Length; i++)
+                    List<double> ratios = new List<double>();
+                    for (int i = 1; i < fields.Length; i++)
                     {
                         // A ratio that fails to parse becomes 1.0, so the band's positions stay
                         // aligned.
-                        if (double.TryParse(s1[i], CultureInfo.InvariantCulture, out var ret))
-                            v.Add(ret);
+                        if (double.TryParse(fields[i], CultureInfo.InvariantCulture, out var ret))
+                            ratios.Add(ret);
                         else
-                            v.Add(1.0);
+                            ratios.Add(1.0);
                     }
-                    dict.Add(s1[0].Trim(), v);
+                    dict.Add(fields[0].Trim(), ratios);
                 }
                 catch
                 {

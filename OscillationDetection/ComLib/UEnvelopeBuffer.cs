@@ -96,7 +96,7 @@ namespace OscillationDetection.ComLib
             m_isAPriorToB = compareHandler;
             m_getValue = getValueHandler;
             m_resolutionInSecond = resolutionInSecond;
-            m_slideWindowForMax = new USlideWindowForMax<T>(valuePerSec, MWindowRatioForMax * resolutionInSecond, compareHandler,
+            m_slideWindowForMax = new USlideWindowForMax<T>(valuePerSec, WindowRatioForMax * resolutionInSecond, compareHandler,
                 getValueHandler);
         }
 
@@ -153,6 +153,6 @@ namespace OscillationDetection.ComLib
         private readonly IsAPriorToB<double> m_isAPriorToB;
         private readonly double m_resolutionInSecond;
         private readonly USlideWindowForMax<T> m_slideWindowForMax;
-        private const double MWindowRatioForMax = 0.5;
+        private const double WindowRatioForMax = 0.5;
     }
 }

@@ -14,7 +14,7 @@ public class ULogTypeCfg
     /// <summary>
     /// A null or empty type name falls back to "Log_NoTypeName", so every log type has a name.
     /// </summary>
-    public ULogTypeCfg(string typeName, string subFolder, bool a, bool logLocalTime, ExpireType __)
+    public ULogTypeCfg(string typeName, string subFolder, bool a, bool logLocalTime, ExpireType expireType)
     {
         if (typeName != null && typeName.Length > 0)
             TypeName = typeName;
