@@ -397,7 +397,7 @@ public class FFTAnalysis
             if (m_hasConcentratedSpectrum)
             {
                 foreach (var tmpSpec in spectrumWorthMark)
-                    specForPlotting.Add(new Tuple<IEnumerable<(double Freq, double Mag)>, string>(tmpSpec.Series.Item1, tmpSpec.Series.Item2));
+                    specForPlotting.Add(new Tuple<IEnumerable<(double Freq, double Mag)>, string>(tmpSpec.Series.Spectrum, tmpSpec.Series.Comment));
                 if (!string.IsNullOrEmpty(m_reportFolder))
                 {
                     try

@@ -155,12 +155,12 @@ namespace OscillationDetection
                     }
                     else
                     {
-                        if (!double.IsNaN(d.PreviousPQ.Value1) && d.NaNCount.Item1 < MaximumNaNCount)
+                        if (!double.IsNaN(d.PreviousPQ.Value1) && d.NaNCount.P < MaximumNaNCount)
                         {
                             det.Detect(timeStamp, d.PreviousPQ.Value1);
 
                         }
-                        else if (d.NaNCount.Item1 >= MaximumNaNCount)
+                        else if (d.NaNCount.P >= MaximumNaNCount)
                         {
                             det.ResetAndClear();
                         }
@@ -193,11 +193,11 @@ namespace OscillationDetection
                     }
                     else
                     {
-                        if (!double.IsNaN(d.PreviousPQ.Value2) && d.NaNCount.Item2 < MaximumNaNCount)
+                        if (!double.IsNaN(d.PreviousPQ.Value2) && d.NaNCount.Q < MaximumNaNCount)
                         {
                             det.Detect(timeStamp, d.PreviousPQ.Value2);
                         }
-                        else if (d.NaNCount.Item2 >= MaximumNaNCount)
+                        else if (d.NaNCount.Q >= MaximumNaNCount)
                         {
                             det.ResetAndClear();
                         }
