@@ -548,21 +548,21 @@ namespace OscillationDetection
         {
             if (m_lastFrame == Ticks.MinValue)
             {
-                // Ticks are 100 ns, so 1000000000 / FramesPerSecond / 100 is one frame period in
+                // Ticks are 100 ns, so Ticks.PerSecond / FramesPerSecond is one frame period in
                 // ticks. At 30 fps that is 333333 ticks. Starting one period back makes the first
                 // frame land exactly on the expected time, so it is treated as in range.
-                m_lastFrame = (frame.Timestamp - (1000000000 / FramesPerSecond / 100)); // Backup one frame to start the processing and provide continuity
+                m_lastFrame = (frame.Timestamp - (Ticks.PerSecond / FramesPerSecond)); // Backup one frame to start the processing and provide continuity
             }
 
             // This is the time the next frame should carry if no frames were lost since
             // m_lastFrame.
-            Ticks nextFrameTicks = m_lastFrame + (1000000000 / FramesPerSecond / 100);
+            Ticks nextFrameTicks = m_lastFrame + (Ticks.PerSecond / FramesPerSecond);
             Ticks currentTicks = frame.Timestamp;
             MeasurementDictionary measurements = frame.Measurements;
 
             // A frame counts as the expected one when it is within half a period of it. At 30 fps
             // the tolerance is 166666 ticks.
-            var within_range = Math.Abs((long)(frame.Timestamp - nextFrameTicks)) < 1000000000 / FramesPerSecond / 100 / 2;
+            var within_range = Math.Abs((long)(frame.Timestamp - nextFrameTicks)) < Ticks.PerSecond / FramesPerSecond / 2;
             if (!within_range)
                 OnStatusMessage(MessageLevel.Warning, $"Received frame with timestamp {frame.Timestamp} which is not within expected range of {nextFrameTicks}. This may indicate a gap in data.");
 
@@ -708,10 +708,10 @@ namespace OscillationDetection
 
 
                 // Prepare for next loop
-                nextFrameTicks = currentTicks + (1000000000 / FramesPerSecond / 100);
+                nextFrameTicks = currentTicks + (Ticks.PerSecond / FramesPerSecond);
                 // This compares against the received frame again, so the loop keeps stepping
                 // forward by one period until it is within half a period of that frame.
-                within_range = Math.Abs((long)(frame.Timestamp - nextFrameTicks)) < 1000000000 / FramesPerSecond / 100 / 2;
+                within_range = Math.Abs((long)(frame.Timestamp - nextFrameTicks)) < Ticks.PerSecond / FramesPerSecond / 2;
             }
             // The time of the last processed step becomes the base for the next frame's expected
             // time.

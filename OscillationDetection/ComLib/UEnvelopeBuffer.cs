@@ -46,13 +46,13 @@ namespace OscillationDetection.ComLib
         }
 
         /// <summary>
-        /// The height is nonzero only when both lines return a status with one of bits 0b1100 set.
+        /// The height is nonzero only when both lines return an original or an interpolated value.
         /// The lower line is queried only after the upper one succeeds.
         /// </summary>
         public double GetEnvelopeHeight(DateTime time)
         {
-            if (((int)UpperEnvelopeLine.GetValueByTime(time, m_getValueHandler, out var upperValue) & 0b1100) > 0 &&
-                ((int)LowerEnvelopeLine.GetValueByTime(time, m_getValueHandler, out var lowerValue) & 0b1100) > 0)
+            if ((UpperEnvelopeLine.GetValueByTime(time, m_getValueHandler, out var upperValue) & (FindValueResult.Original | FindValueResult.Interpolation)) > 0 &&
+                (LowerEnvelopeLine.GetValueByTime(time, m_getValueHandler, out var lowerValue) & (FindValueResult.Original | FindValueResult.Interpolation)) > 0)
                 return Math.Abs(upperValue - lowerValue);
             return 0.0;
         }
@@ -63,8 +63,8 @@ namespace OscillationDetection.ComLib
         /// </summary>
         public double GetEnvelopeHeight(DateTime time, out double center)
         {
-            if (((int)UpperEnvelopeLine.GetValueByTime(time, m_getValueHandler, out var upperValue) & 0b1100) > 0 &&
-                ((int)LowerEnvelopeLine.GetValueByTime(time, m_getValueHandler, out var lowerValue) & 0b1100) > 0)
+            if ((UpperEnvelopeLine.GetValueByTime(time, m_getValueHandler, out var upperValue) & (FindValueResult.Original | FindValueResult.Interpolation)) > 0 &&
+                (LowerEnvelopeLine.GetValueByTime(time, m_getValueHandler, out var lowerValue) & (FindValueResult.Original | FindValueResult.Interpolation)) > 0)
             {
                 center = (upperValue + lowerValue) / 2;
                 return Math.Abs(upperValue - lowerValue);
