@@ -47,7 +47,7 @@ public class FFTAnalysis
     {
         if (m_forcedOsciDetected)
         {
-            var isStopping = pmuDetectorList.Count(x => x.Value.ExceedForcedTh) == 0; ;
+            var isStopping = pmuDetectorList.Count(x => x.Value.ExceedForcedTh) == 0;
             // Counts consecutive frames in which no detector exceeds its forced threshold; any
             // exceeding frame restarts the count.
             m_forcedOsciIsStopping = isStopping ? m_forcedOsciIsStopping + 1 : 0;
@@ -134,7 +134,7 @@ public class FFTAnalysis
             m_forcedOsciConfirmed = false;
             var sb = new StringBuilder();
             sb.AppendLine($"====== [{triggerObj.Name}] Sustained disturbance detected======");
-            sb.AppendLine($"\t{votedDetectors.Count.ToString()} PMU voted:");
+            sb.AppendLine($"\t{votedDetectors.Count} PMU voted:");
             foreach (var idVoted in votedDetectors)
                 sb.AppendLine($"\t\t{idVoted.DetectorKey},");
             sb.AppendLine($"\tVoted Time:{m_forcedOsciStartTime:yyyy-MM-dd HH:mm:ss}");
@@ -194,10 +194,8 @@ public class FFTAnalysis
         message.AppendLine($"\tThe units count is {pmuDetectorList.Count}");
         message.AppendLine($"\tFFT result:");
 
-        foreach (var (pmuID, det) in pmuDetectorList)
+        foreach (var (spectrumKey, detector) in pmuDetectorList)
         {
-            var spectrumKey = pmuID;
-            var detector = det;
             if (!detector.IsForcedOsciVoted)
                 continue;
             try
@@ -467,7 +465,7 @@ public class FFTAnalysis
         //计算去直流后的
         var avgCnt = 0.0;
         var valueForCalc = data.Select(X => X.Value).ToList();
-        valueForCalc = FFT.RemoveAvg(valueForCalc.ToList(), AveWindowToRemoveDC);   //去除直流分量
+        valueForCalc = FFT.RemoveAvg(valueForCalc, AveWindowToRemoveDC);   //去除直流分量
 
         // Sliding single-bin DFT: each sample adds its product with the reference wave at phase i
         // % WindowToDFT, and from i = WindowToDFT on, the sample one window back is subtracted

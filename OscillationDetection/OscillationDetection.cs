@@ -330,7 +330,7 @@ namespace OscillationDetection
                     // Get the associated active and reactive powers
                     if ((ActivePower?.Length ?? 0) > 0 || (ReactivePower?.Length ?? 0) > 0)
                     {
-                        MeasurementKey[] associatedPMUPowerInputMeasurements = (ParseInputMeasurementKeys(DataSource, false, $"FILTER ActiveMeasurements WHERE Device = '{measurement.Device}'", "ActiveMeasurements")).ToArray(); 
+                        MeasurementKey[] associatedPMUPowerInputMeasurements = ParseInputMeasurementKeys(DataSource, false, $"FILTER ActiveMeasurements WHERE Device = '{measurement.Device}'", "ActiveMeasurements");
                         set.ActivePower = associatedPMUPowerInputMeasurements.Where(m => (ActivePower ?? Array.Empty<MeasurementKey>()).Any(ap => ap.SignalID == m.SignalID)).ToArray();
                         set.ReactivePower = associatedPMUPowerInputMeasurements.Where(m => (ReactivePower ?? Array.Empty<MeasurementKey>()).Any(ap => ap.SignalID == m.SignalID)).ToArray();
                     }

@@ -94,8 +94,8 @@ namespace OscillationDetection.ComLib
                 $" document.body.appendChild({htmlObjDeclaration});" +
                 $" new Chart({htmlObjDeclaration}, {chartObjDeclaration});";
 
-            script += $@"{dataVariableDeclaration.ToString()}
- {datasetsSetup.ToString()}
+            script += $@"{dataVariableDeclaration}
+ {datasetsSetup}
 {chartObjScript}
 {htmlObjScript}";
 
@@ -143,8 +143,8 @@ namespace OscillationDetection.ComLib
                 $" document.body.appendChild({htmlObjDeclaration});" +
                 $" new Chart({htmlObjDeclaration}, {chartObjDeclaration});";
 
-            script += $@"{dataVariableDeclaration.ToString()}
- {datasetsSetup.ToString()}
+            script += $@"{dataVariableDeclaration}
+ {datasetsSetup}
 {chartObjScript}
 {htmlObjScript}";
 
