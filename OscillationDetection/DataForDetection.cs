@@ -21,7 +21,7 @@ public class DataForDetection : TimeStamped
     public double DetrendedValue { get; set; }
 
     /// <summary>
-    /// Sliding single-bin DFT amplitude, written by <see cref="FFTAnalysis.DFTGetDuration"/>.
+    /// Sliding single-bin DFT amplitude, written by <see cref="FFTAnalysis.DFTGetMagDevRatio"/>.
     /// </summary>
     public double DFTMag { get; set; }
 

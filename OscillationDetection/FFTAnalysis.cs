@@ -279,7 +279,7 @@ public class FFTAnalysis
                     maxMag >= detector.OsciMagThreshold * triggerObj.OsciStopThresholdRatio))
                 { 
                     //PMU has a concentrated spectrum
-                    double magDevRatio = DFTGetDuration(dataForCalculation, triggerObj.FramesPerSecond, tmpFreq,
+                    double magDevRatio = DFTGetMagDevRatio(dataForCalculation, triggerObj.FramesPerSecond, tmpFreq,
                         m_furtherAnalyzed? detector.OsciMagThreshold * triggerObj.OsciStopThresholdRatio :detector.OsciMagThreshold,
                         fftAvgWindowToRemoveDc, out var remark);
                     // A zero threshold disables the steadiness check. Otherwise the DFT magnitude
@@ -433,7 +433,7 @@ public class FFTAnalysis
     /// <summary>
     /// DFT算法求取频率随时间的变化情况, AveWindowToRemoveDC 去除DC分量的窗口尺寸
     /// </summary>
-    public static double DFTGetDuration(List<DataForDetection> data, double ValuePerSecond, double OsciFreq, double threshold, int AveWindowToRemoveDC, out string remark)
+    public static double DFTGetMagDevRatio(List<DataForDetection> data, double ValuePerSecond, double OsciFreq, double threshold, int AveWindowToRemoveDC, out string remark)
     {
         remark = "";
         // Window length is a whole number of oscillation cycles, at least one, so the reference

@@ -154,22 +154,22 @@ public class OscillationRuleTests
     }
 
     [Fact]
-    public void DftDurationIsTheSpreadOfTheSlidingAmplitude()
+    public void DftMagDevRatioIsTheSpreadOfTheSlidingAmplitude()
     {
         static List<DataForDetection> Samples(Func<double, double> amplitude) => Enumerable.Range(0, 20 * 30)
             .Select(i => new DataForDetection(OscillationData.Start.AddTicks(i * TimeSpan.TicksPerSecond / 30), 100 + amplitude(i / 30.0) * Math.Sin(2 * Math.PI * 0.8 * i / 30.0))).ToList();
 
         List<DataForDetection> steady = Samples(_ => 3.0);
-        double spread = FFTAnalysis.DFTGetDuration(steady, 30, 0.8, 2.0, 150, out string remark);
+        double spread = FFTAnalysis.DFTGetMagDevRatio(steady, 30, 0.8, 2.0, 150, out string remark);
         Assert.InRange(spread, 0, 0.05);
         Assert.InRange(steady[300].DFTMag, 2.9, 3.1);
         Assert.Contains("%(3.0-", remark);
 
         // Half strong and half weak spreads the sliding amplitude widely.
-        Assert.InRange(FFTAnalysis.DFTGetDuration(Samples(t => t < 10 ? 3.0 : 0.5), 30, 0.8, 2.0, 150, out _), 0.4, 1.0);
+        Assert.InRange(FFTAnalysis.DFTGetMagDevRatio(Samples(t => t < 10 ? 3.0 : 0.5), 30, 0.8, 2.0, 150, out _), 0.4, 1.0);
 
         // Fewer samples than one DFT window (2 whole cycles, 75 samples) give 0.
-        Assert.Equal(0, FFTAnalysis.DFTGetDuration(steady.Take(74).ToList(), 30, 0.8, 2.0, 150, out remark));
+        Assert.Equal(0, FFTAnalysis.DFTGetMagDevRatio(steady.Take(74).ToList(), 30, 0.8, 2.0, 150, out remark));
         Assert.Equal("", remark);
     }
 
