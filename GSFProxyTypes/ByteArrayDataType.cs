@@ -47,14 +47,14 @@ public class ByteArrayDataType : ISerializableDataType
     public int GenerateBinaryImage(byte[] buffer, int startIndex)
     {
         // Size is 4 + element count, e.g. 100 bytes take 104, matching the binary length.
-        int length = Value.Length;
-        int totalLength = 4 + length;
+        int count = Value.Length;
+        int totalLength = 4 + count;
         buffer.ValidateParameters(startIndex, totalLength);
 
-        buffer.WriteCount(startIndex, length);
+        buffer.WriteCount(startIndex, count);
         // The payload is copied after the 4-byte count, so the stored array is never shared with
         // the buffer.
-        Array.Copy(Value, 0, buffer, startIndex + 4, length);
+        Array.Copy(Value, 0, buffer, startIndex + 4, count);
 
         return totalLength;
     }

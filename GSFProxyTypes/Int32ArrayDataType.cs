@@ -55,10 +55,10 @@ public class Int32ArrayDataType : ISerializableDataType
         buffer.WriteCount(startIndex, Value.Length);
 
         int offset = startIndex + 4;
-        foreach (int i in Value)
+        foreach (int item in Value)
         {
             // Each value takes 4 little-endian bytes, e.g. 3 values take 4 + 12 = 16 bytes.
-            LittleEndian.GetBytes(i).CopyTo(buffer, offset);
+            LittleEndian.GetBytes(item).CopyTo(buffer, offset);
             offset += 4;
         }
 

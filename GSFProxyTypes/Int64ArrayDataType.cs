@@ -55,10 +55,10 @@ public class Int64ArrayDataType : ISerializableDataType
         buffer.WriteCount(startIndex, Value.Length);
 
         int offset = startIndex + 4;
-        foreach (long i in Value)
+        foreach (long item in Value)
         {
             // Each value takes 8 little-endian bytes, e.g. 3 values take 4 + 24 = 28 bytes.
-            LittleEndian.GetBytes(i).CopyTo(buffer, offset);
+            LittleEndian.GetBytes(item).CopyTo(buffer, offset);
             offset += 8;
         }
 

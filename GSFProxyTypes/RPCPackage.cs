@@ -44,28 +44,26 @@ public record RPCPackage
     /// <returns>The length of the binary image.</returns>
     public int GenerateBinaryImage(byte[] buffer, int startIndex)
     {
-        int parsedLength = BinaryLength;
+        int length = BinaryLength;
 
         // Validate the whole span before writing anything, so a buffer that is too small is
         // rejected before any field is written.
-        buffer.ValidateParameters(startIndex, parsedLength);
+        buffer.ValidateParameters(startIndex, length);
 
         UInt32DataType callID = new() { Value = CallID };
         UInt16DataType dataType = new() { Value = DataType };
         ByteArrayDataType payload = new() { Value = Payload };
-        // Despite its name, this holds an absolute offset into buffer, so bytes written equal
-        // imageLength minus startIndex.
-        var imageLength = startIndex;
+        int index = startIndex;
 
         // Field order must stay CallID, DataType, Payload; ParseBinaryImage reads them back in
         // this same order.
-        imageLength += callID.GenerateBinaryImage(buffer, imageLength);
-        imageLength += dataType.GenerateBinaryImage(buffer, imageLength);
-        imageLength += payload.GenerateBinaryImage(buffer, imageLength);
+        index += callID.GenerateBinaryImage(buffer, index);
+        index += dataType.GenerateBinaryImage(buffer, index);
+        index += payload.GenerateBinaryImage(buffer, index);
 
-        Debug.Assert(parsedLength == imageLength - startIndex, "Length mismatch during RPCPackage serialization");
+        Debug.Assert(length == index - startIndex, "Length mismatch during RPCPackage serialization");
 
-        return parsedLength;
+        return length;
     }
 
     /// <summary>
@@ -86,13 +84,13 @@ public record RPCPackage
         UInt32DataType callID = new();
         UInt16DataType dataType = new();
         ByteArrayDataType payload = new();
-        int imageLength = startIndex;
+        int index = startIndex;
 
-        imageLength += callID.ParseBinaryImage(buffer, imageLength, length);
+        index += callID.ParseBinaryImage(buffer, index, length);
         // Each later field gets only the bytes still unread, i.e. length minus what earlier fields
         // consumed.
-        imageLength += dataType.ParseBinaryImage(buffer, imageLength, length - (imageLength - startIndex));
-        imageLength += payload.ParseBinaryImage(buffer, imageLength, length - (imageLength - startIndex));
+        index += dataType.ParseBinaryImage(buffer, index, length - (index - startIndex));
+        index += payload.ParseBinaryImage(buffer, index, length - (index - startIndex));
 
         // Properties are assigned only after all three fields parse, so a throw above leaves this
         // instance unchanged.
@@ -101,7 +99,7 @@ public record RPCPackage
         Payload = payload.Value;
 
         // This check runs only in debug builds.
-        Debug.Assert(BinaryLength == imageLength - startIndex, "Length mismatch during RPCPackage deserialization");
+        Debug.Assert(BinaryLength == index - startIndex, "Length mismatch during RPCPackage deserialization");
 
         return BinaryLength;
     }

@@ -53,10 +53,10 @@ public class UInt16ArrayDataType : ISerializableDataType
         buffer.WriteCount(startIndex, Value.Length);
 
         int offset = startIndex + 4;
-        foreach (ushort c in Value)
+        foreach (ushort item in Value)
         {
             // Each value takes 2 little-endian bytes, e.g. 3 values take 4 + 6 = 10 bytes.
-            LittleEndian.GetBytes(c).CopyTo(buffer, offset);
+            LittleEndian.GetBytes(item).CopyTo(buffer, offset);
             offset += 2;
         }
 
