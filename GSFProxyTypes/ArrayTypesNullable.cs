@@ -662,7 +662,6 @@ public class NullableStringArrayDataType : ISerializableDataType, ISupportBinary
 
         // This returns the bytes actually consumed, which may be less than length when the span
         // has trailing data.
-        int totalConsumed = currentPosition - startIndex;
-        return totalConsumed;
+        return currentPosition - startIndex;
     }
 }

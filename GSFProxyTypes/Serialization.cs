@@ -758,18 +758,16 @@ public class StringDataType : ISerializableDataType, ISupportBinaryImage
         get
         {
             // Compute UTF-8 byte length of current string.
-            byte[] temp = Encoding.UTF8.GetBytes(Value);
-            return FixedLength + temp.Length;
+            return FixedLength + Encoding.UTF8.GetBytes(Value).Length;
         }
     }
 
     /// <inheritdoc/>
     public int GenerateBinaryImage(byte[] buffer, int startIndex)
     {
-        string value = Value;
         // Encoding.UTF8 replaces unpaired surrogates with U+FFFD, so such strings do not
         // round-trip exactly.
-        byte[] stringBytes = Encoding.UTF8.GetBytes(value);
+        byte[] stringBytes = Encoding.UTF8.GetBytes(Value);
         int length = FixedLength + stringBytes.Length;
 
         buffer.ValidateParameters(startIndex, length);
@@ -809,8 +807,7 @@ public class StringDataType : ISerializableDataType, ISupportBinaryImage
         buffer.ValidateParameters(startIndex, totalLength);
 
         // Decode string from subsequent UTF-8 bytes
-        string value = Encoding.UTF8.GetString(buffer, startIndex + FixedLength, byteLength);
-        Value = value;
+        Value = Encoding.UTF8.GetString(buffer, startIndex + FixedLength, byteLength);
 
         // This returns prefix plus payload, for example 4 + 2 = 6 for "é".
         return totalLength;
