@@ -101,7 +101,7 @@ public abstract class STTPPublisherProxyBase : DataPublisher
             RPCPackage exceptionPackage = new()
             {
                 CallID = callID,
-                DataType = (byte)DataType.Exception,
+                DataType = (ushort)DataType.Exception,
                 Payload = exceptionValue.BinaryImage()
             };
 
