@@ -54,7 +54,7 @@ public class BooleanArrayDataType : ISerializableDataType
         // The prefix holds the element count, which equals the payload byte count here.
         buffer.WriteCount(startIndex, Value.Length);
 
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         foreach (bool b in Value)
             buffer[offset++] = (byte)(b ? 1 : 0);
 
@@ -88,7 +88,7 @@ public class BooleanArrayDataType : ISerializableDataType
         buffer.ValidateParameters(startIndex, totalLength);
 
         bool[] result = new bool[count];
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
             result[i] = buffer[offset++] != 0;

@@ -36,7 +36,7 @@ public class ByteArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the number of bytes used when serializing the current data.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length;
+    public int BinaryLength => FixedLength + Value.Length;
 
     /// <summary>
     /// Generates the binary representation of the byte array in the specified buffer.
@@ -48,13 +48,13 @@ public class ByteArrayDataType : ISerializableDataType
     {
         // Size is 4 + element count, e.g. 100 bytes take 104, matching the binary length.
         int count = Value.Length;
-        int totalLength = 4 + count;
+        int totalLength = FixedLength + count;
         buffer.ValidateParameters(startIndex, totalLength);
 
         buffer.WriteCount(startIndex, count);
         // The payload is copied after the 4-byte count, so the stored array is never shared with
         // the buffer.
-        Array.Copy(Value, 0, buffer, startIndex + 4, count);
+        Array.Copy(Value, 0, buffer, startIndex + FixedLength, count);
 
         return totalLength;
     }
@@ -71,15 +71,15 @@ public class ByteArrayDataType : ISerializableDataType
         buffer.ValidateParameters(startIndex, length);
 
         // Without four bytes the count prefix itself cannot be read.
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
-        int totalLength = 4 + count;
+        int totalLength = FixedLength + count;
 
         // The count is checked against the given length before allocating or copying, so a large
         // count fails here.
-        if (count < 0 || count > length - 4)
+        if (count < 0 || count > length - FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         buffer.ValidateParameters(startIndex, totalLength);
@@ -87,7 +87,7 @@ public class ByteArrayDataType : ISerializableDataType
         byte[] result = new byte[count];
         // The result is a new array, so later changes to the buffer do not affect the parsed
         // value.
-        Array.Copy(buffer, startIndex + 4, result, 0, count);
+        Array.Copy(buffer, startIndex + FixedLength, result, 0, count);
         Value = result;
 
         return totalLength;

@@ -37,7 +37,7 @@ public class CharArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the number of bytes used when serializing the current data.
     /// </summary>
-    public int BinaryLength => 4 + (Value.Length * 2);
+    public int BinaryLength => FixedLength + (Value.Length * 2);
 
     /// <summary>
     /// Generates the binary representation of the char array in the specified buffer.
@@ -53,7 +53,7 @@ public class CharArrayDataType : ISerializableDataType
         // The prefix holds the number of chars, not bytes; the reader doubles it.
         buffer.WriteCount(startIndex, Value.Length);
 
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         foreach (char c in Value)
         {
             // Each char is stored as its 2-byte UTF-16 code unit in little-endian order, e.g. 3
@@ -77,22 +77,22 @@ public class CharArrayDataType : ISerializableDataType
         buffer.ValidateParameters(startIndex, length);
 
         // Without four bytes the count prefix itself cannot be read.
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
         // Two bytes per char, e.g. a count of 5 covers 14 bytes including the prefix.
-        int totalLength = 4 + (count * 2);
+        int totalLength = FixedLength + (count * 2);
 
         // The count is bounded by the given length before allocating, so a count too large for it
         // fails here even where the size above wrapped around.
-        if (count < 0 || count > (length - 4) / 2)
+        if (count < 0 || count > (length - FixedLength) / 2)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         buffer.ValidateParameters(startIndex, totalLength);
 
         char[] result = new char[count];
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         for (int i = 0; i < count; i++)
         {
             result[i] = LittleEndian.ToChar(buffer, offset);

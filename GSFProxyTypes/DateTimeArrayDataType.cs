@@ -47,7 +47,7 @@ public class DateTimeArrayDataType : ISerializableDataType, ISupportBinaryImage
         buffer.ValidateParameters(startIndex, length);
 
         buffer.WriteCount(startIndex, Value.Length);
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (DateTime item in Value)
         {
@@ -88,7 +88,7 @@ public class DateTimeArrayDataType : ISerializableDataType, ISupportBinaryImage
         buffer.ValidateParameters(startIndex, readLength);
 
         DateTime[] value = new DateTime[itemCount];
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

@@ -47,7 +47,7 @@ public class DecimalArrayDataType : ISerializableDataType, ISupportBinaryImage
         buffer.ValidateParameters(startIndex, length);
 
         buffer.WriteCount(startIndex, Value.Length);
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (decimal item in Value)
         {
@@ -96,7 +96,7 @@ public class DecimalArrayDataType : ISerializableDataType, ISupportBinaryImage
         buffer.ValidateParameters(startIndex, readLength);
 
         decimal[] value = new decimal[itemCount];
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

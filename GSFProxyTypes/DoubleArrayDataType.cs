@@ -49,7 +49,7 @@ public class DoubleArrayDataType : ISerializableDataType, ISupportBinaryImage
 
         buffer.WriteCount(startIndex, Value.Length);
         // Advances past the count; the items start at offset 4.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (double item in Value)
         {
@@ -89,7 +89,7 @@ public class DoubleArrayDataType : ISerializableDataType, ISupportBinaryImage
         buffer.ValidateParameters(startIndex, readLength);
 
         double[] value = new double[itemCount];
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

@@ -38,7 +38,7 @@ public class Int16ArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the number of bytes used when serializing the current data.
     /// </summary>
-    public int BinaryLength => 4 + (Value.Length * 2);
+    public int BinaryLength => FixedLength + (Value.Length * 2);
 
     /// <summary>
     /// Generates the binary representation of the short array in the specified buffer.
@@ -54,7 +54,7 @@ public class Int16ArrayDataType : ISerializableDataType
         // The prefix holds the element count, not the byte count; the reader doubles it.
         buffer.WriteCount(startIndex, Value.Length);
 
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         foreach (short item in Value)
         {
             // Each value takes 2 little-endian bytes, e.g. 3 values take 4 + 6 = 10 bytes.
@@ -77,22 +77,22 @@ public class Int16ArrayDataType : ISerializableDataType
         buffer.ValidateParameters(startIndex, length);
 
         // Without four bytes the count prefix itself cannot be read.
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
         // Two bytes per element, e.g. a count of 5 covers 14 bytes including the prefix.
-        int totalLength = 4 + (count * 2);
+        int totalLength = FixedLength + (count * 2);
 
         // The count is bounded by the given length before allocating, so a count too large for it
         // fails here even where the size above wrapped around.
-        if (count < 0 || count > (length - 4) / 2)
+        if (count < 0 || count > (length - FixedLength) / 2)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         buffer.ValidateParameters(startIndex, totalLength);
 
         short[] result = new short[count];
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         for (int i = 0; i < count; i++)
         {
             result[i] = LittleEndian.ToInt16(buffer, offset);

@@ -37,7 +37,7 @@ public class Int32ArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the number of bytes used when serializing the current data.
     /// </summary>
-    public int BinaryLength => 4 + (Value.Length * 4);
+    public int BinaryLength => FixedLength + (Value.Length * 4);
 
     /// <summary>
     /// Generates the binary representation of the int array in the specified buffer.
@@ -54,7 +54,7 @@ public class Int32ArrayDataType : ISerializableDataType
         // four.
         buffer.WriteCount(startIndex, Value.Length);
 
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         foreach (int item in Value)
         {
             // Each value takes 4 little-endian bytes, e.g. 3 values take 4 + 12 = 16 bytes.
@@ -77,22 +77,22 @@ public class Int32ArrayDataType : ISerializableDataType
         buffer.ValidateParameters(startIndex, length);
 
         // Without four bytes the count prefix itself cannot be read.
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
         // Four bytes per element, e.g. a count of 5 covers 24 bytes including the prefix.
-        int totalLength = 4 + (count * 4);
+        int totalLength = FixedLength + (count * 4);
 
         // The count is bounded by the given length before allocating, so a count too large for it
         // fails here even where the size above wrapped around.
-        if (count < 0 || count > (length - 4) / 4)
+        if (count < 0 || count > (length - FixedLength) / 4)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         buffer.ValidateParameters(startIndex, totalLength);
 
         int[] result = new int[count];
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         for (int i = 0; i < count; i++)
         {
             result[i] = LittleEndian.ToInt32(buffer, offset);

@@ -37,7 +37,7 @@ public class Int64ArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the number of bytes used when serializing the current data.
     /// </summary>
-    public int BinaryLength => 4 + (Value.Length * 8);
+    public int BinaryLength => FixedLength + (Value.Length * 8);
 
     /// <summary>
     /// Generates the binary representation of the long array in the specified buffer.
@@ -54,7 +54,7 @@ public class Int64ArrayDataType : ISerializableDataType
         // eight.
         buffer.WriteCount(startIndex, Value.Length);
 
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         foreach (long item in Value)
         {
             // Each value takes 8 little-endian bytes, e.g. 3 values take 4 + 24 = 28 bytes.
@@ -77,22 +77,22 @@ public class Int64ArrayDataType : ISerializableDataType
         buffer.ValidateParameters(startIndex, length);
 
         // Without four bytes the count prefix itself cannot be read.
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
         // Eight bytes per element, e.g. a count of 5 covers 44 bytes including the prefix.
-        int totalLength = 4 + (count * 8);
+        int totalLength = FixedLength + (count * 8);
 
         // The count is bounded by the given length before allocating, so a count too large for it
         // fails here even where the size above wrapped around.
-        if (count < 0 || count > (length - 4) / 8)
+        if (count < 0 || count > (length - FixedLength) / 8)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         buffer.ValidateParameters(startIndex, totalLength);
 
         long[] result = new long[count];
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         for (int i = 0; i < count; i++)
         {
             result[i] = LittleEndian.ToInt64(buffer, offset);

@@ -54,7 +54,7 @@ public class NullableBooleanArrayDataType : ISerializableDataType, ISupportBinar
         int elementSize = 2;
 
         // Skips the count written above.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (bool? item in Value)
         {
@@ -98,7 +98,7 @@ public class NullableBooleanArrayDataType : ISerializableDataType, ISupportBinar
 
         NullableBooleanDataType helper = new();
 
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

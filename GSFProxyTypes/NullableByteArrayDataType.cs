@@ -53,7 +53,7 @@ public class NullableByteArrayDataType : ISerializableDataType, ISupportBinaryIm
         int elementSize = 2;
 
         // Skips the count written above.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (byte? item in Value)
         {
@@ -97,7 +97,7 @@ public class NullableByteArrayDataType : ISerializableDataType, ISupportBinaryIm
 
         NullableByteDataType helper = new();
 
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

@@ -52,7 +52,7 @@ public class NullableCharArrayDataType : ISerializableDataType, ISupportBinaryIm
         int elementSize = 3;
 
         // Skips the count written above.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (char? item in Value)
         {
@@ -96,7 +96,7 @@ public class NullableCharArrayDataType : ISerializableDataType, ISupportBinaryIm
 
         NullableCharDataType helper = new();
 
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

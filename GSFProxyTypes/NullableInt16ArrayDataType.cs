@@ -52,7 +52,7 @@ public class NullableInt16ArrayDataType : ISerializableDataType, ISupportBinaryI
         int elementSize = 3;
 
         // Skips the count written above.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (short? item in Value)
         {
@@ -96,7 +96,7 @@ public class NullableInt16ArrayDataType : ISerializableDataType, ISupportBinaryI
 
         NullableInt16DataType helper = new();
 
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

@@ -52,7 +52,7 @@ public class NullableInt32ArrayDataType : ISerializableDataType, ISupportBinaryI
         int elementSize = 5;
 
         // Skips the count written above.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (int? item in Value)
         {
@@ -96,7 +96,7 @@ public class NullableInt32ArrayDataType : ISerializableDataType, ISupportBinaryI
 
         NullableInt32DataType helper = new();
 
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

@@ -52,7 +52,7 @@ public class NullableInt64ArrayDataType : ISerializableDataType, ISupportBinaryI
         int elementSize = 9;
 
         // Skips the count written above.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (long? item in Value)
         {
@@ -96,7 +96,7 @@ public class NullableInt64ArrayDataType : ISerializableDataType, ISupportBinaryI
 
         NullableInt64DataType helper = new();
 
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

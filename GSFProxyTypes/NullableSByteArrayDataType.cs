@@ -52,7 +52,7 @@ public class NullableSByteArrayDataType : ISerializableDataType, ISupportBinaryI
         int elementSize = 2;
 
         // Skips the count written above.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (sbyte? item in Value)
         {
@@ -96,7 +96,7 @@ public class NullableSByteArrayDataType : ISerializableDataType, ISupportBinaryI
 
         NullableSByteDataType helper = new();
 
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

@@ -52,7 +52,7 @@ public class NullableUInt16ArrayDataType : ISerializableDataType, ISupportBinary
         int elementSize = 3;
 
         // Skips the count written above.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (ushort? item in Value)
         {
@@ -96,7 +96,7 @@ public class NullableUInt16ArrayDataType : ISerializableDataType, ISupportBinary
 
         NullableUInt16DataType helper = new();
 
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

@@ -52,7 +52,7 @@ public class NullableUInt32ArrayDataType : ISerializableDataType, ISupportBinary
         int elementSize = 5;
 
         // Skips the count written above.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (uint? item in Value)
         {
@@ -96,7 +96,7 @@ public class NullableUInt32ArrayDataType : ISerializableDataType, ISupportBinary
 
         NullableUInt32DataType helper = new();
 
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

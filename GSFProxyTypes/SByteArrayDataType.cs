@@ -37,7 +37,7 @@ public class SByteArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the number of bytes used when serializing the current data.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length;
+    public int BinaryLength => FixedLength + Value.Length;
 
     /// <summary>
     /// Generates the binary representation of the sbyte array in the specified buffer.
@@ -54,7 +54,7 @@ public class SByteArrayDataType : ISerializableDataType
         // The prefix holds the element count, which equals the payload byte count here.
         buffer.WriteCount(startIndex, Value.Length);
 
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         // Each signed byte is stored as its raw bit pattern, so -1 is written as 0xFF and read
         // back unchanged.
         foreach (sbyte b in Value)
@@ -75,22 +75,22 @@ public class SByteArrayDataType : ISerializableDataType
         buffer.ValidateParameters(startIndex, length);
 
         // Without four bytes the count prefix itself cannot be read.
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
         // One byte per element, e.g. a count of 10 covers 14 bytes.
-        int totalLength = 4 + count;
+        int totalLength = FixedLength + count;
 
         // The count is bounded by the given length before allocating, so a count too large for it
         // fails here even where the size above wrapped around.
-        if (count < 0 || count > length - 4)
+        if (count < 0 || count > length - FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         buffer.ValidateParameters(startIndex, totalLength);
 
         sbyte[] result = new sbyte[count];
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
             result[i] = (sbyte)buffer[offset++];

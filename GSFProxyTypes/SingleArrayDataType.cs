@@ -49,7 +49,7 @@ public class SingleArrayDataType : ISerializableDataType, ISupportBinaryImage
 
         buffer.WriteCount(startIndex, Value.Length);
         // Steps over the count; the items follow at offset 4.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (float item in Value)
         {
@@ -89,7 +89,7 @@ public class SingleArrayDataType : ISerializableDataType, ISupportBinaryImage
         buffer.ValidateParameters(startIndex, readLength);
 
         float[] value = new float[itemCount];
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

@@ -38,7 +38,7 @@ public class UInt32ArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the number of bytes used when serializing the current data.
     /// </summary>
-    public int BinaryLength => 4 + (Value.Length * 4);
+    public int BinaryLength => FixedLength + (Value.Length * 4);
 
     /// <summary>
     /// Generates the binary representation of the uint array in the specified buffer.
@@ -55,7 +55,7 @@ public class UInt32ArrayDataType : ISerializableDataType
         // four.
         buffer.WriteCount(startIndex, Value.Length);
 
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         foreach (uint item in Value)
         {
             // Each value takes 4 little-endian bytes, e.g. 3 values take 4 + 12 = 16 bytes.
@@ -78,22 +78,22 @@ public class UInt32ArrayDataType : ISerializableDataType
         buffer.ValidateParameters(startIndex, length);
 
         // Without four bytes the count prefix itself cannot be read.
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
         // Four bytes per element, e.g. a count of 5 covers 24 bytes including the prefix.
-        int totalLength = 4 + (count * 4);
+        int totalLength = FixedLength + (count * 4);
 
         // The count is bounded by the given length before allocating, so a count too large for it
         // fails here even where the size above wrapped around.
-        if (count < 0 || count > (length - 4) / 4)
+        if (count < 0 || count > (length - FixedLength) / 4)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         buffer.ValidateParameters(startIndex, totalLength);
 
         uint[] result = new uint[count];
-        int offset = startIndex + 4;
+        int offset = startIndex + FixedLength;
         for (int i = 0; i < count; i++)
         {
             result[i] = LittleEndian.ToUInt32(buffer, offset);

@@ -52,7 +52,7 @@ public class UInt64ArrayDataType : ISerializableDataType, ISupportBinaryImage
 
         buffer.WriteCount(startIndex, Value.Length);
         // Skips the count written just above; this must match FixedLength.
-        startIndex += 4;
+        startIndex += FixedLength;
 
         foreach (ulong item in Value)
         {
@@ -93,7 +93,7 @@ public class UInt64ArrayDataType : ISerializableDataType, ISupportBinaryImage
         buffer.ValidateParameters(startIndex, readLength);
 
         ulong[] value = new ulong[itemCount];
-        startIndex += 4;
+        startIndex += FixedLength;
 
         for (int i = 0; i < itemCount; i++)
         {

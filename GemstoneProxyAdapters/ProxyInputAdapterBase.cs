@@ -41,7 +41,7 @@ public abstract class ProxyInputAdapterBase : InputAdapterBase, IProxyAdapter
             // by the default adapter base class because the proxied adapters do not manage their own initialization
             base.ConnectionString = value;
             // The timeout is forced to -1 after any assignment, overriding any caller value.
-            Settings["InitializationTimeout"] = $"{-1}";
+            Settings["InitializationTimeout"] = $"{ProxyAdapterRemoteCalls.ProxyInitializationTimeout}";
             // Rejoined so the connection string itself carries the forced timeout, not only the
             // dictionary.
             base.ConnectionString = Settings.JoinKeyValuePairs();

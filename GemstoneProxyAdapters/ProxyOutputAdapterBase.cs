@@ -39,7 +39,7 @@ public abstract class ProxyOutputAdapterBase : OutputAdapterBase, IProxyAdapter
             // by the default adapter base class because the proxied adapters do not manage their own initialization
             base.ConnectionString = value;
             // The timeout is forced to -1 after any assignment, overriding any caller value.
-            Settings["InitializationTimeout"] = $"{-1}";
+            Settings["InitializationTimeout"] = $"{ProxyAdapterRemoteCalls.ProxyInitializationTimeout}";
             // Rejoined so the stored connection string reflects the forced timeout.
             base.ConnectionString = Settings.JoinKeyValuePairs();
         }

@@ -66,7 +66,7 @@ public class STTPSubscriberProxy : STTPSubscriberProxyBase
             // by the default adapter base class because the proxied adapters do not manage their own initialization
             base.ConnectionString = value;
             // The timeout is forced to -1 after any assignment, overriding any caller value.
-            Settings["InitializationTimeout"] = $"{-1}";
+            Settings["InitializationTimeout"] = $"{ProxyAdapterRemoteCalls.ProxyInitializationTimeout}";
             // Rejoined so the stored connection string carries the forced timeout.
             base.ConnectionString = Settings.JoinKeyValuePairs();
         }
