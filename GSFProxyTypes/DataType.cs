@@ -3,13 +3,13 @@ namespace GSFProxyTypes;
 /// <summary>
 /// Defines common values for items that need to be identified in generic containers.
 /// </summary>
+/// <remarks>
+/// Values are wire codes; renumbering breaks compatibility with the remote host.
+/// </remarks>
 public enum DataType : ushort
 {
     // Special data types
     Exception = 0x0001,
-    /// <summary>
-    /// Values are wire codes; renumbering breaks compatibility with the remote host.
-    /// </summary>
     Void = 0x0002,
 
     // Simple data types
@@ -27,18 +27,14 @@ public enum DataType : ushort
     Double = 0x000E,
     Decimal = 0x000F,
     DateTime = 0x0010,
-    /// <summary>
-    /// Code 0x0011 is skipped here, and the other groups leave similar gaps; the codes are not
-    /// contiguous.
-    /// </summary>
+    // Code 0x0011 is skipped here, and the other groups leave similar gaps; the codes are not
+    // contiguous.
     String = 0x0012,
 
     // Nullable simple data types
+    // Nullable codes sit 0x14 above their non-nullable counterparts, so NullableBoolean = 0x0003 +
+    // 0x14 = 0x0017.
     NullableBoolean = 0x0017,
-    /// <summary>
-    /// Nullable codes sit 0x14 above their non-nullable counterparts, so NullableBoolean = 0x0003 +
-    /// 0x14 = 0x0017.
-    /// </summary>
     NullableChar = 0x0018,
     NullableSByte = 0x0019,
     NullableByte = 0x001A,
@@ -55,10 +51,8 @@ public enum DataType : ushort
     NullableString = 0x0026,
 
     // Complex data types
+    // Array codes sit 0x28 above their element codes, so BooleanArray = 0x0003 + 0x28 = 0x002B.
     BooleanArray = 0x002B,
-    /// <summary>
-    /// Array codes sit 0x28 above their element codes, so BooleanArray = 0x0003 + 0x28 = 0x002B.
-    /// </summary>
     CharArray = 0x002C,
     SByteArray = 0x002D,
     ByteArray = 0x002E,
@@ -75,11 +69,9 @@ public enum DataType : ushort
     StringArray = 0x003A,
 
     // Nullable complex data types
+    // Nullable array codes sit 0x14 above the array codes, so NullableBooleanArray = 0x002B + 0x14
+    // = 0x003F.
     NullableBooleanArray = 0x003F,
-    /// <summary>
-    /// Nullable array codes sit 0x14 above the array codes, so NullableBooleanArray = 0x002B + 0x14
-    /// = 0x003F.
-    /// </summary>
     NullableCharArray = 0x0040,
     NullableSByteArray = 0x0041,
     NullableByteArray = 0x0042,

@@ -46,7 +46,7 @@ public class STTPSubscriberProxy : STTPSubscriberProxyBase
     internal static new STTPSubscriberProxy? Instance => STTPSubscriberProxyBase.Instance as STTPSubscriberProxy;
 
     /// <summary>
-    /// Initialize blocks until this is true; nothing here sets it.
+    /// Initialize blocks until this is true; <see cref="GSFProxyHost"/> sets it once the host listens.
     /// </summary>
     internal static bool GSFProxyHostInitialized;
 
