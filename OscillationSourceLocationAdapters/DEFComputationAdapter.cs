@@ -918,12 +918,12 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         double[] time = Enumerable.Range(0, voltagePhasor.Length).Select(d => d / fs).ToArray();
         // Number of sliding FFT windows that fit in the record. For a 240 s record, a 10 s window
         // and Tstep 2, this is floor(230 / 2) = 115.
-        int buffer = (int)Math.Floor((time[^1] - analysisWindow) / Tstep);
+        int windowCount = (int)Math.Floor((time[^1] - analysisWindow) / Tstep);
         List<double> freqBest = new List<double>();
         List<double> mBest = new List<double>();
 
         // **** this is where the FFT algorithm is
-        for (int k = 0; k < buffer; k++)
+        for (int k = 0; k < windowCount; k++)
         {
             // 'Fast Fourier Transform
             double t_start = k * Tstep;
@@ -970,8 +970,8 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         List<double> m_threshold = mBest.Select(d => d - m_th).ToList();
 
         double tripTime = 0;
-        List<int> tstart = new List<int>(new int[buffer]);
-        List<int> tend = new List<int>(new int[buffer]);
+        List<int> tstart = new List<int>(new int[windowCount]);
+        List<int> tend = new List<int>(new int[windowCount]);
 
         int start = 0;
 
@@ -988,7 +988,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         }
 
         // start and end time is time index when the threshold becomes positive and negative
-        for (int k = 1; k < buffer; k++)
+        for (int k = 1; k < windowCount; k++)
         {
             if (m_threshold[k] > 0)
             {
@@ -1008,7 +1008,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
 
             // A run still above threshold at the last window is closed there, so every opened
             // segment gets an end.
-            if (k == buffer - 1 && m_threshold[k] > 0)
+            if (k == windowCount - 1 && m_threshold[k] > 0)
                 tend[start] = k + 1;
         }
 
@@ -1019,10 +1019,10 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         {
 
             // first time ascend and last descend set
-            int b = tstart.Select((_, i) => new { StartEnd = tstart[i] - tend[i], Index = i }).OrderBy(x => x.StartEnd).First().Index;
+            int longest = tstart.Select((_, i) => new { StartEnd = tstart[i] - tend[i], Index = i }).OrderBy(x => x.StartEnd).First().Index;
 
-            Tstart = Tstep * (tstart[b] - 1);
-            Tend = Tstep * (tend[b] - 1);
+            Tstart = Tstep * (tstart[longest] - 1);
+            Tend = Tstep * (tend[longest] - 1);
 
             // Start and end within 0.1 s of each other mean there is no usable segment, so both
             // are reset to zero.
@@ -1362,7 +1362,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
             double[] temp = power.GetColumnEnumerable(i).Select(c => checkReal ? c.Real : c.Imaginary).ToArray();
 
             // Columns with a mean at or below the threshold are left out of the median. They are
-            // also never added to badRow, so the loop below overwrites them too.
+            // also never added to keptColumns, so the loop below overwrites them too.
             if (Math.Abs(Statistics.Mean(temp)) <= threshold)
                 continue;
 
@@ -1382,24 +1382,24 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         // A zero median would make every ratio infinite, so nothing is changed in that case.
         if (med_dev_fft0 <= 0) return;
 
-        HashSet<int> badRow = new HashSet<int>();
+        HashSet<int> keptColumns = new HashSet<int>();
 
         for(int Ind = 0; Ind < dev_fft0.Count && Ind< atInd.Count; Ind++)
         {
             double ratioToMeadian = dev_fft0[Ind]/ med_dev_fft0;
         
            // Columns whose spectral sum is within AllowedNoiseRatio times the median go into
-           // badRow. The loop below keeps only those columns.
+           // keptColumns. The loop below keeps only those columns.
            if (ratioToMeadian <= AllowedNoiseRatio)
-                badRow.Add(atInd[Ind]);
+                keptColumns.Add(atInd[Ind]);
         }
         ComplexNumber replaceValue = new ComplexNumber(value, value);
         
         for (int i = 0; i < power.NColumns; i++)
         {
-            // Every column not in badRow is overwritten with a small constant. The constant is
+            // Every column not in keptColumns is overwritten with a small constant. The constant is
             // nonzero, which presumably keeps later divisions and logs finite.
-            if (badRow.Contains(i))
+            if (keptColumns.Contains(i))
                 continue;
 
             for (int j = 0; j < power.NRows; j++)
@@ -1420,39 +1420,39 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         Matrix<ComplexNumber> cpsd_Q = CPSD(reactivePower, reactivePower, window, overlap).Item1;
 
         // Calculate the frequency of the alarm.  This isn't reported in the OscData type for some reason
-        int alarmFrequency = frequencies.Select((freq, ind) => new { freq, ind }).OrderBy(o => Math.Abs(o.freq - (frequency ?? FrequencyThreshold))).First().ind;
+        int alarmFrequencyIndex = frequencies.Select((freq, ind) => new { freq, ind }).OrderBy(o => Math.Abs(o.freq - (frequency ?? FrequencyThreshold))).First().ind;
 
         if (!frequency.HasValue)
         {
-            int minFreqInd = -1;
+            int peakFreqInd = -1;
             double maxFreqSum = double.MinValue;
 
-            for(int i = alarmFrequency; i < cpsd_P.NRows; i++)
+            for(int i = alarmFrequencyIndex; i < cpsd_P.NRows; i++)
             {
                 double realTotal = cpsd_P.GetRow(i).Select(c => c.Magnitude).Sum();
                 double imagTotal = cpsd_Q.GetRow(i).Select(c => c.Magnitude).Sum();
 
                 if (realTotal > maxFreqSum)
                 {
-                    minFreqInd = i;
+                    peakFreqInd = i;
                     maxFreqSum = realTotal;
                 }
 
                 if (imagTotal > maxFreqSum)
                 {
-                    minFreqInd = i;
+                    peakFreqInd = i;
                     maxFreqSum = imagTotal;
                 }
             }
 
-            alarmFrequency = minFreqInd;
+            alarmFrequencyIndex = peakFreqInd;
         }
 
-        double frequencyToReport = frequencies[alarmFrequency];
+        double frequencyToReport = frequencies[alarmFrequencyIndex];
 
         // Select the frequency with the highest energy per CPSD
-        double[] descSortedPPSD = cpsd_P.GetRow(alarmFrequency).Select(c => c.Magnitude).OrderByDescending(c => c).ToArray();
-        double[] descSortedQPSD = cpsd_Q.GetRow(alarmFrequency).Select(c => c.Magnitude).OrderByDescending(c => c).ToArray();
+        double[] descSortedPPSD = cpsd_P.GetRow(alarmFrequencyIndex).Select(c => c.Magnitude).OrderByDescending(c => c).ToArray();
+        double[] descSortedQPSD = cpsd_Q.GetRow(alarmFrequencyIndex).Select(c => c.Magnitude).OrderByDescending(c => c).ToArray();
 
         for (int i = 1; i < descSortedPPSD.Length; i++)
         {
@@ -1550,25 +1550,25 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         f = f.Select(val => val * FramesPerSecond / Math.PI / 2.0).ToArray();
 
         // Calculate the frequency of the alarm
-        int alarmFrequency = f.Select((freq, ind) => new { freq, ind }).OrderBy(o => Math.Abs(o.freq - frequency)).First().ind;
+        int alarmFrequencyIndex = f.Select((freq, ind) => new { freq, ind }).OrderBy(o => Math.Abs(o.freq - frequency)).First().ind;
 
-        int minFreqInd = -1;
+        int peakFreqInd = -1;
         double maxFreqSum = -1;
 
         // The search starts at the bin nearest the alarm frequency and moves upward. The bin with
         // the largest summed magnitude across all P and Q columns is the one used.
-        for (int i = alarmFrequency; i < cpsd.NRows; i++)
+        for (int i = alarmFrequencyIndex; i < cpsd.NRows; i++)
         {
             double colSums = cpsd.GetRow(i).Select(v => v.Magnitude).Sum();
 
             if (colSums <= maxFreqSum)
                 continue;
 
-            minFreqInd = i;
+            peakFreqInd = i;
             maxFreqSum = colSums;
         }
 
-        double frequencyToReport = f[minFreqInd];
+        double frequencyToReport = f[peakFreqInd];
 
         int numColumns = realPower.NColumns;
         Matrix DE_CPSD0 = new Matrix(numColumns, 4, 0.0);
@@ -1577,7 +1577,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         double realScale = 1.0 / Math.Sqrt(1.0 + Math.Pow(kFactor, 2));
         double reactiveScale = realScale * kFactor;
 
-        // Calculate CPSD based DE using f[minFreqInd]
+        // Calculate CPSD based DE using f[peakFreqInd]
         Matrix<ComplexNumber> cpsdPA = CPSD(realPower, voltageAngle, window, overlap).Item1;
         Matrix<ComplexNumber> cpsdQM = CPSD(reactivePower, voltageMagnitude, window, overlap).Item1;
         Matrix<ComplexNumber> cpsdPM = CPSD(realPower, voltageMagnitude, window, overlap).Item1;
@@ -1585,10 +1585,10 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         // time-domain method.
         Matrix<ComplexNumber> cpsdQA = CPSD(reactivePower, voltageAngle, window, overlap).Item1.TransformByValue(v => -v);
 
-        double[] mPVaRow = cpsdPA.GetRow(minFreqInd).Select(v => (v * realScale).Imaginary).ToArray();
-        double[] mQVRow = cpsdQM.GetRow(minFreqInd).Select(v => (v * realScale).Imaginary).ToArray();
-        double[] mQVaRow = cpsdQA.GetRow(minFreqInd).Select(v => (v * reactiveScale).Imaginary).ToArray();
-        double[] mPVRow = cpsdPM.GetRow(minFreqInd).Select(v => (v * reactiveScale).Imaginary).ToArray();
+        double[] mPVaRow = cpsdPA.GetRow(peakFreqInd).Select(v => (v * realScale).Imaginary).ToArray();
+        double[] mQVRow = cpsdQM.GetRow(peakFreqInd).Select(v => (v * realScale).Imaginary).ToArray();
+        double[] mQVaRow = cpsdQA.GetRow(peakFreqInd).Select(v => (v * reactiveScale).Imaginary).ToArray();
+        double[] mPVRow = cpsdPM.GetRow(peakFreqInd).Select(v => (v * reactiveScale).Imaginary).ToArray();
 
         // Normalize relative to Max for plotting and ranking all lines
         double DE_normalizer = Enumerable.Range(0, numColumns).Select(i => Math.Abs(mPVaRow[i] + mQVRow[i] + mQVaRow[i] + mPVRow[i])).Max();

@@ -331,10 +331,10 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
         double MVARMaxMileage = MVARMileage.DefaultIfEmpty().Max();
         // Both lists are scaled by the larger of the two maxima, so the top entry across MW and
         // MVAR becomes 1. For example, an MW max of 40 and an MVAR max of 10 give 1 and 0.25.
-        double m_max = Math.Max(MWMaxMileage, MVARMaxMileage);
-        identificationResult.NormBase = m_max;
-        MWMileage = MWMileage.Select(d => d / m_max).ToArray();
-        MVARMileage = MVARMileage.Select(d => d / m_max).ToArray();
+        double maxMileage = Math.Max(MWMaxMileage, MVARMaxMileage);
+        identificationResult.NormBase = maxMileage;
+        MWMileage = MWMileage.Select(d => d / maxMileage).ToArray();
+        MVARMileage = MVARMileage.Select(d => d / maxMileage).ToArray();
 
         List<SCADARankDetails> result = [];
 
@@ -572,15 +572,15 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
             return (inputMatrix, []);
 
         //remove ignored
-        int m_start = (int)Math.Floor(inputMatrix.NRows * (1 - percentage));
+        int windowStart = (int)Math.Floor(inputMatrix.NRows * (1 - percentage));
         List<int> remainingId = [];
 
         for (int i = 0; i < inputMatrix.NColumns; i++)
         {
-            double[] m_column = inputMatrix.GetColumnEnumerable(i).Skip(m_start).ToArray();
+            double[] column = inputMatrix.GetColumnEnumerable(i).Skip(windowStart).ToArray();
             // A column is kept when any sample in the window goes above +MWThreshold or below
             // −MWThreshold. MW and MVAR columns are both held to this same MWThreshold.
-            if (m_column.Max() > MWThreshold || m_column.Min() < -MWThreshold)
+            if (column.Max() > MWThreshold || column.Min() < -MWThreshold)
                 remainingId.Add(i);
         }
         Matrix<double> result = new(inputMatrix.NRows, remainingId.Count, 0);

@@ -48,14 +48,14 @@ public class DELabel
                 if (string.IsNullOrWhiteSpace(row)) // end of file or empty line
                     continue;
 
-                string[] rows = row.Split(",");
+                string[] fields = row.Split(",");
                 // Columns 5+numDEs onward are parsed as DE values, with a point as decimal
                 // separator. A non-numeric cell throws FormatException, and rows of different
                 // length give a ragged matrix input.
-                DEMatrix.Add(rows.Skip(5+numDEs).Select(value => double.Parse(value, CultureInfo.InvariantCulture)).ToArray());
+                DEMatrix.Add(fields.Skip(5+numDEs).Select(value => double.Parse(value, CultureInfo.InvariantCulture)).ToArray());
                 // The leading column is skipped. The next 4+numDEs fields become Enabled, Area,
                 // SourceSubstation, SourceGenerator and the labels.
-                labels.Add(new DELabel(rows.Skip(1).Take(4+numDEs).ToArray()));
+                labels.Add(new DELabel(fields.Skip(1).Take(4+numDEs).ToArray()));
             }
         }
 
