@@ -349,7 +349,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
 
     private void ComputeDEF()
     {
-        OnStatusMessage(MessageLevel.Info, $"Oscillation operation began for computation after frame: {m_buffer.LastIncomingTimestamp}. Osci Queue count={m_oscillationQueue.Count.ToString()}");
+        OnStatusMessage(MessageLevel.Info, $"Oscillation operation began for computation after frame: {m_buffer.LastIncomingTimestamp}. Osci Queue count={m_oscillationQueue.Count}");
 
         // Peek before dequeue so an event stays queued until the buffer has reached its end time.
         // Events run in FIFO order, so one event that is not yet ready holds back every event
@@ -389,10 +389,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         if (result is null)
             return;
 
-        (AlarmMeasurement, ComputationDetails) resultValue = result.Value;
-        
-        AlarmMeasurement alarm = resultValue.Item1;       
-        ComputationDetails computation = resultValue.Item2;
+        (AlarmMeasurement alarm, ComputationDetails computation) = result.Value;
 
         AlarmMeasurement resultEnd = new AlarmMeasurement
         {
@@ -466,13 +463,8 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         {
             StreamWriter file = new StreamWriter(path);
 
-            StringBuilder str = new StringBuilder();
-
-            //Other file outputs
-            str.Append(detail.WriteToFile());
-
             // write the results to file
-            file.Write(str.ToString());
+            file.Write(detail.WriteToFile());
 
             file.Close();
         }
@@ -695,8 +687,6 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         Matrix timeData = info.VoltageMag.GetSubmatrix(startDataInd, 0, numDataPoints, info.VoltageMag.NColumns);
 
         Matrix timeDataPhase = info.VoltageAngle.GetSubmatrix(startDataInd, 0, numDataPoints, info.VoltageAngle.NColumns);
-        Matrix timeDataCurrentAmp = info.CurrentMag.GetSubmatrix(startDataInd, 0, numDataPoints, info.CurrentMag.NColumns);
-        Matrix current = info.CurrentAngle.GetSubmatrix(startDataInd, 0, numDataPoints, info.CurrentAngle.NColumns);
         Matrix bfreq = info.Frequency.GetSubmatrix(startDataInd, 0, numDataPoints, info.Frequency.NColumns);
 
         //'User can select which line and PMU to investigate SourceLocation
@@ -722,10 +712,6 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         for (int i = 0; i < timeData.NColumns; i++)
             voltageAverage[i] = Statistics.Mean(timeData.GetColumnEnumerable(i));
 
-        Matrix timeDataAngle = timeDataPhase;
-        Matrix currentAngle = current;
-        Matrix currentMagnitude = timeDataCurrentAmp;
-
         // ***** SourceLocation Calculation *****
         Matrix<ComplexNumber> power = info.VoltageMag.TransformByValue((vM, i, j) => 3.0 * new ComplexNumber(Angle.FromDegrees(info.VoltageAngle[i][j]), vM) * new ComplexNumber(Angle.FromDegrees(info.CurrentAngle[i][j]), info.CurrentMag[i][j]).Conjugate);
 
@@ -741,7 +727,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         power = power.GetSubmatrix(startDataInd, 0, numDataPoints, power.NColumns);
 
         // unwrap angles, and comparison method does not work for real world data yet.
-        Unwrap(timeDataAngle);
+        Unwrap(timeDataPhase);
 
         //' Test if any lines are tripped out
         RemoveTrippedLines(ref power, 700000, 60);
@@ -807,7 +793,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         timeData = BandPassFilter(timeData, osc.Frequency);
 
         // Relative to specCond
-        Matrix timeDataAngleFiltered = BandPassFilter(timeDataAngle, osc.Frequency);
+        Matrix timeDataAngleFiltered = BandPassFilter(timeDataPhase, osc.Frequency);
         Matrix bfreqFiltered = BandPassFilter(bfreq, osc.Frequency);
 
         OnStatusMessage(MessageLevel.Info, "BandPassFilter is done.");
@@ -1092,7 +1078,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
                 range = new List<double>();
 
                 for (int i = (int)Math.Floor(Tstart * fs); i <= Math.Floor(Tend * fs - n_iter); i += n_iter)
-                    range.Add(Pline.Skip((int)i - 1).Take(n_iter + 1).Max() - Pline.Skip((int)i - 1).Take(n_iter + 1).Min());
+                    range.Add(Pline.Skip(i - 1).Take(n_iter + 1).Max() - Pline.Skip(i - 1).Take(n_iter + 1).Min());
                 
                 // calculate statistical values
                 double rangeMean = Statistics.Mean(range);
@@ -1487,7 +1473,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
                 (Complex32[] resultArray, f) = CPSD(xReal, yReal, window, overlap);
                 // Column 0 creates the result matrix. Every later column is copied into it row by
                 // row, so all columns share the frequency grid of column 0.
-                cpsd = new Matrix<ComplexNumber>(resultArray.Select(c => new ComplexNumber((double)c.Real, (double)c.Imaginary)).ToArray(), x.NColumns);
+                cpsd = new Matrix<ComplexNumber>(resultArray.Select(c => new ComplexNumber(c.Real, c.Imaginary)).ToArray(), x.NColumns);
             }
             else
             {
@@ -1495,7 +1481,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
 
                 // Copy complex values to CPSD columns
                 for (int colIndex = 0; colIndex < resultArray.Length; colIndex++)
-                    cpsd[colIndex][col] = new ComplexNumber((double)resultArray[colIndex].Real, (double)resultArray[colIndex].Imaginary);
+                    cpsd[colIndex][col] = new ComplexNumber(resultArray[colIndex].Real, resultArray[colIndex].Imaginary);
             }
         }
 
@@ -1963,8 +1949,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         // This loop adds each column to the spectrum
         for (int i = 0; i < data.NColumns; i++)
         {
-            IEnumerable<double> temp_data = data.GetColumn(i);
-            Complex32[] temp = temp_data.Select(d => new Complex32((float)d, 0f)).ToArray();
+            Complex32[] temp = data.GetColumn(i).Select(d => new Complex32((float)d, 0f)).ToArray();
 
             Fourier.Forward(temp, FourierOptions.Matlab);
 
@@ -2112,9 +2097,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
 
         // The frequencies are normalized between 0 and pi
         double fstep = Math.PI / (numOutput - 1);
-        (Complex32[], double[]) result1 = (cpsd.ToArray(), Enumerable.Range(0, numOutput).Select(n => n * fstep).ToArray());
-
-        return result1;
+        return (cpsd.ToArray(), Enumerable.Range(0, numOutput).Select(n => n * fstep).ToArray());
     }
 
     ///<summary>

@@ -525,8 +525,7 @@ public class DEFEmailAdapter : FacileActionAdapterBase
 
                 if (!string.IsNullOrWhiteSpace(events.Visualization.CDEFFileName) && !string.IsNullOrWhiteSpace(CDEFFileName))
                 {
-                     string cdeffilename = string.Empty;
-                    cdeffilename = CDEFFileName.Interpolate(arg);
+                    string cdeffilename = CDEFFileName.Interpolate(arg);
 
                     computedPath = Path.Combine(OutputDirectory, cdeffilename);
                     OnStatusMessage(MessageLevel.Info, "Email adapter is generating oneline file: " + computedPath);
@@ -549,8 +548,7 @@ public class DEFEmailAdapter : FacileActionAdapterBase
                 }
                 if (!string.IsNullOrWhiteSpace(events.Visualization.CPSDFileName) && !string.IsNullOrWhiteSpace(CPSDFileName))
                 {
-                    string cpsdfilename = string.Empty;
-                    cpsdfilename = CPSDFileName.Interpolate(arg);
+                    string cpsdfilename = CPSDFileName.Interpolate(arg);
 
                     computedPath = Path.Combine(OutputDirectory, cpsdfilename);
                     OnStatusMessage(MessageLevel.Info, "Email adapter is generating oneline file: " + computedPath);
@@ -723,8 +721,7 @@ public class DEFEmailAdapter : FacileActionAdapterBase
 
         // The report name uses the same time-zone-converted alarm time as the attachment names.
         var arg = new { Timestamp = ConvertToReportTime(events.Oscillation.AlarmTime) };
-        string reportPath = string.Empty;
-        reportPath = Path.Combine(OutputDirectory, OutputFileName.Interpolate(arg));
+        string reportPath = Path.Combine(OutputDirectory, OutputFileName.Interpolate(arg));
 
         OnStatusMessage(MessageLevel.Info, "Email adapter is generating report file:" + reportPath);
 

@@ -103,8 +103,6 @@ namespace OscillationSourceLocationAdapters
         {
             base.Initialize();
 
-            Dictionary<string, string> settings = Settings;
-
             if (InputMeasurementKeys == null || InputMeasurementKeys.Length != 1)
                 throw new InvalidOperationException("Exactly 1 valid event measurement is required.");
 

@@ -484,9 +484,7 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
         try
         {
             using StreamWriter file = new StreamWriter(fn);
-            StringBuilder sb = new StringBuilder();
-            sb.Append(detail.WriteToFile(0, 0, 20));
-            file.Write(sb.ToString());
+            file.Write(detail.WriteToFile(0, 0, 20));
             file.Close();
         }
         catch (Exception e)

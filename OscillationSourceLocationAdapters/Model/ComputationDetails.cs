@@ -233,8 +233,7 @@ public static class ComputationDetailsExtension
             }
         }
 
-        string rtn = output.ToString();
-        return rtn;
+        return output.ToString();
     }
 
     static string WriteSourceType(this ComputationDetails details)
@@ -320,8 +319,7 @@ public static class ComputationDetailsExtension
             }
         }
 
-        string rtn = output.ToString();
-        return rtn;
+        return output.ToString();
     }
 
     static string WriteCPSDResults(this ComputationDetails details, double MWLimit = 0, int minRows = 0, int maxRows = 0)
@@ -345,11 +343,9 @@ public static class ComputationDetailsExtension
         // other three arrays must be at least as long as CPSD_P_VPHA.
         var pairs = details.CPSD_P_VPHA.Select((val, idx) => (val + details.CPSD_P_VPHM[idx] + details.CPSD_Q_VPHA[idx] + details.CPSD_Q_VPHM[idx],idx)).OrderByDescending(obj => Math.Abs(obj.Item1));
         int line = 0;
-        (double DE,int idx) item;
         double DE_MW;
-        foreach (var item2 in pairs)
+        foreach ((double DE, int idx) item in pairs)
         {
-            item = item2;
             // The MW value is used only for the cut-off test and is not printed in the row.
             DE_MW = item.DE * details.CPSD_Normalizer / 1000000;
             output.AppendLine(details.LineNames[item.idx].Substation + "__" + details.LineNames[item.idx].Line + "," +
@@ -369,7 +365,6 @@ public static class ComputationDetailsExtension
             }
         }
 
-        string rtn = output.ToString();
-        return rtn;
+        return output.ToString();
     }
 }
