@@ -298,7 +298,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
             throw new InvalidOperationException("Only up to 1 output measurement is allowed.");
 
         // Ticks per frame. At 30 fps this is 10,000,000 / 30 = 333,333.
-        m_perFrame = (Ticks)(10000000L / FramesPerSecond);
+        m_perFrame = Ticks.PerSecond / FramesPerSecond;
 
         // Parse the EMSLabels
         ParseEMSNames();
@@ -393,7 +393,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
 
         AlarmMeasurement resultEnd = new AlarmMeasurement
         {
-            Timestamp = alarm.Timestamp + ((Ticks)10000000L / FramesPerSecond),
+            Timestamp = alarm.Timestamp + Ticks.PerSecond / FramesPerSecond,
             AlarmTimestamp = Tend,
             Value = 0.0,
             AlarmID = alarm.AlarmID
@@ -539,7 +539,7 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
 
         // Whole seconds of span times the frame rate, plus one for the end point. For example, 60
         // s at 30 fps gives 60 * 30 + 1 = 1801 rows.
-        int expectedNumberOfTimestamps = (int)((TDataEnd - TDataStart) / (Ticks)10000000L) * FramesPerSecond + 1;
+        int expectedNumberOfTimestamps = (int)((TDataEnd - TDataStart) / Ticks.PerSecond) * FramesPerSecond + 1;
         int PMUnum = OSCVIFSets.Length;
         int receivedNumberOfTimestamps = frameQueues_raw.Length;
         OnStatusMessage(MessageLevel.Info, $"FrameQueue 1st={frameQueues_raw.First().Timestamp}, last={frameQueues_raw.Last().Timestamp},total {receivedNumberOfTimestamps} frames.\r\n" +
@@ -1212,8 +1212,8 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
         }
 
         // 'for protecting nonDefendedTripFailure
-        Ts1 = (Talarm - (Ticks)(long)((TimeMargin - Tstart) * 1e+7)).Truncate(10000000);  // Truncate to time in seconds intervals
-        Te1 = (Talarm - (Ticks)(long)((TimeMargin - Tend) * 1e+7)).Truncate(10000000); // Truncate to time in seconds intervals
+        Ts1 = (Talarm - (Ticks)(long)((TimeMargin - Tstart) * Ticks.PerSecond)).Truncate(Ticks.PerSecond);  // Truncate to time in seconds intervals
+        Te1 = (Talarm - (Ticks)(long)((TimeMargin - Tend) * Ticks.PerSecond)).Truncate(Ticks.PerSecond); // Truncate to time in seconds intervals
 
         double meanValue = Statistics.Mean(freqBest);
 
@@ -1808,8 +1808,8 @@ public class DEFComputationAdapter : VIFCalculatedMeasurementBase
                     // interval plus three FFT windows. At 0.5 Hz with defaults: interval 8 / 0.5 =
                     // 16 s and window 5 / 0.5 = 10 s, so Tend = start + 46 s, truncated to whole
                     // seconds.
-                    Ticks Tstart = (startTime - (Ticks)(long)(TimeMargin * 10000000)).Truncate(10000000);
-                    Ticks Tend = (startTime + (Ticks)(long)((analysisTimeInterval + 3 * fftWindow) * 10000000)).Truncate(10000000);
+                    Ticks Tstart = (startTime - (Ticks)(long)(TimeMargin * Ticks.PerSecond)).Truncate(Ticks.PerSecond);
+                    Ticks Tend = (startTime + (Ticks)(long)((analysisTimeInterval + 3 * fftWindow) * Ticks.PerSecond)).Truncate(Ticks.PerSecond);
                     m_oscillationQueue.Enqueue((details, Tstart, Tend));
                     OnStatusMessage(MessageLevel.Info, "--------Oscillation alarm is received---------.");
                     OnStatusMessage(MessageLevel.Info, $"Oscillation enqueued for computation at {measurement.Timestamp}. Computation should start at or after {Tend}.");
