@@ -346,30 +346,30 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
         // The list with the larger raw maximum leads the ranking; on a tie the MVAR list leads.
         if (MWMaxMileage > MVARMaxMileage)
         {
-            result = mwa.Select(index => new SCADARankDetails
+            result = mwa.Select(ranked => new SCADARankDetails
             {
                 Lattitude = 0,
                 Longitude = 0,
-                Line = m_scadaTags[idMW[idLeftMW[index.index]]].GeneratorID,
-                Substation = m_scadaTags[idMW[idLeftMW[index.index]]].Station,
+                Line = m_scadaTags[idMW[idLeftMW[ranked.index]]].GeneratorID,
+                Substation = m_scadaTags[idMW[idLeftMW[ranked.index]]].Station,
                 MVARIndex = 0,
-                MWIndex = index.mileage,
-                MWValues = mW.GetColumnEnumerable(index.index).ToArray(),
+                MWIndex = ranked.mileage,
+                MWValues = mW.GetColumnEnumerable(ranked.index).ToArray(),
                 MVARValues = []
             }).ToList();
 
             //add remaining 
-            foreach (var index in mvars)
+            foreach (var ranked in mvars)
             {
                 // result was built from mwa in the same order, so a position found in mwa is also
                 // the position of that entry in result. The columns of the two filtered matrices are
                 // matched by the mapping row they come from. Entries with no match are appended after
                 // the leading list.
-                int i = mwa.FindIndex(item => idMW[idLeftMW[item.index]] == idMVAR[idLeftMVAR[index.index]]);
+                int i = mwa.FindIndex(item => idMW[idLeftMW[item.index]] == idMVAR[idLeftMVAR[ranked.index]]);
                 if (i >= 0)
                 {
-                    result[i].MVARIndex = index.mileage;
-                    result[i].MVARValues = mVAR.GetColumnEnumerable(index.index).ToArray();
+                    result[i].MVARIndex = ranked.mileage;
+                    result[i].MVARValues = mVAR.GetColumnEnumerable(ranked.index).ToArray();
                 }
                 else
                 {
@@ -377,40 +377,40 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
                     {
                         Lattitude = 0,
                         Longitude = 0,
-                        Line = m_scadaTags[idMVAR[idLeftMVAR[index.index]]].GeneratorID,
-                        Substation = m_scadaTags[idMVAR[idLeftMVAR[index.index]]].Station,
-                        MVARIndex = index.mileage,
+                        Line = m_scadaTags[idMVAR[idLeftMVAR[ranked.index]]].GeneratorID,
+                        Substation = m_scadaTags[idMVAR[idLeftMVAR[ranked.index]]].Station,
+                        MVARIndex = ranked.mileage,
                         MWIndex = 0,
                         MWValues = [],
-                        MVARValues = mVAR.GetColumnEnumerable(index.index).ToArray()
+                        MVARValues = mVAR.GetColumnEnumerable(ranked.index).ToArray()
                     });
                 }
             }
         }
         else
         {
-            result = mvars.Select(index => new SCADARankDetails
+            result = mvars.Select(ranked => new SCADARankDetails
             {
                 Lattitude = 0,
                 Longitude = 0,
-                Line = m_scadaTags[idMVAR[idLeftMVAR[index.index]]].GeneratorID,
-                Substation = m_scadaTags[idMVAR[idLeftMVAR[index.index]]].Station,
-                MVARIndex = index.mileage,
+                Line = m_scadaTags[idMVAR[idLeftMVAR[ranked.index]]].GeneratorID,
+                Substation = m_scadaTags[idMVAR[idLeftMVAR[ranked.index]]].Station,
+                MVARIndex = ranked.mileage,
                 MWIndex = 0,
                 MWValues = [],
-                MVARValues = mVAR.GetColumnEnumerable(index.index).ToArray(),
+                MVARValues = mVAR.GetColumnEnumerable(ranked.index).ToArray(),
             }).ToList();
 
             //add remaining 
-            foreach (var index in mwa)
+            foreach (var ranked in mwa)
             {
                 // result follows the order of mvars here, so a position found in mvars indexes the
                 // matching entry in result.
-                int i = mvars.FindIndex(item => idMVAR[idLeftMVAR[item.index]] == idMW[idLeftMW[index.index]]);
+                int i = mvars.FindIndex(item => idMVAR[idLeftMVAR[item.index]] == idMW[idLeftMW[ranked.index]]);
                 if (i >= 0)
                 {
-                    result[i].MWIndex = index.mileage;
-                    result[i].MWValues = mW.GetColumnEnumerable(index.index).ToArray();
+                    result[i].MWIndex = ranked.mileage;
+                    result[i].MWValues = mW.GetColumnEnumerable(ranked.index).ToArray();
                 }
                 else
                 {
@@ -418,10 +418,10 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
                     {
                         Lattitude = 0,
                         Longitude = 0,
-                        Line = m_scadaTags[idMW[idLeftMW[index.index]]].GeneratorID,
-                        Substation = m_scadaTags[idMW[idLeftMW[index.index]]].Station,
-                        MWIndex = index.mileage,
-                        MWValues = mW.GetColumnEnumerable(index.index).ToArray(),
+                        Line = m_scadaTags[idMW[idLeftMW[ranked.index]]].GeneratorID,
+                        Substation = m_scadaTags[idMW[idLeftMW[ranked.index]]].Station,
+                        MWIndex = ranked.mileage,
+                        MWValues = mW.GetColumnEnumerable(ranked.index).ToArray(),
                         MVARIndex = 0,
                         MVARValues = [],
                     });
