@@ -933,7 +933,7 @@ public class DEFEmailAdapter : FacileActionAdapterBase
         TableOperations<EventDetails> details = new TableOperations<EventDetails>(connection);
         EventDetails row = details.QueryRecordWhere("EventGuid = {0}", alarm.AlarmID);
         if (row is null) return false;
-        Guid oscillationGuid = Guid.Empty, computedGuid = Guid.Empty, identificationGuid = Guid.Empty, identificationscadaGuid = Guid.Empty, identificationvisualGuid = Guid.Empty;
+        Guid oscillationGuid = Guid.Empty, computedGuid = Guid.Empty, identificationGuid = Guid.Empty;
 
         // extract oscillation information form the database
         if (row.Type == AlarmMeasurementExtension.GetType<OscillationAlarm>())
@@ -959,14 +959,12 @@ public class DEFEmailAdapter : FacileActionAdapterBase
         if (row.Type == AlarmMeasurementExtension.GetType<SCADAIdentificationDetails>())
         {
             process.ScadaAnalysis = JsonConvert.DeserializeObject<SCADAIdentificationDetails>(row.Details);
-            identificationscadaGuid = row.EventGuid;
             computedGuid = process.ScadaAnalysis?.ComputationID ?? Guid.Empty;
         }
         // extract oscillation source visualizations information form the database
         if (row.Type == AlarmMeasurementExtension.GetType<VisualInformation>())
         {
             process.Visualization = JsonConvert.DeserializeObject<VisualInformation>(row.Details);
-            identificationvisualGuid = row.EventGuid;
             computedGuid = process.Visualization?.ComputationID ?? Guid.Empty;
         }
 
