@@ -432,7 +432,7 @@ public class IslandingDetection : CalculatedMeasurementBase
 
         // A phasor row matches when either its angle or its magnitude key was configured.
         // DistinctBy stops a phasor from being counted twice when both of its keys were listed.
-        PhasorValues[] vis = voltages
+        PhasorValues[] phasors = voltages
             .SelectMany(meas => phasorValuesTable
                 .Select($"AngleSignalID = '{meas.SignalID}' OR MagnitudeSignalID = '{meas.SignalID}'")
                 .Select(LoadPhasor))
@@ -441,7 +441,7 @@ public class IslandingDetection : CalculatedMeasurementBase
 
         // Phasors are grouped by device, so that one IslandingPMU covers every configured voltage
         // on that device.
-        IEnumerable<VFSet> sets = vis.GroupBy(v => v.Device).Select(grouping =>
+        IEnumerable<VFSet> sets = phasors.GroupBy(v => v.Device).Select(grouping =>
         {
             string deviceName = grouping.Key;
 
@@ -471,7 +471,7 @@ public class IslandingDetection : CalculatedMeasurementBase
                 // magnitude key. Phasors with no mapping add nothing, and repeated frequencies are
                 // kept once.
                 set.Frequencies = voltagePairs
-                    .Select(p => freqMapping.TryGetValue(MeasurementKey.LookUpBySignalID(p.AngleSignalID ?? Guid.Empty), out MeasurementKey by) ? by : freqMapping.TryGetValue(MeasurementKey.LookUpBySignalID(p.MagnitudeSignalID ?? Guid.Empty), out by) ? by : MeasurementKey.Undefined)
+                    .Select(p => freqMapping.TryGetValue(MeasurementKey.LookUpBySignalID(p.AngleSignalID ?? Guid.Empty), out MeasurementKey frequency) ? frequency : freqMapping.TryGetValue(MeasurementKey.LookUpBySignalID(p.MagnitudeSignalID ?? Guid.Empty), out frequency) ? frequency : MeasurementKey.Undefined)
                     .Where(k => k != MeasurementKey.Undefined)
                     .DistinctBy(k => k.SignalID)
                     .ToArray();
