@@ -496,7 +496,7 @@ public class IslandingDetection : CalculatedMeasurementBase
 
         foreach (IslandingPMU check in m_islandingChecks)
         {
-            check.AddMeasurements(frame.Measurements, (DateTime)frame.Timestamp);
+            check.AddMeasurements(frame.Measurements, frame.Timestamp);
 
             double currentFrequency = double.NaN;
 
