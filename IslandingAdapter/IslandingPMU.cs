@@ -40,7 +40,6 @@ public class IslandingPMU
     {
         m_frequencies = [];
         m_phases = [];
-        m_phases = [];
 
         DeltaPhaseThresholdTime = phaseThresholdTime;
         DeltaFrequencyThresholdTime = freqThresholdTime;
