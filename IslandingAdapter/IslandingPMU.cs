@@ -139,7 +139,7 @@ public class IslandingPMU
 
     public void AddMeasurements(MeasurementDictionary measurements, DateTime timestamp)
     {
-        // We want the first voltage angle if multiple voltage twiddlers are specified
+        // We want the first voltage angle if multiple voltage phasors are specified
         bool foundAngle = false;
 
         // VoltageAngle is indexed in step with VoltageMagnitude, so both arrays must be at least
