@@ -35,15 +35,15 @@ public class OutputStreamDeviceController : ReloadController<OutputStreamDevice>
         // Holds only the first added device, which is what the response returns even when several
         // devices are added.
         OutputStreamDevice osDevice = null;
-        int deviceCount = 0;
+        int deviceIndex = 0;
 
         // for loop to add all existing devices to the output stream device table
-        for (; deviceCount < request.ExistingDeviceIDs.Count(); deviceCount++)
+        for (; deviceIndex < request.ExistingDeviceIDs.Count(); deviceIndex++)
         {
             TableOperations<DeviceDetail> deviceTable = new(connection);
 
             // Get the device detail record for the existing device ID
-            DeviceDetail device = await deviceTable.QueryRecordWhereAsync("ID = {0}", cancellationToken, request.ExistingDeviceIDs[deviceCount])
+            DeviceDetail device = await deviceTable.QueryRecordWhereAsync("ID = {0}", cancellationToken, request.ExistingDeviceIDs[deviceIndex])
                 .ConfigureAwait(false);
 
             if (device == null)
@@ -93,7 +93,7 @@ public class OutputStreamDeviceController : ReloadController<OutputStreamDevice>
 
             OutputStreamDevice addedStreamDevice = (OutputStreamDevice)okResult.Value;
 
-            if (deviceCount == 0)
+            if (deviceIndex == 0)
                 osDevice = addedStreamDevice;
 
             if (addedStreamDevice == null)

@@ -57,13 +57,13 @@ public class PointTagOpsController : Controller
         TableOperations<Measurement> measurementTable = new(connection);
         // Only internal measurements that are not bulk adapter outputs are loaded, so outputs
         // mapped in BulkAdapterMappings keep their tags.
-        List<Measurement> enabledMeasurements = measurementTable
+        List<Measurement> internalMeasurements = measurementTable
             .QueryRecordsWhere(
                 $"Internal <> 0 AND {PointTagOpsCore.ExcludeBulkAdapterOutputsFilter}")
             .ToList();
 
         // Only update measurements that are included in the settings.
-        foreach (Measurement measurement in enabledMeasurements)
+        foreach (Measurement measurement in internalMeasurements)
         {
             // Statistics are always skipped; subscribed, manual and calculated measurements are
             // skipped unless the settings include them.

@@ -113,7 +113,7 @@ public static class SystemLogCache
 
         ConcurrentQueue<UILogMessage> liveQueue = new();
 
-        void ShouldEnqueue(UILogMessage msg)
+        void EnqueueIfIncluded(UILogMessage msg)
         {
             if (msg.Level < minLevel)
                 return;
@@ -178,7 +178,7 @@ public static class SystemLogCache
             if (string.IsNullOrWhiteSpace(e.Argument.Message))
                 return;
 
-            ShouldEnqueue(e.Argument);
+            EnqueueIfIncluded(e.Argument);
         }
     }
 
