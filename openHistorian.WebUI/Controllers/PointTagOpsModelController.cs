@@ -171,19 +171,15 @@ public static class PointTagOpsCore
         int? calculatedSignalTypeID = GetCalculatedSignalTypeID(createConnection);
         int? statisticSignalTypeID = GetStatisticSignalTypeID(createConnection);
 
-        // Manually track what measurements needs updated.
-
         using (AdoDataConnection connection = createConnection())
         {
             TableOperations<MeasurementDetail> measurementDetailOps = new(connection);
 
             // The record restriction and the bulk adapter filter are combined so both must hold.
-            List<MeasurementDetail> measurementsToUpdate = measurementDetailOps
+            return measurementDetailOps
                 .QueryRecords(recordRestriction + new RecordRestriction(ExcludeBulkAdapterOutputsFilter))
                 .Where(m => m is not null && IsMeasurementIncluded(m, settings, calculatedSignalTypeID, statisticSignalTypeID) && m.PointTag == m.GeneratePointTag())
                 .ToList();
-
-            return measurementsToUpdate;
         }
     }
 
